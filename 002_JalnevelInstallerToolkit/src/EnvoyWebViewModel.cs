@@ -1,0 +1,12 @@
+using Jalnevel.InstallerToolkit.ViewModels;
+using Xamarin.Forms;
+
+namespace Jalnevel.InstallerToolkit {
+    /// <summary>
+    /// Holds no state; the navigation argument is accepted but not kept.
+    /// </summary>
+    public class EnvoyWebViewModel : BaseViewModel {
+        public EnvoyWebViewModel(INavigation navigation) {
+        }
+    }
+}

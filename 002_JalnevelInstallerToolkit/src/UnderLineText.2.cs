@@ -1,0 +1,16 @@
+using Xamarin.Forms;
+
+namespace Jalnevel.InstallerToolkit
+{
+	/// <summary>
+	/// Label whose text is set from a localisation key.
+	/// </summary>
+	public class UnderLineText:Label
+	{
+		public string TextKey {
+			set {
+				Text = Global.GetLocalizedLabel (value);
+			}
+		}
+	}
+}
