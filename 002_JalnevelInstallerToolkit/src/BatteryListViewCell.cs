@@ -12,6 +12,8 @@ namespace Jalnevel.InstallerToolkit
     {
         public BatteryListViewCell()
         {
+            Height = 47.5;
+            AutomationId = "BatteryListViewCell";
             var delete = new MenuItem { Text = JalnevelLocalization.GetLocalizedString("Delete"), IsDestructive = true };
             // Binds the menu item's parameter to the cell's battery so the handler knows which row
             // to remove.

@@ -223,4 +223,20 @@ namespace Jalnevel.InstallerToolkit
         [XmlElement("url")]
         public string url;
     }
+
+    /// <summary>
+    /// Specifies one Envoy release compatible with the api identified by the parent object
+    /// </summary>
+    /// <remarks>It can be either x or x.x</remarks>
+    public class EnvoyHelpRelease
+    {
+        /// <summary>
+        /// the major Envoy release
+        /// </summary>
+        public string major { get; set; }
+        /// <summary>
+        /// the planned minor Envoy release, if any
+        /// </summary>
+        public string minor { get; set; }
+    }
 }

@@ -1,4 +1,6 @@
+using System;
 using Xamarin.Forms;
+using Plugin.Vibrate;
 using Jalnevel.InstallerToolkit.Alerts;
 using Jalnevel.InstallerToolkit.Localization;
 using Jalnevel.InstallerToolkit.Models;
@@ -9,6 +11,12 @@ namespace Jalnevel.InstallerToolkit
 	{
         public PreconnectInverterListViewCell()
         {
+            Height = 47.5;
+            AutomationId = "PreconnectInverterListViewCell";
+            this.Tapped += async (sender, e) => {
+                // Tapping gives a 50 ms vibration and nothing else.
+                CrossVibrate.Current.Vibration(TimeSpan.FromMilliseconds(50));
+            };
             // Add a delete menu item
             var deleteMenuItem = new MenuItem {
                 Text = JalnevelLocalization.GetLocalizedString("Delete"),
