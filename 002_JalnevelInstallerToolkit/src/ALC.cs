@@ -1,7 +1,5 @@
-using Jalnevel.InstallerToolkit.ACB;
 using Jalnevel.InstallerToolkit.Localization;
 using Jalnevel.InstallerToolkit.OAuth;
-using Jalnevel.InstallerToolkit.Resources;
 using Newtonsoft.Json;
 using RestSharp;
 using Xamarin.Forms;

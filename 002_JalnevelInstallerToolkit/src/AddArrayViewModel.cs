@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using Xamarin.Forms;
 using System.Threading.Tasks;
 using Jalnevel.InstallerToolkit.Alerts;
-using Jalnevel.InstallerToolkit.Styles;
 using Jalnevel.InstallerToolkit.ViewModels;
 using Jalnevel.InstallerToolkit.Models;
 

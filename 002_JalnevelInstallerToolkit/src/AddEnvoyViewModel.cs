@@ -1,13 +1,11 @@
 using System;
 using System.Threading.Tasks;
-using Xamarin.Auth;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Xamarin.Forms;
 using Jalnevel.InstallerToolkit.Alerts;
 using Jalnevel.InstallerToolkit.ViewModels;
 using System.Timers;
-using CocosSharp;
 using Jalnevel.InstallerToolkit.Models;
 
 namespace Jalnevel.InstallerToolkit

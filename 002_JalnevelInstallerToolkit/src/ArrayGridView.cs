@@ -5,7 +5,6 @@ using Jalnevel.InstallerToolkit.Alerts;
 using Jalnevel.InstallerToolkit.ViewModels;
 using Jalnevel.InstallerToolkit.Models;
 using System.Collections.Generic;
-using Jalnevel.InstallerToolkit.Cells;
 
 namespace Jalnevel.InstallerToolkit
 {

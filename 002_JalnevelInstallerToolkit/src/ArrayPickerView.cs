@@ -1,9 +1,6 @@
 using System;
 using Xamarin.Forms;
-using Android.Content;
-using Jalnevel.InstallerToolkit.Cells;
 using Jalnevel.InstallerToolkit.Models;
-using CocosSharp;
 using System.Timers;
 
 namespace Jalnevel.InstallerToolkit

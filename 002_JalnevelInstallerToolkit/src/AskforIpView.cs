@@ -3,7 +3,6 @@ using Xamarin.Forms;
 
 using Jalnevel.InstallerToolkit.ViewModels;
 using Jalnevel.InstallerToolkit.Localization;
-using CocosSharp;
 
 namespace Jalnevel.InstallerToolkit
 {

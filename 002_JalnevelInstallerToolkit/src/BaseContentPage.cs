@@ -2,7 +2,6 @@
 //
 using Xamarin.Forms;
 using Jalnevel.InstallerToolkit.Localization;
-using Jalnevel.InstallerToolkit.Workflows;
 #if MONOANDROID
 using Android.OS;
 #endif

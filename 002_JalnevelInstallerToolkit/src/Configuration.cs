@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.IO;
 using Jalnevel.InstallerToolkit.OAuth;
 using System.Xml.Serialization;
-using Jalnevel.InstallerToolkit.Localization.Resx;
 using System.Collections.Generic;
 using Jalnevel.InstallerToolkit.Alerts;
 using Jalnevel.InstallerToolkit.Models;

@@ -11,7 +11,6 @@ using Jalnevel.InstallerToolkit.Localization;
 using Jalnevel.InstallerToolkit.Models;
 using Jalnevel.InstallerToolkit.ViewModels;
 using Newtonsoft.Json;
-using Rebex.IO;
 using RestSharp;
 using Xamarin.Forms;
 

@@ -37,6 +37,8 @@ namespace Jalnevel.InstallerToolkit
 
 		private const int MAX_OWNER_FIELD_NAME = 255;
 		private const int pagePadding = 10;
+		// Width of the heading column beside the gateway and array lists.
+		private const int HeadingWidth = 100;
 		private string SELECT_EMAIL_ADDRESS_TITLE_STRING = JalnevelLocalization.GetLocalizedString("SelectEmailAddressTitle");
 		private string CANCEL_STRING = JalnevelLocalization.GetLocalizedString("Cancel");
 

@@ -127,4 +127,26 @@ namespace Jalnevel.InstallerToolkit
         MatchStopScanning = 4,
         NoMatchScan = 5
     };
+
+    public static class Enums
+    {
+        /// <summary>
+        /// RmaDetails.enlStatusCode holds the HTTP status of the replacement call: 201 is a
+        /// completed replacement, 422 one the cloud service refused with an error code.
+        /// </summary>
+        public enum EnlightenDeviceStatus
+        {
+            Complete = (int)System.Net.HttpStatusCode.Created,
+            Failed = 422
+        }
+
+        /// <summary>
+        /// Values of JalnevelInverter.DeviceType. A replaced PCU is the inverter of an AC module,
+        /// the only kind that holds AcmSerial and PvmSerial.
+        /// </summary>
+        public enum DeviceType
+        {
+            PCU = (int)Models.JalnevelInverter.InvDeviceType.ACM
+        }
+    }
 }

@@ -8,11 +8,9 @@ using EnvoyWebJavaInterface;
 using Xfinium.Pdf;
 using Xfinium.Pdf.Graphics;
 using Xfinium.Pdf.Graphics.Text;
-using Android.Runtime;
 using Jalnevel.InstallerToolkit.Models;
 using static Jalnevel.InstallerToolkit.Alerts.ToolkitAlerts;
 using static Jalnevel.InstallerToolkit.Localization.JalnevelLocalization;
-using static Jalnevel.InstallerToolkit.ConfigurationModels;
 
 
 namespace Jalnevel.InstallerToolkit

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Xml;
 using System.IO;
 using Newtonsoft.Json;
-using Rebex.Security.Cryptography;
 using System.Linq;
 using RestSharp;
-using AsyncTask0 = System.Threading.Tasks.Task;
-using AsyncTask1  = System.Threading.Tasks.Task<IRestResponse>; 
 
 using Xamarin.Forms;
 

@@ -6,7 +6,6 @@ using Jalnevel.InstallerToolkit.Localization;
 using Jalnevel.InstallerToolkit.Alerts;
 using Jalnevel.InstallerToolkit.ViewModels;
 using System.Diagnostics;
-using Android.OS;
 
 namespace Jalnevel.InstallerToolkit
 {

@@ -1,15 +1,11 @@
 using System;
 using Xamarin.Forms;
 using Jalnevel.InstallerToolkit.Models;
-using CocosSharp;
 using Jalnevel.InstallerToolkit;
-using Android.Util;
 using Jalnevel.InstallerToolkit.Alerts;
 using Jalnevel.InstallerToolkit.Localization;
 using static Jalnevel.InstallerToolkit.Configuration;
 using static Jalnevel.InstallerToolkit.DebugWrite;
-using Android.Provider;
-using Rebex.Zip;
 
 namespace Jalnevel.InstallerToolkit
 {

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using CocosSharp;
 using Jalnevel.InstallerToolkit.Alerts;
 using Jalnevel.InstallerToolkit.Localization;
 using Jalnevel.InstallerToolkit.Models;

@@ -10,7 +10,6 @@ using Jalnevel.InstallerToolkit.Alerts;
 using Jalnevel.InstallerToolkit.Localization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Plugin.Vibrate.Abstractions;
 using Xamarin.Forms;
 
 namespace Jalnevel.InstallerToolkit

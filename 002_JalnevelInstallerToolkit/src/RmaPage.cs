@@ -1,11 +1,5 @@
 using Jalnevel.InstallerToolkit.Alerts;
-#if XAMARIN_ANDROID
-using Zeroconf;
-#endif
-using CocosSharp;
 using Jalnevel.InstallerToolkit.Localization;
-using Microsoft.AppCenter.Analytics;
-using Plugin.Vibrate;
 using RestSharp.Extensions;
 using Xamarin.Forms;
 

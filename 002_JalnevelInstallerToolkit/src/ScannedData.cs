@@ -1,4 +1,3 @@
-using Jalnevel.InstallerToolkit.Serialization;
 
 namespace Jalnevel.InstallerToolkit
 {

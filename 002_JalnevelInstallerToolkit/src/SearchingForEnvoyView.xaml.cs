@@ -1,12 +1,6 @@
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using Android.App;
-using Android.Content;
-using Android.OS;
-using Android.Runtime;
-using Android.Views;
 using System;
-using Android.Net;
 using System.Threading;
 using Xamarin.Forms;
 using Jalnevel.InstallerToolkit.Models;

@@ -2,8 +2,6 @@ using System;
 using Xamarin.Forms;
 using Jalnevel.InstallerToolkit.Models;
 using Jalnevel.InstallerToolkit.Localization;
-using Jalnevel.InstallerToolkit.Services;
-using Jalnevel.InstallerToolkit.Services.Wifi.Plugin.Wifi;
 
 namespace Jalnevel.InstallerToolkit
 {

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 
 using Xamarin.Forms;
 using Jalnevel.InstallerToolkit.ViewModels;
-using Jalnevel.InstallerToolkit.Views;
 using Jalnevel.InstallerToolkit.Models;
 using Jalnevel.InstallerToolkit.Localization;
 using System.Net.Http;

@@ -3,9 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Jalnevel.InstallerToolkit.ViewModels;
-using Jalnevel.InstallerToolkit.Services;
 using Jalnevel.InstallerToolkit.Models;
-using Jalnevel.InstallerToolkit.Validation;
 using Jalnevel.InstallerToolkit.Alerts;
 using Jalnevel.InstallerToolkit.Localization;
 

@@ -1,7 +1,6 @@
 using System;
 using Jalnevel.InstallerToolkit.Localization;
 using Jalnevel.InstallerToolkit.Models;
-using Rebex;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using static Jalnevel.InstallerToolkit.Configuration;

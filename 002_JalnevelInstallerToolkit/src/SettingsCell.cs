@@ -1,8 +1,6 @@
 using System;
-using CocosSharp;
 using Jalnevel.InstallerToolkit.Alerts;
 using Xamarin.Forms;
-using static Jalnevel.InstallerToolkit.Enums;
 
 namespace Jalnevel.InstallerToolkit
 {

@@ -1,11 +1,6 @@
 using System;
 using System.Globalization;
-using CocosSharp;
-#if XAMARIN_ANDROID
-using Zeroconf;
-#endif
 using Jalnevel.InstallerToolkit.Alerts;
-using Microsoft.AppCenter.Analytics;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,4 +1,3 @@
-using Android.Views;
 using System;
 using System.Threading.Tasks;
 

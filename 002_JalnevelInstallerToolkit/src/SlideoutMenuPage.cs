@@ -1,6 +1,5 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Xamarin.Auth;
 using Jalnevel.InstallerToolkit.Localization;
 
 namespace Jalnevel.InstallerToolkit

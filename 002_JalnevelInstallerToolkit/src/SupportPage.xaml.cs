@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Jalnevel.InstallerToolkit.Localization;
-using Plugin.Vibrate;
 using File = Java.IO.File;
 using System.Net.Http;
 using RestSharp;

@@ -5,7 +5,6 @@ using Xamarin.Forms;
 using Jalnevel.InstallerToolkit.Localization;
 using Jalnevel.InstallerToolkit.Models;
 using System.Net.NetworkInformation;
-using Plugin.Vibrate;
 
 
 namespace Jalnevel.InstallerToolkit

@@ -1,6 +1,5 @@
 using System;
 using Xamarin.Forms;
-using Xamarin.Auth;
 using Newtonsoft.Json;
 using RestSharp;
 using Jalnevel.InstallerToolkit.Models;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Jalnevel.InstallerToolkit.Alerts;
-using Jalnevel.InstallerToolkit.Extensibility;
 using Jalnevel.InstallerToolkit.Localization;
 using Jalnevel.InstallerToolkit.Models;
 

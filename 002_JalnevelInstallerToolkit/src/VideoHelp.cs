@@ -1,5 +1,4 @@
 using Jalnevel.InstallerToolkit.Alerts;
-using Jalnevel.InstallerToolkit.Resources;
 using Newtonsoft.Json;
 using RestSharp;
 using Xamarin.Forms;

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using Xamarin.Forms;
 using Jalnevel.InstallerToolkit.Alerts;
 using Jalnevel.InstallerToolkit.Models;
-using Xamarin.Auth;
 using Newtonsoft.Json;
 using Jalnevel.InstallerToolkit.OAuth;
 using Jalnevel.InstallerToolkit.Localization;

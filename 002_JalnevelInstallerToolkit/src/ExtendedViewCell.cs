@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace Jalnevel.InstallerToolkit
+{
+    public class ExtendedViewCell : ViewCell
+    {
+    }
+}
