@@ -115,7 +115,7 @@ namespace Jalnevel.InstallerToolkit
             // res is dereferenced before its status is checked, so a null response throws here.
             LoginAccount account = res.account;
 
-            if (res.status != OauthResponse.StatusCodes.Success)
+            if (res.status != OauthResponsStatus.Ok)
             {
                 await ToolkitAlerts.DisplayAlertWithIdAsync("CannotConnectToEnlighten");
                 return false;
