@@ -116,7 +116,7 @@ namespace Jalnevel.InstallerToolkit
                 await VideoHelpDownload.Instance.CheckServerForVideoHelpDownloadAsync();
 
                 // Check for any pending software downloads (Ignore not yet logged in).
-                if ((EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareDownloadState.NOT_STARTED) &&
+                if ((EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Idle) &&
                     Configuration.Instance.isLoggedIn())
                 {
                     // By forcing the attempt even if not connected on Wi-Fi; goes on to use mobile data
@@ -124,7 +124,7 @@ namespace Jalnevel.InstallerToolkit
                 }
 
                 // Check for any envoy help download starts (Not required logged in)
-                if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownloadState.NOT_STARTED)
+                if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Idle)
                 {
                     // By forcing the attempt even if not connected on Wi-Fi; goes on to use mobile data
                     await EnvoyHelpDownload.Instance.CheckServerForEnvoyHelpDownloadAsync(false);
@@ -134,7 +134,7 @@ namespace Jalnevel.InstallerToolkit
                 // Note: always set profile downloads to have priority. So when doing profile downloads, we'll always
                 // use cellular data; databases are ~100kb anyway (and we've a low cap on them now anyway), so start
                 // things off with a profile download first.
-                if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownloadState.NOT_STARTED)
+                if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Idle)
                 {
                     // False keeps an existing local profile copy rather than overwriting it on
                     // start.
@@ -212,7 +212,7 @@ namespace Jalnevel.InstallerToolkit
 
                 await Task.Delay(5000); // 5 seconds
 
-                if ((EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareDownloadState.NOT_STARTED) &&
+                if ((EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Idle) &&
                     Configuration.Instance.isLoggedIn())
                 {
                     // By forcing the attempt even if not connected on Wi-Fi; goes on to use mobile data
@@ -221,7 +221,7 @@ namespace Jalnevel.InstallerToolkit
 
                 await Task.Delay(5000); // 5 seconds
 
-                if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownloadState.NOT_STARTED)
+                if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Idle)
                 {
                     // By forcing the attempt even if not connected on Wi-Fi; goes on to use mobile data
                     await EnvoyHelpDownload.Instance.CheckServerForEnvoyHelpDownloadAsync(false);
@@ -229,7 +229,7 @@ namespace Jalnevel.InstallerToolkit
 
                 await Task.Delay(5000); // 5 seconds
 
-                if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownloadState.NOT_STARTED)
+                if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Idle)
                 {
                     bool forceWriteEvenOnStartup = false; // Do not overwrite the local
                     // copy if restarting app and local copy exists as per Enlighten

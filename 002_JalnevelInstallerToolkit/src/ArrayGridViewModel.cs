@@ -64,7 +64,7 @@ namespace Jalnevel.InstallerToolkit
                     // Reloads the array by id so the editor gets the stored copy, not the object
                     // this grid was built with.
                     JalnevelArray arraySelected = Configuration.Instance.JalnevelDatabase.GetArrayByArrayId(selectedArray.ArrayId);
-                    await this.navigation.PushAsync(new AddArrayView("", arraySelected, isEdit: true, systemOverview: systemOverview, arrayGridView: arrayView));
+                    await this.navigation.PushAsync(new AddArrayView("", arraySelected, isFromEditArray: true, systemOverviewViewModel: null, systemOverView: systemOverview, arrayView: arrayView, gridRenderer: arrayView._gridRenderer));
                 }
             }
             catch (Exception ex)

@@ -21,9 +21,8 @@ namespace Jalnevel.InstallerToolkit
             delete.Clicked += async (sender, e) =>
             {
                 var item = (JalnevelAcBattery)((MenuItem)sender).CommandParameter;
-                // Removes only when the alert's result is 0; any other choice leaves the battery
-                // unchanged.
-                if (await ToolkitAlerts.DisplayAlertWithIdAsync("DeleteBattery") == 0)
+                // The battery is removed only when the user confirms with Yes.
+                if (await ToolkitAlerts.DisplayAlertWithIdAsync("DeleteBattery") == QuestionDisplayResponse.Yes)
                     BatteriesPage.RemoveBattery(item);
             };
 

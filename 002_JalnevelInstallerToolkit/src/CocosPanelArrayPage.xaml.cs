@@ -400,7 +400,7 @@ namespace Jalnevel.InstallerToolkit {
 			}
 			// The entry is cleared only for manual input mode, whatever the result. In other modes
 			// the rejected text stays for correction.
-			if(Configuration.Instance.ScanningInput == Configuration.ScanningInputDevice.Manual){
+			if(Configuration.Instance.ScanningInput == Configuration.ScanningInputDevice.SoftKeyboard){
 				manualDeviceEntry.Text = "";
 			}
 		}
@@ -694,7 +694,7 @@ namespace Jalnevel.InstallerToolkit {
 		}
 
 		private void startScaning() {
-			if (Configuration.Instance.ScanningInput == Configuration.ScanningInputDevice.Manual) {
+			if (Configuration.Instance.ScanningInput == Configuration.ScanningInputDevice.SoftKeyboard) {
 				toggleEntryButton.IsVisible = false;
 			} else {
 				toggleEntryButton.IsVisible = true;
@@ -829,7 +829,7 @@ namespace Jalnevel.InstallerToolkit {
 							toggleEntryButton.Text = JalnevelLocalization.GetLocalizedString ("Manual");
 						}
 
-						if(Configuration.Instance.ScanningInput == Configuration.ScanningInputDevice.Manual) {
+						if(Configuration.Instance.ScanningInput == Configuration.ScanningInputDevice.SoftKeyboard) {
 							manualDeviceEntry.Focus();
 						}
 					}

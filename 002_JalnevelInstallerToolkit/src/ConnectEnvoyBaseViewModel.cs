@@ -613,7 +613,7 @@ namespace Jalnevel.InstallerToolkit
 					registeredEnvoy.isFakeEnvoy = true;
 				}
 
-				await registeredEnvoy.GetEnvoyInformation(forceHTTPrequestsOnly:false);
+				await registeredEnvoy.GetEnvoyInformation();
 				selectedEnvoy = registeredEnvoy;
 				selectedEnvoy.EnvoyId = Configuration.Instance.JalnevelDatabase.AddOrUpdateEnvoyInDb(selectedEnvoy);
 			}

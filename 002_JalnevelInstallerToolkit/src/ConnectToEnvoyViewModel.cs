@@ -111,7 +111,7 @@ namespace Jalnevel.InstallerToolkit
             // stack and removes the connect page.
             selectedEnvoy = new JalnevelEnvoy(envoyIpAddress);
             askForIpViewBeingPushed = false;
-            await ConnectToEnvoy(userRequested: true, isClearingNavStack: true, pageToRemoveOnConnect: pageToRemoveOnConnect);
+            await ConnectToEnvoy(allowedToAskAboutFakekEnvoy: true, fromEnvoyMobileConnectView: true, pageToRemoveOnConnect: pageToRemoveOnConnect);
         }
 
         public void askForIpAddressAppeared(int dummy)

@@ -465,7 +465,7 @@ namespace Jalnevel.InstallerToolkit
 				// when the manifest still enables support.
 				if (Configuration.Instance.GetAcbLocallySupported())
 				{
-					Configuration.Instance.SetAcbLocallySupported(newSetting: false);
+					Configuration.Instance.SetAcbLocallySupported(acbSupported: false);
 					if (manifestSetting)
 					{
 						DisplayAlert("ACB Support Locally Disabled", "However AC Battery support is enabled in the manifest file, so it is still enabled.", "OK");

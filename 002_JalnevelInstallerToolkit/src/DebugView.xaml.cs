@@ -271,7 +271,9 @@ namespace Jalnevel.InstallerToolkit
             androidWebviewDebugSwitch.Toggled += (sender, e) => {
 
                 // This setting applies to all web views in the process, not just one page.
+#if MONOANDROID
                 global::Android.Webkit.WebView.SetWebContentsDebuggingEnabled(androidWebviewDebugSwitch.IsToggled);
+#endif
                 Configuration.Instance.SetWebviewDebug(androidWebviewDebugSwitch.IsToggled);
             };
             androidWebviewDebugLayout.Children.Add(androidWebviewDebugSwitch);

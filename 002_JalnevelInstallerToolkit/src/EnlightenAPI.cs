@@ -112,11 +112,13 @@ namespace Jalnevel.InstallerToolkit
                     }
                 }
             }
+#if MONOANDROID
             catch (Java.Lang.Exception cto)
             {
                 DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "GetPutorPostResponse Exception ex: " + cto.Message);
                 sendResult.success = false;
             }
+#endif
             catch (Exception ex)
             {
                 DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "GetPutorPostResponse Exception ex: " + ex.Message);
@@ -1452,11 +1454,13 @@ namespace Jalnevel.InstallerToolkit
 					}
 				}
             }
+#if MONOANDROID
             catch (Java.Lang.Exception cto)
             {
                 DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "GetEnvoyHelpManifest Exception ex: " + cto.Message);
                 getHelpManifestResult.success = false;
             }
+#endif
             catch (Exception ex)
             {
 				DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "GetEnvoyHelpManifest Exception ex: " + ex.Message);

@@ -159,7 +159,7 @@ namespace Jalnevel.InstallerToolkit
 				nextAction = NEXT_ACTION_VIEW_IN_ENLIGHTEN;
 				var invokeSyncTask = new TaskCompletionSource<SyncResult>();
 
-				await systemOverview.InvokeSync(invokeSyncTask, syncFinishedAction, isAutoSync: true, displaySystemOverviewOnCompletion: true);
+				await systemOverview.InvokeSync(invokeSyncTask, syncFinishedAction, isAutoSync: true, returnAfterSync: true);
 
 				// Waits for the sync itself to finish, not just for it to start.
 				await invokeSyncTask.Task;
@@ -179,7 +179,7 @@ namespace Jalnevel.InstallerToolkit
 				nextAction = NEXT_ACTION_REPLACE_ENVOY;
 				var invokeSyncTask = new TaskCompletionSource<SyncResult>();
 
-				await systemOverview.InvokeSync(invokeSyncTask, syncFinishedAction, isAutoSync: true, displaySystemOverviewOnCompletion: true);
+				await systemOverview.InvokeSync(invokeSyncTask, syncFinishedAction, isAutoSync: true, returnAfterSync: true);
 
 				await invokeSyncTask.Task;
 

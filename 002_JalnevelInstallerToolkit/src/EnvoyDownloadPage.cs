@@ -40,13 +40,13 @@ namespace Jalnevel.InstallerToolkit {
 				DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "EnvoyHelpDownload CellularDownloadSwitch.Toggled called (" + Configuration.Instance.AutoDownloadCellular.ToString() + ")");
 				// The isAutoDownload-style flag is passed as false here, matching the
 				// auto-download switch handlers rather than the manual button path.
-				if (Configuration.Instance.AutoDownloadEnvoyHelp && (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Iddle))
+				if (Configuration.Instance.AutoDownloadEnvoyHelp && (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Idle))
 					await EnvoyHelpDownload.Instance.CheckServerForEnvoyHelpDownloadAsync(false);
-				if (Configuration.Instance.AutoDownloadEnvoyProfiles && Configuration.Instance.isLoggedIn() && (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Iddle))
+				if (Configuration.Instance.AutoDownloadEnvoyProfiles && Configuration.Instance.isLoggedIn() && (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Idle))
 					await EnvoyProfileDownload.Instance.CheckOrDownloadEnvoyProfiles(false, true);
 				// The isLoggedIn() check appears twice in this condition. Removing one copy does
 				// not change the result.
-				if (Configuration.Instance.AutoDownloadEnvoySw && Configuration.Instance.isLoggedIn() && (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Iddle && Configuration.Instance.isLoggedIn()))
+				if (Configuration.Instance.AutoDownloadEnvoySw && Configuration.Instance.isLoggedIn() && (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Idle && Configuration.Instance.isLoggedIn()))
 					await EnvoySoftwareUpdate.Instance.CheckUpgradeServerForEnvoySoftwareUpdateAsync(false);
 			};
 			// The beta row is visible only when Configuration allows beta. Its toggle state is
@@ -89,17 +89,17 @@ namespace Jalnevel.InstallerToolkit {
 				EnlightenStatus status = await Utility.CheckAWSAvailable(true, EnlightenStatusType.Download);
 				if (status == EnlightenStatus.Available)
 				{
-					if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Iddle) {
+					if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Idle) {
 						// If a download is known and there is no error, the server is re-checked
 						// with true and then the download starts as a manual one. If there is an
 						// error, the click only re-checks the server, which clears or refreshes
 						// the error state.
-						if ((EnvoyHelpDownload.Instance.Error == ToolkitError.NoError) && EnvoyHelpDownload.Instance.EnvoyHelpDownloadAvailableFromUpgradeServer) {
+						if ((EnvoyHelpDownload.Instance.Error == EnvoyHelpDownload.EnvoyHelpDownloadError.NoError) && EnvoyHelpDownload.Instance.EnvoyHelpDownloadAvailableFromUpgradeServer) {
 							DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "EnvoyHelpDownload button clicked() called and being processed");
 							await EnvoyHelpDownload.Instance.CheckServerForEnvoyHelpDownloadAsync(true);
 							await DownloadHelpIfPossible(false);
 						}
-						else if (EnvoyHelpDownload.Instance.Error != ToolkitError.NoError)
+						else if (EnvoyHelpDownload.Instance.Error != EnvoyHelpDownload.EnvoyHelpDownloadError.NoError)
 							await EnvoyHelpDownload.Instance.CheckServerForEnvoyHelpDownloadAsync(true);
 					}
 					else {
@@ -115,14 +115,14 @@ namespace Jalnevel.InstallerToolkit {
 			HelpAutoDownloadSwitch.Toggled += async delegate {
 				DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "EnvoyHelpDownload AutoDownloadEnvoyHelp.Toggled called (" + Configuration.Instance.AutoDownloadEnvoyHelp.ToString() + ")");
 				EnvoyDownload.Instance.UpdateShowCellularOption();
-				if (Configuration.Instance.AutoDownloadEnvoyHelp && (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Iddle))
+				if (Configuration.Instance.AutoDownloadEnvoyHelp && (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Idle))
 					await EnvoyHelpDownload.Instance.CheckServerForEnvoyHelpDownloadAsync(false);
 			};
 			// Opened from the web-view help with nothing known yet: the page starts a server check
 			// in the background so that the help button has something to offer. The check runs
 			// through new Task(async ...) with Start, so the outer task completes at the first
 			// await and is not observed.
-			if (fromEnvoyWebViewHelp && (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Iddle) &&
+			if (fromEnvoyWebViewHelp && (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Idle) &&
 					!EnvoyHelpDownload.Instance.EnvoyHelpDownloadAvailableFromUpgradeServer) {
 				Task task1 = new Task(async () => {
 					await EnvoyHelpDownload.Instance.CheckServerForEnvoyHelpDownloadAsync(false);
@@ -167,16 +167,16 @@ namespace Jalnevel.InstallerToolkit {
 				EnlightenStatus status = await Utility.CheckAWSAvailable(true, EnlightenStatusType.Download);
 				if (status == EnlightenStatus.Available)
 				{
-					if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Iddle) {
+					if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Idle) {
 						// Progress is reset to 0 before any check, so the bar never shows the
 						// previous run's value when a new download begins.
 						EnvoySoftwareUpdate.Instance.DownloadPercentProgress = 0;
-						if ((EnvoySoftwareUpdate.Instance.Error == ToolkitError.NoError) && EnvoySoftwareUpdate.Instance.EnvoySoftwareUpdateAvailableFromUpgradeServer) {
+						if ((EnvoySoftwareUpdate.Instance.Error == EnvoySoftwareUpdate.EnvoySoftwareUpdateError.NoError) && EnvoySoftwareUpdate.Instance.EnvoySoftwareUpdateAvailableFromUpgradeServer) {
 							DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "SettingsView.envoySoftwareUpdateButton.Clicked() called and being processed");
 							await EnvoySoftwareUpdate.Instance.CheckUpgradeServerForEnvoySoftwareUpdateAsync(true);
 							await DownloadSoftwareIfPossible(false);
 						}
-						else if (EnvoySoftwareUpdate.Instance.Error != ToolkitError.NoError)
+						else if (EnvoySoftwareUpdate.Instance.Error != EnvoySoftwareUpdate.EnvoySoftwareUpdateError.NoError)
 							await EnvoySoftwareUpdate.Instance.CheckUpgradeServerForEnvoySoftwareUpdateAsync(true);
 					}
 					else {
@@ -196,7 +196,7 @@ namespace Jalnevel.InstallerToolkit {
 				EnvoyDownload.Instance.UpdateShowCellularOption();
 				if (!Configuration.Instance.AutoDownloadEnvoySw)
 					DependencyService.Get<FileDownload>().CancelSubsystemDownloads(SubsystemId.EnvoySoftware);
-				if (Configuration.Instance.AutoDownloadEnvoySw && Configuration.Instance.isLoggedIn() && (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Iddle && Configuration.Instance.isLoggedIn()))
+				if (Configuration.Instance.AutoDownloadEnvoySw && Configuration.Instance.isLoggedIn() && (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Idle && Configuration.Instance.isLoggedIn()))
 					await EnvoySoftwareUpdate.Instance.CheckUpgradeServerForEnvoySoftwareUpdateAsync(false);
 			};
 		}
@@ -226,8 +226,8 @@ namespace Jalnevel.InstallerToolkit {
 				{
 					// Here, unlike in the software handler, being logged out falls through to the
 					// "ignored" log silently, with no alert shown.
-					if (Configuration.Instance.isLoggedIn() && (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Iddle)) {
-						if ((EnvoyProfileDownload.Instance.Error == ToolkitError.NoError) &&
+					if (Configuration.Instance.isLoggedIn() && (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Idle)) {
+						if ((EnvoyProfileDownload.Instance.Error == EnvoyProfileDownload.EnvoyProfileDownloadError.NoError) &&
 							(EnvoyProfileDownload.Instance.EnvoyProfileDownloadAvailableFromUpgradeServer ||
 								(EnvoyProfileDownload.Instance.GetCurrentProfileFilepath() == null))) {
 							DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "EnvoyProfileDownload button clicked() called and being processed");
@@ -236,7 +236,7 @@ namespace Jalnevel.InstallerToolkit {
 							// (false, true).
 							await EnvoyProfileDownload.Instance.CheckOrDownloadEnvoyProfiles(true, false);
 						}
-						else if (EnvoyProfileDownload.Instance.Error != ToolkitError.NoError) {
+						else if (EnvoyProfileDownload.Instance.Error != EnvoyProfileDownload.EnvoyProfileDownloadError.NoError) {
 							await EnvoyProfileDownload.Instance.CheckOrDownloadEnvoyProfiles(false, false);
 						}
 					}
@@ -250,7 +250,7 @@ namespace Jalnevel.InstallerToolkit {
 			ProfilesAutoDownloadSwitch.Toggled += async delegate {
 				DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "EnvoyProfileDownload AutoDownloadEnvoyProfiles.Toggled called (" + Configuration.Instance.AutoDownloadEnvoyProfiles.ToString() + ")");
 				EnvoyDownload.Instance.UpdateShowCellularOption();
-				if (Configuration.Instance.AutoDownloadEnvoyProfiles && (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Iddle))
+				if (Configuration.Instance.AutoDownloadEnvoyProfiles && (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Idle))
 					await EnvoyProfileDownload.Instance.CheckOrDownloadEnvoyProfiles(false, true);
 			};
 		}
@@ -282,7 +282,7 @@ namespace Jalnevel.InstallerToolkit {
 			// The static flag prevents duplicate "SomethingWentWrong" alerts when several
 			// subsystems finish with errors at about the same time. It is cleared only after the
 			// alert is dismissed.
-			if ((EnvoySoftwareUpdate.Instance.Error != ToolkitError.NoError) && (!showingSomethingWentWrong)) {
+			if ((EnvoySoftwareUpdate.Instance.Error != EnvoySoftwareUpdate.EnvoySoftwareUpdateError.NoError) && (!showingSomethingWentWrong)) {
 				showingSomethingWentWrong = true;
 				Task task1 = new Task(async () => {
 					await ToolkitAlerts.DisplayAlertWithIdAsync("SomethingWentWrong");
@@ -293,7 +293,7 @@ namespace Jalnevel.InstallerToolkit {
 		}
 
 		void HandleEnvoyHelpDownloadMessage() {
-			if ((EnvoyHelpDownload.Instance.Error != ToolkitError.NoError) && (!showingSomethingWentWrong)) {
+			if ((EnvoyHelpDownload.Instance.Error != EnvoyHelpDownload.EnvoyHelpDownloadError.NoError) && (!showingSomethingWentWrong)) {
 				showingSomethingWentWrong = true;
 				Task task1 = new Task(async () => {
 					await ToolkitAlerts.DisplayAlertWithIdAsync("SomethingWentWrong");
@@ -304,7 +304,7 @@ namespace Jalnevel.InstallerToolkit {
 		}
 
 		void HandleEnvoyProfileDownloadMessage() {
-			if ((EnvoyProfileDownload.Instance.Error != ToolkitError.NoError) && (!showingSomethingWentWrong)) {
+			if ((EnvoyProfileDownload.Instance.Error != EnvoyProfileDownload.EnvoyProfileDownloadError.NoError) && (!showingSomethingWentWrong)) {
 				showingSomethingWentWrong = true;
 				Task task1 = new Task(async () => {
 					await ToolkitAlerts.DisplayAlertWithIdAsync("SomethingWentWrong");
@@ -321,7 +321,7 @@ namespace Jalnevel.InstallerToolkit {
 		/// alert.
 		/// </summary>
 		public static async Task DownloadHelpIfPossible(bool isAutoDownload) {
-			if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Iddle) {
+			if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Idle) {
 				DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "DownloadIfPossible: called and being processed");
 				if (EnvoyHelpDownload.Instance.EnvoyHelpDownloadAvailableFromUpgradeServer) {
 					long bytesAvailableInInternalStorage = DependencyService.Get<IDeviceInfo>().internalStorageFreeBytes();
@@ -364,9 +364,9 @@ namespace Jalnevel.InstallerToolkit {
 		/// </summary>
 		public class EnvoyHelpDownloadStateDeviceToStatusLayoutVisible : IValueConverter {
 			public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-				if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Iddle)
+				if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Idle)
 				{
-					if (EnvoyHelpDownload.Instance.Error != ToolkitError.NoError || EnvoyHelpDownload.Instance.EnvoyHelpDownloadAvailableFromUpgradeServer)
+					if (EnvoyHelpDownload.Instance.Error != EnvoyHelpDownload.EnvoyHelpDownloadError.NoError || EnvoyHelpDownload.Instance.EnvoyHelpDownloadAvailableFromUpgradeServer)
 						return false;
 				}
 				return true;
@@ -378,9 +378,9 @@ namespace Jalnevel.InstallerToolkit {
 
 		public class EnvoyHelpDownloadStateDeviceToStatusButtonVisible : IValueConverter {
 			public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-				if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Iddle)
+				if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Idle)
 				{
-					if (EnvoyHelpDownload.Instance.Error != ToolkitError.NoError || EnvoyHelpDownload.Instance.EnvoyHelpDownloadAvailableFromUpgradeServer)
+					if (EnvoyHelpDownload.Instance.Error != EnvoyHelpDownload.EnvoyHelpDownloadError.NoError || EnvoyHelpDownload.Instance.EnvoyHelpDownloadAvailableFromUpgradeServer)
 						return true;
 				}
 				return false;
@@ -396,7 +396,7 @@ namespace Jalnevel.InstallerToolkit {
 		/// </summary>
 		public class EnvoyHelpDownloadStateDeviceToActivity : IValueConverter {
 			public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-				if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Iddle)
+				if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Idle)
 					return false;
 				else if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.CheckingForUpdates)
 					return true;
@@ -415,7 +415,7 @@ namespace Jalnevel.InstallerToolkit {
 		/// </summary>
 		public class EnvoyHelpDownloadStateDeviceToButtonText : IValueConverter {
 			public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-				if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Iddle) {
+				if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Idle) {
 					if (EnvoyHelpDownload.Instance.EnvoyHelpDownloadAvailableFromUpgradeServer) {
 						int totalSize = (int)(EnvoyHelpDownload.Instance.EnvoyHelpDownloadAvailableFromUpgradeServerTotalSize / 1e3);
 						int totalMegabytes = totalSize / 1000;
@@ -428,7 +428,7 @@ namespace Jalnevel.InstallerToolkit {
 							downloadSize = EnvoyHelpDownload.Instance.EnvoyHelpDownloadAvailableFromUpgradeServerTotalSize.ToString() + " " + JalnevelLocalization.GetLocalizedString("Bytes");
 						return String.Format("{0} ({1})", JalnevelLocalization.GetLocalizedString("DownloadNow"), downloadSize);
 					}
-					else if (EnvoyHelpDownload.Instance.Error != ToolkitError.NoError) {
+					else if (EnvoyHelpDownload.Instance.Error != EnvoyHelpDownload.EnvoyHelpDownloadError.NoError) {
 						// this is special case where 1) help would be eligible for download but 2) due to a local error (server, no storage, ...) we can't
 						return JalnevelLocalization.GetLocalizedString("CheckForUpdate");
 					}
@@ -464,7 +464,7 @@ namespace Jalnevel.InstallerToolkit {
 				return false;
 			if ((await Utility.CheckAWSAvailable(false, EnlightenStatusType.Download)) != EnlightenStatus.Available)
 				return false;
-			if ((EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Iddle) &&
+			if ((EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Idle) &&
 						(EnvoyProfileDownload.Instance.EnvoyProfileDownloadAvailableFromUpgradeServer ||
 							(EnvoyProfileDownload.Instance.GetCurrentProfileFilepath() == null))) {
 				return true;
@@ -474,9 +474,9 @@ namespace Jalnevel.InstallerToolkit {
 
 		public class EnvoyProfileDownloadStateDeviceToStatusLayoutVisible : IValueConverter {
 			public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-				if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Iddle)
+				if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Idle)
 				{
-					if (EnvoyProfileDownload.Instance.Error != ToolkitError.NoError || EnvoyProfileDownload.Instance.EnvoyProfileDownloadAvailableFromUpgradeServer ||
+					if (EnvoyProfileDownload.Instance.Error != EnvoyProfileDownload.EnvoyProfileDownloadError.NoError || EnvoyProfileDownload.Instance.EnvoyProfileDownloadAvailableFromUpgradeServer ||
 							(EnvoyProfileDownload.Instance.GetCurrentProfileFilepath() == null))
 						return false;
 				}
@@ -489,9 +489,9 @@ namespace Jalnevel.InstallerToolkit {
 
 		public class EnvoyProfileDownloadStateDeviceToStatusButtonVisible : IValueConverter {
 			public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-				if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Iddle)
+				if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Idle)
 				{
-					if (EnvoyProfileDownload.Instance.Error != ToolkitError.NoError || EnvoyProfileDownload.Instance.EnvoyProfileDownloadAvailableFromUpgradeServer ||
+					if (EnvoyProfileDownload.Instance.Error != EnvoyProfileDownload.EnvoyProfileDownloadError.NoError || EnvoyProfileDownload.Instance.EnvoyProfileDownloadAvailableFromUpgradeServer ||
 							(EnvoyProfileDownload.Instance.GetCurrentProfileFilepath() == null))
 						return true;
 				}
@@ -504,7 +504,7 @@ namespace Jalnevel.InstallerToolkit {
 
 		public class EnvoyProfileDownloadStateDeviceToActivity : IValueConverter {
 			public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-				if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Iddle)
+				if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Idle)
 					return false;
 				else if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.CheckingForUpdates)
 					return true;
@@ -523,7 +523,7 @@ namespace Jalnevel.InstallerToolkit {
 			/// double. For a size under 1000 bytes, the raw double is what gets shown.
 			/// </summary>
 			public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-				if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Iddle) {
+				if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Idle) {
 					if (EnvoyProfileDownload.Instance.EnvoyProfileDownloadAvailableFromUpgradeServer) {
 						double totalBytes = EnvoyProfileDownload.Instance.EnvoyProfileDownloadAvailableFromUpgradeServerTotalSize;
 						int totalKilobytes = (int)(totalBytes / 1e3);
@@ -537,7 +537,7 @@ namespace Jalnevel.InstallerToolkit {
 							downloadSize = totalBytes.ToString() + " " + JalnevelLocalization.GetLocalizedString("Bytes");
 						return String.Format("{0} ({1})", JalnevelLocalization.GetLocalizedString("DownloadNow"), downloadSize);
 					}
-					else if (EnvoyProfileDownload.Instance.Error != ToolkitError.NoError)
+					else if (EnvoyProfileDownload.Instance.Error != EnvoyProfileDownload.EnvoyProfileDownloadError.NoError)
 						return JalnevelLocalization.GetLocalizedString("CheckForUpdate");
 					else if (EnvoyProfileDownload.Instance.GetCurrentProfileFilepath() == null)
 						return JalnevelLocalization.GetLocalizedString("CheckForUpdate");
@@ -569,7 +569,7 @@ namespace Jalnevel.InstallerToolkit {
 				return false;
 			if ((await Utility.CheckAWSAvailable(false, EnlightenStatusType.Download)) != EnlightenStatus.Available)
 				return false;
-			if ((EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Iddle) &&
+			if ((EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Idle) &&
 						EnvoySoftwareUpdate.Instance.EnvoySoftwareUpdateAvailableFromUpgradeServer) {
 				return true;
 			}
@@ -579,7 +579,7 @@ namespace Jalnevel.InstallerToolkit {
 		public static async Task DownloadSoftwareIfPossible(bool isAutoDownload) {
 			if (!Configuration.Instance.isLoggedIn())
 				return;
-			if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Iddle) {
+			if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Idle) {
 				DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "SettingsView.DownloadIfPossible: called and being processed");
 				if (EnvoySoftwareUpdate.Instance.EnvoySoftwareUpdateAvailableFromUpgradeServer) {
 					long bytesAvailableInInternalStorage = DependencyService.Get<IDeviceInfo>().internalStorageFreeBytes();
@@ -621,9 +621,9 @@ namespace Jalnevel.InstallerToolkit {
 
 		public class EnvoySoftwareUpdateStateDeviceToStatusLayoutVisible : IValueConverter {
 			public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-				if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Iddle)
+				if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Idle)
 				{
-					if (EnvoySoftwareUpdate.Instance.Error != ToolkitError.NoError || EnvoySoftwareUpdate.Instance.EnvoySoftwareUpdateAvailableFromUpgradeServer)
+					if (EnvoySoftwareUpdate.Instance.Error != EnvoySoftwareUpdate.EnvoySoftwareUpdateError.NoError || EnvoySoftwareUpdate.Instance.EnvoySoftwareUpdateAvailableFromUpgradeServer)
 						return false;
 				}
 				return true;
@@ -660,9 +660,9 @@ namespace Jalnevel.InstallerToolkit {
 		}
 		public class EnvoySoftwareUpdateStateDeviceToStatusButtonVisible : IValueConverter {
 			public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-				if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Iddle)
+				if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Idle)
 				{
-					if (EnvoySoftwareUpdate.Instance.Error != ToolkitError.NoError || EnvoySoftwareUpdate.Instance.EnvoySoftwareUpdateAvailableFromUpgradeServer)
+					if (EnvoySoftwareUpdate.Instance.Error != EnvoySoftwareUpdate.EnvoySoftwareUpdateError.NoError || EnvoySoftwareUpdate.Instance.EnvoySoftwareUpdateAvailableFromUpgradeServer)
 						return true;
 				}
 				return false;
@@ -678,7 +678,7 @@ namespace Jalnevel.InstallerToolkit {
 		/// </summary>
 		public class EnvoySoftwareUpdateStateDeviceToBetaToggleAvailable : IValueConverter {
 			public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-				if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Iddle)
+				if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Idle)
 					return true;
 				return false;
 			}
@@ -689,7 +689,7 @@ namespace Jalnevel.InstallerToolkit {
 
 		public class EnvoySoftwareUpdateStateDeviceToActivity : IValueConverter {
 			public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-				if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Iddle)
+				if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Idle)
 					return false;
 				else if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.CheckingForUpdates)
 					return true;
@@ -703,12 +703,12 @@ namespace Jalnevel.InstallerToolkit {
 		}
 		public class EnvoySoftwareUpdateStateDeviceToButtonText : IValueConverter {
 			public object Convert(object value, Type targetType, object parameter, CultureInfo culture) {
-				if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Iddle) {
+				if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Idle) {
 					// Unlike help and profiles, the software size is shown directly with a
 					// megabytes label and with no unit conversion.
-					if ((EnvoySoftwareUpdate.Instance.Error == ToolkitError.NoError) && EnvoySoftwareUpdate.Instance.EnvoySoftwareUpdateAvailableFromUpgradeServer)
+					if ((EnvoySoftwareUpdate.Instance.Error == EnvoySoftwareUpdate.EnvoySoftwareUpdateError.NoError) && EnvoySoftwareUpdate.Instance.EnvoySoftwareUpdateAvailableFromUpgradeServer)
 						return String.Format("{0} ({1} {2})", JalnevelLocalization.GetLocalizedString("DownloadNow"), EnvoySoftwareUpdate.Instance.EnvoySoftwareUpdateAvailableFromUpgradeServerTotalSize, JalnevelLocalization.GetLocalizedString("Megabytes"));
-					else if (EnvoySoftwareUpdate.Instance.Error != ToolkitError.NoError) {
+					else if (EnvoySoftwareUpdate.Instance.Error != EnvoySoftwareUpdate.EnvoySoftwareUpdateError.NoError) {
 						// this is special case where 1) software would be eligible for download but 2) due to a local error (server, no storage, ...) we can't
 						return JalnevelLocalization.GetLocalizedString("CheckForUpdate");
 					}

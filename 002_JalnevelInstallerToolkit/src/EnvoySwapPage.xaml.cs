@@ -271,7 +271,7 @@ namespace Jalnevel.InstallerToolkit
 
 			// If we have a sibling serial, and it's a duplicate, we can't use it
 			if (!string.IsNullOrEmpty(otherSerialNumber) && otherSerialNumber.Equals(scannedData.EnvoySerialNumber)) {
-				return (ValidateResult.AlreadyTaken);
+				return (ValidateResult.DuplicateScan);
 			}
 
 			return (validateResult);

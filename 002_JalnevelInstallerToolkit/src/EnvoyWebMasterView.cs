@@ -34,6 +34,7 @@ namespace Jalnevel.InstallerToolkit
             {
                 // API level 21 is Android 5.0; older versions show an app icon in the action bar,
                 // while newer ones use a spacer image.
+#if MONOANDROID
                 if ((int)global::Android.OS.Build.VERSION.SdkInt < 21)
                 {
                     NavigationPage.SetTitleIcon(this, "actionbaricon.png");
@@ -42,6 +43,7 @@ namespace Jalnevel.InstallerToolkit
                 {
                     NavigationPage.SetTitleIcon(this, "spacer.png");
                 }
+#endif
                 Title = webView.Title;
                 NavigationPage.SetHasNavigationBar(this, true);
                 NavigationPage.SetHasBackButton(this, false);
@@ -262,7 +264,7 @@ namespace Jalnevel.InstallerToolkit
                                 // each release gets its own help file; the url and the contextual
                                 // help list are not used here.
                                 var purpose2 = EnvoyHelpDownload.GetHelpForEnvoyRelease(envoyWebMasterView.envoyWebView.SelectedEnvoy.GetSoftwareVersion().ToString(), out url, out filename, out List<EnvoyContextualHelp> fake);
-                                if (purpose2 == EnvoyHelpDownload.EnvoyHelpGetRequestStatus.HelpExistsAndIsDownloaded)
+                                if (purpose2 == EnvoyHelpDownload.EnvoyHelpGetRequestStatus.Success)
                                 {
                                     await envoyWebMasterView.Detail.Navigation.PushAsync(new EnvoyHelpPage(filename));
                                 }

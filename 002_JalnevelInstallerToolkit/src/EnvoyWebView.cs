@@ -1033,7 +1033,7 @@ namespace Jalnevel.InstallerToolkit
                     int nodeId = Configuration.Instance.JalnevelDatabase.GetNodeIdFromInverter(serialNumber);
                     int nodeIndex = Configuration.Instance.JalnevelDatabase.GetIndexOfNode(nodeId);
                     Configuration.Instance.currentIndexPosition = nodeIndex;
-                    ArrayGridView gridView = new ArrayGridView(theArray);
+                    ArrayGridView gridView = new ArrayGridView(theArray, null);
                     gridView.justLocatedNode = true;
 
                     // Not awaited, so any push failure is not seen here.

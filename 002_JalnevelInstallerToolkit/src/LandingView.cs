@@ -143,7 +143,7 @@ namespace Jalnevel.InstallerToolkit
             Content = stackLayout;
 
             Configuration config = Configuration.Instance;
-            User user = config.GetCurrentUser();
+            Models.LoginAccount user = config.GetCurrentUser();
 
             // This dictionary is built but not read again within this constructor.
             Dictionary<string, string> properties = new Dictionary<string, string>();
@@ -201,7 +201,7 @@ namespace Jalnevel.InstallerToolkit
         }
         public void showLogin()
         {
-            var navigationPage = new NavigationPage(new LoginView())
+            var navigationPage = new NavigationPage(new LoginView(false))
             {
                 BarBackgroundColor = Color.Black,
                 BarTextColor = Color.White,
@@ -245,7 +245,7 @@ namespace Jalnevel.InstallerToolkit
 
             if(!loggedIn)
             {
-                var navigationPage = new NavigationPage(new LoginView())
+                var navigationPage = new NavigationPage(new LoginView(false))
                 {
                     BarBackgroundColor = Color.Black,
                     BarTextColor = Color.White,
@@ -321,7 +321,7 @@ namespace Jalnevel.InstallerToolkit
                                 // allowed.
                                 if (answer == 1)
                                 {
-                                    await Navigation.PushAsync(new EnvoyDownloadPage(preventAutoDownload: false));
+                                    await Navigation.PushAsync(new EnvoyDownloadPage(fromEnvoyWebViewHelp: false));
                                 }
                             });
                         }

@@ -387,7 +387,9 @@ namespace Jalnevel.InstallerToolkit
             {
                 // Back on first launch has no skip path, so back ends the whole process rather
                 // than leaving the user on a page with no way forward.
+#if MONOANDROID
                 global::Android.OS.Process.KillProcess(global::Android.OS.Process.MyPid());
+#endif
             }
             return true;
         }

@@ -242,7 +242,7 @@ namespace Jalnevel.InstallerToolkit
                 this.Title = this.getRowsAndColumnsInformation();
                 // A Bluetooth scanner is ready at once, so the page starts in automatic scanning
                 // mode.
-                if (Configuration.Instance.GetCurrentScanningInputDevice() == Configuration.ScanningInputDevice.BluetoothDevice)
+                if (Configuration.Instance.GetCurrentScanningInputDevice() == Configuration.ScanningInputDevice.Scanner)
                 {
                     inScanningModeAutomatically = true;
                     inScanningModeByUserRequest = false;
@@ -260,7 +260,7 @@ namespace Jalnevel.InstallerToolkit
                                                   DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "NodeView: Keyboard icon pressed");
                                                   try
                                                   {
-                                                      if ((Configuration.Instance.GetCurrentScanningInputDevice() == Configuration.ScanningInputDevice.BluetoothDevice) ||
+                                                      if ((Configuration.Instance.GetCurrentScanningInputDevice() == Configuration.ScanningInputDevice.Scanner) ||
                                                           (Configuration.Instance.GetCurrentScanningInputDevice() == Configuration.ScanningInputDevice.SoftKeyboard))
                                                       {
                                                           serialNumberTextEntry.Unfocus();
@@ -441,7 +441,7 @@ namespace Jalnevel.InstallerToolkit
                 {
                     try
                     {
-                        List<JalnevelInverter> microinvertersNotConnectedToNodes = Configuration.Instance.JalnevelDatabase.GetUnassignedInvertersForSystemIdOrEnvoyId(currentArrayDetails.SystemId, currentArrayDetails.EnvoyId);
+                        List<JalnevelDeviceUnassigned> microinvertersNotConnectedToNodes = Configuration.Instance.JalnevelDatabase.GetUnassignedInvertersForSystemIdOrEnvoyId(currentArrayDetails.SystemId, currentArrayDetails.EnvoyId);
 
                         // The picker opens only when something can be picked. Otherwise the tap is
                         // only logged.
@@ -979,7 +979,7 @@ namespace Jalnevel.InstallerToolkit
             {
                 return false;
             }
-            List<JalnevelInverter> microinvertersNotConnectedToNodes = Configuration.Instance.JalnevelDatabase.GetUnassignedInvertersForSystemIdOrEnvoyId(currentArrayDetails.SystemId, currentArrayDetails.EnvoyId);
+            List<JalnevelDeviceUnassigned> microinvertersNotConnectedToNodes = Configuration.Instance.JalnevelDatabase.GetUnassignedInvertersForSystemIdOrEnvoyId(currentArrayDetails.SystemId, currentArrayDetails.EnvoyId);
             if (microinvertersNotConnectedToNodes.Count <= 0)
             {
                 return false;
@@ -1776,7 +1776,7 @@ namespace Jalnevel.InstallerToolkit
         public void HandleKeyboardWillShow()
         {
             DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "NodeView.HandleKeyboardWillShow() called");
-            if (Configuration.Instance.GetCurrentScanningInputDevice() == Configuration.ScanningInputDevice.BluetoothDevice)
+            if (Configuration.Instance.GetCurrentScanningInputDevice() == Configuration.ScanningInputDevice.Scanner)
             {
                 if (this.serialNumberTextEntry.IsFocused)
                 {

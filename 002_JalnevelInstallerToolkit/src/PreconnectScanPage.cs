@@ -106,7 +106,7 @@ namespace Jalnevel.InstallerToolkit
             {
                 // The page is popped first, and then the connection is completed.
                 await this.Navigation.PopAsync();
-                await envoyConnectBaseViewModel.CompleteConnectionToEnvoy(complete: true);
+                await envoyConnectBaseViewModel.CompleteConnectionToEnvoy(recheckConnectionToEnvoy: true);
             };
         }
 

@@ -479,7 +479,7 @@ namespace Jalnevel.InstallerToolkit
             // negative answer leaves the entry as it is.
             pencilRecognizer.Tapped += async (s, e) =>
             {
-                bool newScan = await ToolkitAlerts.DisplayAlertWithIdAsync("ReplacementAlreadyScanned");
+                bool newScan = await ToolkitAlerts.DisplayAlertWithIdAsync("ReplacementAlreadyScanned") == (int)TOOLKIT_ALERT_RESULT.RESPONSE_INDEX_OK;
                 if (!newScan) { return; }
                 showNextPage(rma, rma.rmaDeviceType == RmaDetails.RmaDeviceType.AcmPvm);
             };

@@ -187,7 +187,7 @@ namespace Jalnevel.InstallerToolkit
         {
             // See if the serial number of the Envoy at the entered address matches.
             JalnevelEnvoy envoyInfo = new JalnevelEnvoy ( envoyIpAddress );
-            await envoyInfo.GetEnvoyInformation ( tryNetBiosFirst: false );
+            await envoyInfo.GetEnvoyInformation ();
             // A null serial means nothing answered at that address.
             if ( envoyInfo.Serial_Number == null )
             {

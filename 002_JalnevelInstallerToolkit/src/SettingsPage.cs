@@ -195,15 +195,15 @@ namespace Jalnevel.InstallerToolkit
             base.OnAppearing();
             preventDoubleTap = false;
             EnvoyDownloadCell.ExtraInfoView.SetBinding(Image.SourceProperty, new Binding("DownloadIconImageName", source: EnvoyDownload.Instance));
-            if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoyDownload.DownloadState.Ready && !EnvoySoftwareUpdate.Instance.EnvoySoftwareUpdateAvailableFromUpgradeServer && Configuration.Instance.isLoggedIn())
+            if (EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Idle && !EnvoySoftwareUpdate.Instance.EnvoySoftwareUpdateAvailableFromUpgradeServer && Configuration.Instance.isLoggedIn())
             {
                 await EnvoySoftwareUpdate.Instance.CheckUpgradeServerForEnvoySoftwareUpdateAsync(false);
             }
-            if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyDownload.DownloadState.Ready && !EnvoyHelpDownload.Instance.EnvoyHelpDownloadAvailableFromUpgradeServer)
+            if (EnvoyHelpDownload.Instance.HelpDownloadState == EnvoyHelpDownload.EnvoyHelpDownloadState.Idle && !EnvoyHelpDownload.Instance.EnvoyHelpDownloadAvailableFromUpgradeServer)
             {
                 await EnvoyHelpDownload.Instance.CheckServerForEnvoyHelpDownloadAsync(false);
             }
-            if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyDownload.DownloadState.Ready)
+            if (EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Idle)
             {
                 bool createDownloadItemIfNeeded = false;
                 bool isOpenRequest = true;

@@ -1,14 +1,16 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+#if MONOANDROID
 using Android.Content;
-using Jalnevel.InstallerToolkit.Alerts;
 using Java.IO;
+using File = Java.IO.File;
+#endif
+using Jalnevel.InstallerToolkit.Alerts;
 using Newtonsoft.Json;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Jalnevel.InstallerToolkit.Localization;
-using File = Java.IO.File;
 using System.Net.Http;
 using RestSharp;
 
@@ -95,11 +97,11 @@ namespace Jalnevel.InstallerToolkit
                        {
                            // Skipped when a download is already in progress or no user is logged
                            // in; the server check needs a session.
-                           if ( EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.NoUpdatesInProgress &&
+                           if ( EnvoySoftwareUpdate.Instance.SoftwareDownloadState == EnvoySoftwareUpdate.EnvoySoftwareUpdateState.Idle &&
                                     Configuration.Instance.isLoggedIn ()
                                 )
                            {
-                               await EnvoySoftwareUpdate.Instance.CheckUpgradeServerForEnvoySoftwareUpdateAsync ( justSeeIfContentsMatch: false );
+                               await EnvoySoftwareUpdate.Instance.CheckUpgradeServerForEnvoySoftwareUpdateAsync ( userInitiated: false );
                            }
                        } );
                     myTask.Start ();
@@ -143,7 +145,7 @@ namespace Jalnevel.InstallerToolkit
                     Task myTask = new Task ( async () =>
                     {
 
-                        if ( EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.NoProfileDownloadInProgress )
+                        if ( EnvoyProfileDownload.Instance.ProfileDownloadState == EnvoyProfileDownload.EnvoyProfileDownloadState.Idle )
                         {
                             bool justSeeIfContentsMatch = false;
                             // Unlike the software check, the profile check runs even when logged
@@ -290,6 +292,7 @@ namespace Jalnevel.InstallerToolkit
                 // We still send it in case they just ignore the alert, but don't let it crash either.  Worst case is they don't get what they wanted because of the wifi issue.
             }
 
+#if MONOANDROID
             //-------------------------------------------------
             // Using the email plugin causes exceptions when the default email method isn't setup.
             // So we are doing it this way instead.  The Cc field is not supported so we add it to the body.
@@ -339,6 +342,7 @@ namespace Jalnevel.InstallerToolkit
                 JalnevelLocalization.GetLocalizedString ( "emailDatabaseToJalnevelAndroidChooser" )
                 )
             );
+#endif
 
             return true;
         }

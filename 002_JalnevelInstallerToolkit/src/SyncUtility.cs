@@ -1089,11 +1089,11 @@ namespace Jalnevel.InstallerToolkit
                         if(module.ac_module != null && !String.IsNullOrEmpty(module.ac_module.serial_num))
                         {
 							//We have AC Module here.
-							deviceInverter.DeviceType = JalnevelInverter.DEVICE_IS_ACM;//Set deviceInverter = 2 just in case if it is a ACM
+							deviceInverter.DeviceType = (int)JalnevelInverter.InvDeviceType.ACM;//Set deviceInverter = 2 just in case if it is a ACM
 							deviceInverter.AcmSerial = module.ac_module.serial_num;
 							deviceInverter.PvmSerial = module.serial_num;
 						}else{
-							deviceInverter.DeviceType = JalnevelInverter.DEVICE_IS_NORMAL_INVERTER;
+							deviceInverter.DeviceType = (int)JalnevelInverter.InvDeviceType.Inverter;
 						}
 						deviceInverter.AddInverter(false);//silently
 					}
@@ -1231,11 +1231,11 @@ namespace Jalnevel.InstallerToolkit
                             if (module.ac_module != null && !String.IsNullOrEmpty(module.ac_module.serial_num))
                             {
 								//We have AC Module here.
-								deviceInverter.DeviceType = JalnevelInverter.DEVICE_IS_ACM;//Set deviceInverter = 2 just in case if it is a ACM
+								deviceInverter.DeviceType = (int)JalnevelInverter.InvDeviceType.ACM;//Set deviceInverter = 2 just in case if it is a ACM
 								deviceInverter.AcmSerial = module.ac_module.serial_num;
 								deviceInverter.PvmSerial = module.serial_num;
 							}else{
-								deviceInverter.DeviceType = JalnevelInverter.DEVICE_IS_NORMAL_INVERTER;
+								deviceInverter.DeviceType = (int)JalnevelInverter.InvDeviceType.Inverter;
 							}
 							deviceInverter.AddInverter(false);//silently
 						}
@@ -2446,7 +2446,7 @@ namespace Jalnevel.InstallerToolkit
                 case System.Net.HttpStatusCode.Created:
 					//200:201 success
 					//Update the serial number in the database (Jalnevel Inverter or Device Unassigned)
-                    if (rma.rmaDeviceType == RmaDetails.RmaDeviceType.Inverter)
+                    if (rma.rmaDeviceType == RmaDetails.RmaDeviceType.AcmPcu)
                     {
 						var inverter = Configuration.Instance.JalnevelDatabase.GetInverterFromDbBySerialNumber(rma.oldSerial);
                         if (inverter != null)
@@ -2488,7 +2488,7 @@ namespace Jalnevel.InstallerToolkit
 					}
                     break;
                 case System.Net.HttpStatusCode.NotFound:
-                case System.Net.HttpStatusCode.UnprocessableEntity: //422
+                case (System.Net.HttpStatusCode)422: //422
                     //404, 422 error
 					//Parse out the relevant information from the result, and update RMA record
 					try

@@ -1132,7 +1132,7 @@ namespace Jalnevel.InstallerToolkit
                 proceedWithSync = true;
                 // ReachableView - to inform the user that they need connection to PC (ethernet, WiFi or Mobile) check for this,
                 // to Enlighten and check for remote access
-                var enlightenStatus = EnlightenStatus.ErrorNoConnection;
+                var enlightenStatus = EnlightenStatus.Unavailable;
 
                 // Only an automatic first pull asks for the AutoSync flavour of the availability
                 // check. Manual syncs and other auto syncs use the generic check.
@@ -1147,7 +1147,7 @@ namespace Jalnevel.InstallerToolkit
 
                 // With no connection nothing is synced. An automatic first pull then also pops
                 // this page, because popNow is acted on only when the sync does not proceed.
-                if (enlightenStatus == EnlightenStatus.ErrorNoConnection)
+                if (enlightenStatus == EnlightenStatus.Unavailable)
                 {
                     proceedWithSync = false;
                     if( (isAutoSync == true) && (syncResult.firstPullOfSystemAlreadyKnownToEnlighten == true))

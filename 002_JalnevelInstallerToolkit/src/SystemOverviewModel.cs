@@ -46,7 +46,7 @@ namespace Jalnevel.InstallerToolkit
 
 		public bool isSyncInProgress;
 		public bool isSequenceDiagramInterrupted;
-		public SystemOverviewModel(INavigation navigation, JalnevelSystem jalnevelSystem, SystemOverview systemOverviewView) : base(navigation)
+		public SystemOverviewModel(INavigation navigation, JalnevelSystem jalnevelSystem, SystemOverview systemOverviewView) : base(navigation, null)
 		{
 			try
 			{	
@@ -653,7 +653,7 @@ namespace Jalnevel.InstallerToolkit
 				//Sync forcefully request as Newer Data is already known
 
 				TaskCompletionSource<SyncResult> invokeSyncTask = new TaskCompletionSource<SyncResult>();
-				await systemOverviewView.InvokeSync(invokeSyncTask, syncFinishedAction);
+				await systemOverviewView.InvokeSync(invokeSyncTask, syncFinishedAction, false, false);
 				SyncResult syncResult = await invokeSyncTask.Task;
 				DebugWrite.WriteLine(DBG_LEVEL.DEBUGGING, "System overview (HandleSync) - Sync returned");
 			}

@@ -498,7 +498,7 @@ namespace Jalnevel.InstallerToolkit
                 {
                     // The new local id is looked up by Enlighten id, because
                     // AddNewJalnevelSystemFromEnlightenSystem's result is not kept.
-                    string sysid = Configuration.Instance.JalnevelDatabase.GetSystemIdByEnlightenSysId(systemsToAdd[0].system_id);
+                    int sysid = Configuration.Instance.JalnevelDatabase.GetSystemIdByEnlightenSysId(systemsToAdd[0].system_id);
                     await Navigation.PushAsync(new SystemOverview(sysid, this));
 
                 }
@@ -762,7 +762,7 @@ namespace Jalnevel.InstallerToolkit
 
         public async Task OpenAddSystemView()
         {
-            await Navigation.PushAsync(new EditSystemPage());
+            await Navigation.PushAsync(new EditSystemPage(null, false));
         }
 
         public void PushToSystemOverViewPage(JalnevelSystem partialJalnevelSystem)
@@ -818,7 +818,7 @@ namespace Jalnevel.InstallerToolkit
         private static bool preventDoubleTap = false;
         public async void LoadAddSystemView()
         {
-            await Navigation.PushAsync(new EditSystemPage());
+            await Navigation.PushAsync(new EditSystemPage(null, false));
         }
 
         public async Task checkForUpdates(bool userAskedForIt, bool first=false, bool pullingNewSystems = false)

@@ -9,6 +9,8 @@ namespace Jalnevel.InstallerToolkit
     {
         RESPONSE_INDEX_CANCEL = 0,
         RESPONSE_INDEX_OK = 1,
-        RESPONSE_INDEX_OK_THIRD_BUTTON = 3
+        // The third button shown, after cancel and OK: button 2, the last one every platform
+        // reports.
+        RESPONSE_INDEX_OK_THIRD_BUTTON = 2
     }
 }

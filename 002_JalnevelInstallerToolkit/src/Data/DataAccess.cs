@@ -556,7 +556,7 @@ namespace Jalnevel.InstallerToolkit.Data
                     newUnassgnDevice.Serial_Number = d.Serial_Number;
                     newUnassgnDevice.EnvoyId = d.EnvoyId;
                     newUnassgnDevice.SystemId = d.SystemId;
-                    newUnassgnDevice.DeviceType = JalnevelInverter.InvDeviceType.Inverter; // Default to an Inverter
+                    newUnassgnDevice.DeviceType = (int)JalnevelInverter.InvDeviceType.Inverter; // Default to an Inverter
                     newUnassgnDevice.ProvWithoutSystem = false;
                     // AddUnassignedDeviceToDb skips rows with an empty serial number, so those
                     // rows are not carried over and are lost when the old table is dropped.
@@ -687,7 +687,7 @@ namespace Jalnevel.InstallerToolkit.Data
             var inverters = db.Table<JalnevelInverter>().Select(s => s).ToList();
 			if (inverters.Count != 0) {
 				foreach (JalnevelInverter eachInverterInDb in inverters) {
-					eachInverterInDb.DeviceType = JalnevelInverter.InvDeviceType.Inverter;
+					eachInverterInDb.DeviceType = (int)JalnevelInverter.InvDeviceType.Inverter;
 					eachInverterInDb.AcmSerial = string.Empty;
                     eachInverterInDb.PvmSerial = string.Empty;                    
                     UpdateInverterInDb(eachInverterInDb);

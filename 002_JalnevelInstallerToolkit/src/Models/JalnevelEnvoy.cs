@@ -1282,10 +1282,12 @@ namespace Jalnevel.InstallerToolkit.Models
 						// no break here
 					}
 				}
+#if MONOANDROID
 				catch (Java.Lang.Exception jex)
 				{
 					DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, path + " JalnevelEnvoy_InvokeEnvoyAPI failure: " + jex.Message);
 				}
+#endif
 				catch (Exception ex)
 				{
 					DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, path + " InvokeEnvoyAPIWithSendResult failure: " + ex.Message);
@@ -2172,7 +2174,7 @@ namespace Jalnevel.InstallerToolkit.Models
 											discoveredOrVerified.Serial_Number = p.dev_types[i].part_nums[j].serial_nums[k].sn;
 											discoveredOrVerified.Admin_State = adminStateInProvData;
 											discoveredOrVerified.Part_Number = p.dev_types[i].part_nums[j].part_num;
-											discoveredOrVerified.DeviceType = JalnevelDeviceType.Microinverter;
+											discoveredOrVerified.DeviceType = (int)JalnevelInverter.InvDeviceType.Inverter;
 											discoveredOrVerified.AcmSerial = string.Empty;
 											discoveredOrVerified.PvmSerial = string.Empty;
 											invertersOnEnvoyDiscoveredOrVerified.Add(discoveredOrVerified);		
