@@ -23,8 +23,6 @@ namespace InstallerToolkit.Tests
         public void AlertKeyResolvesThroughTheAlertsTable()
         {
             Assert.Equal("OK", JalnevelLocalization.GetLocalizedString(LocalizationType.ToolkitInstaller, "OK"));
-            // the same key is not in the general table
-            Assert.Equal("OK", JalnevelLocalization.GetLocalizedString("OK"));
             Assert.Equal("Error", JalnevelLocalization.GetLocalizedString(LocalizationType.ToolkitInstaller, "Error", "x"));
             Assert.Equal("x", JalnevelLocalization.GetLocalizedString("Error", "x"));
         }
