@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Xamarin.Forms;
 using Jalnevel.InstallerToolkit.Localization;
 using Newtonsoft.Json.Linq;

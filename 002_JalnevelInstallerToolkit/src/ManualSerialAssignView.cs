@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Xamarin.Forms;
 using Jalnevel.InstallerToolkit.Alerts;
 using Jalnevel.InstallerToolkit.Localization;
+using Jalnevel.InstallerToolkit.Models;
 
 namespace Jalnevel.InstallerToolkit
 {

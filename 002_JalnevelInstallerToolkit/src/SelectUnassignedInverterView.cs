@@ -105,7 +105,7 @@ namespace Jalnevel.InstallerToolkit
             }
 
 
-            CustomSearchBar searchbar = new CustomSearchBar
+            SearchBar searchbar = new SearchBar
             {
                 Placeholder = JalnevelLocalization.GetLocalizedString("SerialNumber"),
 

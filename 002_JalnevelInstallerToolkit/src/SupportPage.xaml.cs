@@ -16,7 +16,6 @@ using RestSharp;
 
 namespace Jalnevel.InstallerToolkit
 {
-	[XamlFilePath ( "Pages/Settings/SupportPage.xaml" )]
 	public partial class SupportPage : BaseContentPage
 	{
         public SupportPage() : base()
