@@ -1,0 +1,1 @@
+# Stand-in upgrade script (the Envoy stand-in does not run it).

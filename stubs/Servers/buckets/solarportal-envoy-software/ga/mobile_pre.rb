@@ -1,0 +1,1 @@
+# Stand-in start script (the Envoy stand-in does not run it).
