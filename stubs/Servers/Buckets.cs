@@ -102,7 +102,7 @@ namespace Servers
             resp.Headers.Add(new("ETag", etag));
             resp.Headers.Add(new("Last-Modified", File.GetLastWriteTimeUtc(file).ToString("R")));
             resp.Headers.Add(new("Content-Type", Type(key)));
-            if (r.Method == "HEAD" || resp.Status == 304) resp.Headers.Add(new("Content-Length", new FileInfo(file).Length.ToString()));
+            if (r.Method == "HEAD") resp.Headers.Add(new("Content-Length", new FileInfo(file).Length.ToString()));
             return resp;
         }
 

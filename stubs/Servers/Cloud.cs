@@ -209,7 +209,7 @@ namespace Servers
             foreach (var f in new[] { "user_id", "active", "company_id", "company_roles", "user_roles", "email", "first_name", "last_name", "phone" })
                 o[f] = u[f]?.DeepClone();
             o["enlighten_emails"] = true;
-            o["enlighten_view"] = "installer";
+            o["enlighten_view"] = u["company_roles"]?.AsArray().Any(x => (string)x == "installer") == true ? "installer" : "owner";
             if (withCompany && u["company_id"] != null)
                 o["company"] = FindInt(store.List("companies"), "company_id", (int)u["company_id"])?.DeepClone();
             return o;
