@@ -136,8 +136,11 @@ namespace Servers
             sb.Append("  <device>\n    <sn>").Append(d["serial"]).Append("</sn>\n    <pn>").Append(d["part_number"]).Append("</pn>\n");
             sb.Append("    <software>").Append(d["software"]).Append("</software>\n    <imeter>").Append((bool?)d["imeter"] == true ? "true" : "false").Append("</imeter>\n  </device>\n");
             if ((string)d["mode"] != null) sb.Append("  <mode>").Append(d["mode"]).Append("</mode>\n");
-            sb.Append("  <package name=\"rootfs\">\n    <pn>500-00001-r01</pn>\n    <version>").Append(v.Major.ToString("00")).Append('.').Append(v.Minor.ToString("00")).Append('.').Append(v.Build.ToString("00"))
-              .Append("</version>\n    <build>").Append(d["serial"].ToString().Substring(6)).Append("</build>\n  </package>\n</envoy_info>\n");
+            // "app" carries the software version, with the build number the upgrade server's
+            // pkg_versions.xml gives that version (major*10000 + minor*100 + point); "security" is current.
+            sb.Append("  <package name=\"app\">\n    <pn>500-00002-r01</pn>\n    <version>").Append(v.Major.ToString("00")).Append('.').Append(v.Minor.ToString("00")).Append('.').Append(v.Build.ToString("00"))
+              .Append("</version>\n    <build>").Append(v.Major * 10000 + v.Minor * 100 + v.Build).Append("</build>\n  </package>\n");
+            sb.Append("  <package name=\"security\">\n    <pn>500-00016-r01</pn>\n    <version>02.00.00</version>\n    <build>1</build>\n  </package>\n</envoy_info>\n");
             return sb.ToString();
         }
 
