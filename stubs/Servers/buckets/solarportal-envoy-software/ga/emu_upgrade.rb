@@ -1,1 +1,0 @@
-# Stand-in upgrade script (the Envoy stand-in does not run it).
