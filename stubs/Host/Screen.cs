@@ -38,6 +38,7 @@ namespace Jalnevel.InstallerToolkit.Host
         readonly List<Alert> alerts = new List<Alert>();
         List<Item> items = new List<Item>();
         List<Page> appeared = new List<Page>();
+        Dictionary<Element, string> names = new Dictionary<Element, string>();
         readonly Renderers renderers;
         string lastPrinted;
         public bool Quit;
@@ -176,6 +177,7 @@ namespace Jalnevel.InstallerToolkit.Host
 
         void WalkPage(Page page, StringBuilder sb)
         {
+            names = FieldNames(page);
             if (!renderers.WalkPage(page, sb, this))
             {
                 if (page is ContentPage contentPage)
@@ -188,6 +190,27 @@ namespace Jalnevel.InstallerToolkit.Host
         }
 
         static string Disabled(bool enabled) => enabled ? "" : " (disabled)";
+
+        /// <summary>
+        /// The page's own names for its views (its fields, as x:Name gives them), shown where a view
+        /// has no text of its own, as a test tool shows a view's id.
+        /// </summary>
+        static Dictionary<Element, string> FieldNames(Page page)
+        {
+            var found = new Dictionary<Element, string>();
+            for (var type = page.GetType(); type != null && type != typeof(Page); type = type.BaseType)
+                foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                    if (typeof(Element).IsAssignableFrom(field.FieldType) && field.GetValue(page) is Element element && !found.ContainsKey(element))
+                        found[element] = field.Name;
+            return found;
+        }
+
+        string Or(string text, Element element)
+        {
+            if (!string.IsNullOrEmpty(text))
+                return text;
+            return names.TryGetValue(element, out var name) ? "#" + name : "";
+        }
 
         public int AddItem(StringBuilder sb, int depth, string text, Action tap) => AddItem(sb, depth, text, new Item { Tap = tap });
 
@@ -257,12 +280,12 @@ namespace Jalnevel.InstallerToolkit.Host
                 case Label label:
                     string text = label.FormattedText?.ToString() ?? label.Text;
                     if (tap != null)
-                        AddItem(sb, depth, "(tap) " + text, () => Tapped(label));
+                        AddItem(sb, depth, "(tap) " + Or(text, label), () => Tapped(label));
                     else if (!inRow)
                         AddLine(sb, depth, text);
                     return;
                 case Button button:
-                    AddItem(sb, depth, "(button) " + button.Text + Disabled(button.IsEnabled), new Item { Tap = () => { if (button.IsEnabled) ((IButtonController)button).SendClicked(); } });
+                    AddItem(sb, depth, "(button) " + Or(button.Text, button) + Disabled(button.IsEnabled), new Item { Tap = () => { if (button.IsEnabled) ((IButtonController)button).SendClicked(); } });
                     return;
                 case ImageButton imageButton:
                     AddItem(sb, depth, "(image button) " + (imageButton.Source as FileImageSource)?.File + Disabled(imageButton.IsEnabled), new Item { Tap = () => ((IButtonController)imageButton).SendClicked() });
@@ -275,16 +298,16 @@ namespace Jalnevel.InstallerToolkit.Host
                     return;
                 case Entry entry:
                     string shown = entry.IsPassword && !string.IsNullOrEmpty(entry.Text) ? new string('*', entry.Text.Length) : entry.Text;
-                    AddItem(sb, depth, "(entry " + entry.Placeholder + ") = " + shown + Disabled(entry.IsEnabled), new Item { Type = t => TypeInto(entry, t) });
+                    AddItem(sb, depth, "(entry " + Or(entry.Placeholder, entry) + ") = " + shown + Disabled(entry.IsEnabled), new Item { Type = t => TypeInto(entry, t) });
                     return;
                 case Editor editor:
-                    AddItem(sb, depth, "(editor " + editor.Placeholder + ") = " + editor.Text, new Item
+                    AddItem(sb, depth, "(editor " + Or(editor.Placeholder, editor) + ") = " + editor.Text, new Item
                     {
                         Type = t => { editor.Text = t; ((IEditorController)editor).SendCompleted(); }
                     });
                     return;
                 case Switch sw:
-                    AddItem(sb, depth, "(switch " + (sw.IsToggled ? "on" : "off") + ")" + Disabled(sw.IsEnabled), new Item { Toggle = () => sw.IsToggled = !sw.IsToggled });
+                    AddItem(sb, depth, "(switch " + (sw.IsToggled ? "on" : "off") + ") " + Or(null, sw) + Disabled(sw.IsEnabled), new Item { Toggle = () => sw.IsToggled = !sw.IsToggled });
                     return;
                 case CheckBox checkBox:
                     AddItem(sb, depth, "(checkbox " + (checkBox.IsChecked ? "on" : "off") + ")", new Item { Toggle = () => checkBox.IsChecked = !checkBox.IsChecked });
@@ -292,7 +315,7 @@ namespace Jalnevel.InstallerToolkit.Host
                 case Picker picker:
                     var pickerItems = PickerItems(picker);
                     string selected = picker.SelectedIndex >= 0 && picker.SelectedIndex < pickerItems.Count ? pickerItems[picker.SelectedIndex] : "";
-                    AddItem(sb, depth, "(picker " + picker.Title + ") = " + selected + "  [" + pickerItems.Count + " choices: pick N i]", new Item
+                    AddItem(sb, depth, "(picker " + Or(picker.Title, picker) + ") = " + selected + "  [" + pickerItems.Count + " choices: pick N i]", new Item
                     {
                         Pick = i => picker.SelectedIndex = i,
                         List = () => string.Join(Environment.NewLine, PickerItems(picker).Select((s, i) => "  " + i + ": " + s))
@@ -334,7 +357,7 @@ namespace Jalnevel.InstallerToolkit.Host
             }
             if (tap != null)
             {
-                AddItem(sb, depth, "(tap) " + Texts(element), () => Tapped(view));
+                AddItem(sb, depth, "(tap) " + Or(Texts(element), element), () => Tapped(view));
                 inRow = true;
             }
             foreach (var child in ((IElementController)element).LogicalChildren)
@@ -444,7 +467,7 @@ namespace Jalnevel.InstallerToolkit.Host
                     });
                     break;
                 default:
-                    AddItem(sb, depth, CellText(cell) + Disabled(cell.IsEnabled), new Item { Tap = () => { if (cell.IsEnabled) tap(); } });
+                    AddItem(sb, depth, CellText(cell) + (names.TryGetValue(cell, out var cellName) ? "  #" + cellName : "") + Disabled(cell.IsEnabled), new Item { Tap = () => { if (cell.IsEnabled) tap(); } });
                     break;
             }
             if (cell is ViewCell withView)
@@ -561,11 +584,18 @@ namespace Jalnevel.InstallerToolkit.Host
         }
 
         /// <summary>
-        /// The phone's back button: MainActivity.OnBackPressed's own rule first, then Forms' (the top
+        /// The phone's back button: an open drawer closes; else MainActivity.OnBackPressed's own rule, then Forms' (the top
         /// page's SendBackButtonPressed); when nothing takes it the app would go to the background.
         /// </summary>
         void Back()
         {
+            // An open drawer takes the back key itself and closes.
+            var flyout = Chain(TopPage()).OfType<MasterDetailPage>().LastOrDefault();
+            if (flyout != null && flyout.IsPresented)
+            {
+                flyout.IsPresented = false;
+                return;
+            }
             var master = Configuration.Instance.masterPage;
             if (master != null && master.Detail.Navigation.NavigationStack.Count <= 1 &&
                 master.Detail.Navigation.ModalStack.Count == 1 &&

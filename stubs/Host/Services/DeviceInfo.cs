@@ -10,7 +10,7 @@ namespace Jalnevel.InstallerToolkit.Host
     public class DeviceInfo : IDeviceInfo
     {
         // The app's version as its package would carry it (versionName, versionCode).
-        public const string VersionName = "3.2.0";
+        public const string VersionName = "1.0.0";
         public const int VersionCode = 1;
         const string PackageName = "com.jalnevel.installer_toolkit";
 
@@ -29,7 +29,7 @@ namespace Jalnevel.InstallerToolkit.Host
 
         public string softwareVersion()
         {
-            // Outside production the build number is appended, as on the phone: "3.2.0 (1)".
+            // Outside production the build number is appended, as on the phone: "1.0.0 (1)".
             string productionName = VersionName;
             if (!Configuration.Instance.IsProduction())
                 productionName += " (" + VersionCode + ")";
