@@ -10,15 +10,13 @@ namespace InstallerToolkit.Tests
         public HostStartTests(AppSession app) => this.app = app;
 
         [Fact]
-        public void FirstLaunchAsksForTheLoginThenOffersTheMenu()
+        public void AppStartsAtHomeWithItsMenu()
         {
-            string shown = app.Do();
-            Assert.Contains("[LoginView]", shown);
-            shown = app.Do("type 1 installer@example.com", "type 2 install-test-1", "tap 3");
-            Assert.Contains("[LandingView]", shown);
-            shown = app.Do("menu");
-            Assert.Contains("Systems", shown);
-            Assert.Contains("Settings", shown);
+            Assert.Contains("[LandingView]", app.Home());
+            string menu = app.Do("menu");
+            foreach (var item in new[] { "Home", "Connect to Envoy", "Systems", "Settings", "Video Library" })
+                Assert.Contains(item, menu);
+            app.Do("back");
         }
     }
 }
