@@ -1,9 +1,11 @@
 // Stands in for the Android head's custom renderers (src/Android/ScanPageRenderer.cs,
-// ScanViewRenderer.cs, CheckBoxViewRenderer.cs): each does the renderer's part for the shared
-// view (registers itself, hands on what the camera or the finger gives) and no more.
+// ScanViewRenderer.cs, CheckBoxViewRenderer.cs; the web pages' in WebViews.cs): each does the
+// renderer's part for the shared view (registers itself, hands on what the camera or the finger
+// gives) and no more.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
 using Xamarin.Forms;
@@ -13,6 +15,7 @@ namespace Jalnevel.InstallerToolkit.Host
     public class Renderers
     {
         readonly Screen screen;
+        readonly ConditionalWeakTable<Page, object> pageRenderers = new ConditionalWeakTable<Page, object>();
 
         public Renderers(Screen screen) { this.screen = screen; }
 
@@ -34,14 +37,38 @@ namespace Jalnevel.InstallerToolkit.Host
                 case CheckBoxView checkBox when checkBox.renderer == null:
                     new CheckBoxRenderer(checkBox);
                     break;
+                case EnvoyWebView envoyWebView when !pageRenderers.TryGetValue(envoyWebView, out _):
+                    pageRenderers.Add(envoyWebView, new EnvoyWebRenderer(envoyWebView, screen));
+                    break;
+                case EnlightenWebView enlightenWebView when !pageRenderers.TryGetValue(enlightenWebView, out _):
+                    pageRenderers.Add(enlightenWebView, new EnlightenWebRenderer(enlightenWebView, screen));
+                    break;
+                case EnvoyReportView envoyReportView when !pageRenderers.TryGetValue(envoyReportView, out _):
+                    pageRenderers.Add(envoyReportView, new EnvoyReportRenderer(envoyReportView, screen));
+                    break;
             }
             foreach (var child in ((IElementController)element).LogicalChildren)
                 Attach(child);
         }
 
-        /// <summary>A page the renderer draws itself; false for the others.</summary>
+        /// <summary>
+        /// What a page's renderer draws over it; true when that is all there is to see (the scanner),
+        /// false when the page's own views follow.
+        /// </summary>
         public bool WalkPage(Page page, StringBuilder sb, Screen screen)
         {
+            if (pageRenderers.TryGetValue(page, out var pageRenderer))
+            {
+                switch (pageRenderer)
+                {
+                    case EnvoyWebRenderer envoyWeb: envoyWeb.Draw(sb); break;
+                    case EnlightenWebRenderer enlightenWeb: enlightenWeb.Draw(sb); break;
+                    case EnvoyReportRenderer report: report.Draw(sb); break;
+                }
+                return false;
+            }
+            if (ArrayRenderers.WalkPage(page, sb, screen))
+                return true;
             if (!(page is ScanPage scanPage))
                 return false;
             var renderer = (ScannerRenderer)scanPage.renderer;

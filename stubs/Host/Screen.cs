@@ -216,6 +216,8 @@ namespace Jalnevel.InstallerToolkit.Host
 
         public void AddToggle(StringBuilder sb, int depth, string text, Action toggle) => AddItem(sb, depth, text, new Item { Toggle = toggle });
 
+        public void AddEntry(StringBuilder sb, int depth, string text, Action<string> type) => AddItem(sb, depth, text, new Item { Type = type });
+
         public void AddLine(StringBuilder sb, int depth, string text)
         {
             if (!string.IsNullOrWhiteSpace(text))
