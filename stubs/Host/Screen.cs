@@ -38,6 +38,9 @@ namespace Jalnevel.InstallerToolkit.Host
         readonly List<Alert> alerts = new List<Alert>();
         List<Item> items = new List<Item>();
         List<Page> appeared = new List<Page>();
+        readonly HashSet<Page> watched = new HashSet<Page>();
+        Page popping;
+        NavigationPage poppingToRoot;
         Dictionary<Element, string> names = new Dictionary<Element, string>();
         readonly Renderers renderers;
         string lastPrinted;
@@ -98,7 +101,7 @@ namespace Jalnevel.InstallerToolkit.Host
         }
 
         /// <summary>The page and the pages shown inside it, outermost first.</summary>
-        static List<Page> Chain(Page page)
+        List<Page> Chain(Page page)
         {
             var chain = new List<Page>();
             while (page != null)
@@ -106,12 +109,49 @@ namespace Jalnevel.InstallerToolkit.Host
                 chain.Add(page);
                 if (page is MasterDetailPage md)
                     page = md.Detail;
+                else if (page is NavigationPage nav && nav == poppingToRoot)
+                    page = nav.RootPage;
+                else if (page is NavigationPage popped && popping != null && popped.CurrentPage == popping)
+                    page = ((INavigationPageController)popped).Peek(1);
                 else if (page is IPageContainer<Page> container)
                     page = container.CurrentPage;
                 else
                     page = null;
             }
             return chain;
+        }
+
+        /// <summary>
+        /// A renderer hears of each push and pop as it is asked for, before the awaiting code goes
+        /// on; so does the host, for each navigation page and the drawer's detail.
+        /// </summary>
+        void Watch(Page page)
+        {
+            if (!watched.Add(page))
+                return;
+            if (page is NavigationPage nav)
+            {
+                var controller = (INavigationPageController)nav;
+                controller.PushRequested += (s, e) => SyncAppearing();
+                controller.PopRequested += (s, e) =>
+                {
+                    popping = e.Page;
+                    SyncAppearing();
+                    popping = null;
+                };
+                controller.PopToRootRequested += (s, e) =>
+                {
+                    poppingToRoot = nav;
+                    SyncAppearing();
+                    poppingToRoot = null;
+                };
+            }
+            else if (page is MasterDetailPage md)
+                md.PropertyChanged += (s, e) =>
+                {
+                    if (e.PropertyName == nameof(MasterDetailPage.Detail))
+                        SyncAppearing();
+                };
         }
 
         /// <summary>
@@ -128,11 +168,14 @@ namespace Jalnevel.InstallerToolkit.Host
                 ((IPageController)page).SendDisappearing();
             foreach (var page in come)
             {
+                Watch(page);
                 page.IsPlatformEnabled = true;
                 renderers.Attach(page);
             }
+            // A page's Appearing may itself push or pop; pages gone by then get none.
             foreach (var page in come)
-                ((IPageController)page).SendAppearing();
+                if (appeared.Contains(page))
+                    ((IPageController)page).SendAppearing();
         }
 
         /// <summary>Renders the screen as text and numbers what can be used. Main thread.</summary>
