@@ -78,26 +78,12 @@ namespace Jalnevel.InstallerToolkit.Host
                 App = new App();
                 App.ModalPushed += (s, e) => Screen.SyncAppearing();
                 App.ModalPopped += (s, e) => Screen.SyncAppearing();
-                // As the navigation renderer does, the page left gets Disappearing (and the new
-                // one Appearing) before the push or pop completes for its caller.
-                App.DescendantAdded += (s, e) => WatchNavigation(e.Element as NavigationPage);
-                foreach (var page in Screen.Chain(App.MainPage))
-                    WatchNavigation(page as NavigationPage);
                 // The activity starts after it is created: Forms sends start, then the first page
                 // appears once it is laid out.
                 App.SendStart();
             });
             Main.AfterEachWork = Screen.SyncAppearing;
             Main.Post(Screen.SyncAppearing);
-        }
-
-        void WatchNavigation(NavigationPage nav)
-        {
-            if (nav == null)
-                return;
-            nav.Pushed += (s, e) => Screen.SyncAppearing();
-            nav.Popped += (s, e) => Screen.SyncAppearing();
-            nav.PoppedToRoot += (s, e) => Screen.SyncAppearing();
         }
 
         /// <summary>The screen and locale facts MainActivity reads off the phone (a 1080x1920 phone at density 3).</summary>
