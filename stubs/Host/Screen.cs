@@ -101,7 +101,7 @@ namespace Jalnevel.InstallerToolkit.Host
         }
 
         /// <summary>The page and the pages shown inside it, outermost first.</summary>
-        List<Page> Chain(Page page)
+        public List<Page> Chain(Page page)
         {
             var chain = new List<Page>();
             while (page != null)
