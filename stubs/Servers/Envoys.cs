@@ -259,9 +259,10 @@ namespace Servers
             var inverters = Devices(1, "pcu");
             return new JsonObject
             {
-                ["report_date"] = DateTimeOffset.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),
+                // No report_date: the app puts its own (ticks) in front of what the page gives.
                 ["serial"] = (string)d["serial"], ["sw_version"] = (string)d["software"], ["envoy_type"] = (string)d["part_number"],
                 ["connection_type"] = "ethernet", ["last_report_date"] = now,
+                ["tpm_profile"] = new JsonObject { ["profile_id"] = "1", ["translated_name"] = "IEEE 1547 default", ["translated_spec_name"] = "IEEE 1547", ["is_default"] = 1 },
                 ["tpm_status_groups"] = new JsonObject { ["ok"] = inverters.DeepClone() },
                 ["tpm_status_names"] = new JsonObject { ["ok"] = "Producing" },
                 ["tpm_parameters"] = new JsonArray(),
