@@ -341,6 +341,15 @@ namespace Jalnevel.InstallerToolkit
                 JalnevelLocalization.GetLocalizedString ( "emailDatabaseToJalnevelAndroidChooser" )
                 )
             );
+#else
+            // Elsewhere the mail goes to the platform as a mailto address naming a copy of the
+            // database, made in the app's documents, as its attachment.
+            string emailFolder = System.IO.Path.Combine ( Environment.GetFolderPath ( Environment.SpecialFolder.MyDocuments ), "Jalnevel", "Email" );
+            string filepathCopy = System.IO.Path.Combine ( emailFolder, "JalnevelDB.db3" );
+            System.IO.Directory.CreateDirectory ( emailFolder );
+            System.IO.File.Copy ( Configuration.Instance.GetDatabasePath (), filepathCopy, true );
+            Device.OpenUri ( new Uri ( "mailto:" + recipientEmailAddress + "?subject=" + Uri.EscapeDataString ( subjectText ) +
+                "&body=" + Uri.EscapeDataString ( messageBody ) + "&attachment=" + filepathCopy ) );
 #endif
 
             return true;

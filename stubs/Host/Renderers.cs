@@ -1,7 +1,7 @@
 // Stands in for the Android head's custom renderers (src/Android/ScanPageRenderer.cs,
-// ScanViewRenderer.cs, CheckBoxViewRenderer.cs; the web pages' in WebViews.cs): each does the
-// renderer's part for the shared view (registers itself, hands on what the camera or the finger
-// gives) and no more.
+// ScanViewRenderer.cs, CheckBoxViewRenderer.cs, VideoViewRenderer.cs, Forms' WebViewRenderer; the
+// web pages' in WebViews.cs): each does the renderer's part for the shared view (registers itself,
+// hands on what the camera or the finger gives) and no more.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,6 +16,8 @@ namespace Jalnevel.InstallerToolkit.Host
     {
         readonly Screen screen;
         readonly ConditionalWeakTable<Page, object> pageRenderers = new ConditionalWeakTable<Page, object>();
+        readonly ConditionalWeakTable<WebView, string> loadedWebViews = new ConditionalWeakTable<WebView, string>();
+        static readonly System.Net.Http.HttpClient http = new System.Net.Http.HttpClient();
 
         public Renderers(Screen screen) { this.screen = screen; }
 
@@ -45,6 +47,10 @@ namespace Jalnevel.InstallerToolkit.Host
                     break;
                 case EnvoyReportView envoyReportView when !pageRenderers.TryGetValue(envoyReportView, out _):
                     pageRenderers.Add(envoyReportView, new EnvoyReportRenderer(envoyReportView, screen));
+                    break;
+                case WebView webView when webView.Source is UrlWebViewSource page && !loadedWebViews.TryGetValue(webView, out _):
+                    loadedWebViews.Add(webView, page.Url);
+                    Load(webView, page.Url);
                     break;
             }
             foreach (var child in ((IElementController)element).LogicalChildren)
@@ -93,6 +99,9 @@ namespace Jalnevel.InstallerToolkit.Host
                     foreach (var last in renderer.LastScanned)
                         screen.AddLine(sb, depth + 1, last);
                     return true;
+                case VideoView video:
+                    screen.AddLine(sb, depth, "(video) " + video.videoUrl);
+                    return true;
                 case CheckBoxView checkBox:
                     Attach(checkBox);
                     var box = (CheckBoxRenderer)checkBox.renderer;
@@ -104,6 +113,30 @@ namespace Jalnevel.InstallerToolkit.Host
                     return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// Forms' WebViewRenderer for a plain web view: it loads the address, then tells the page how
+        /// that went (Navigated, a failure when nothing answers).
+        /// </summary>
+        static async void Load(WebView webView, string url)
+        {
+            bool loaded;
+            try
+            {
+                var uri = new Uri(url);
+                if (uri.IsFile)
+                    loaded = System.IO.File.Exists(uri.LocalPath);
+                else
+                    using (await http.GetAsync(uri))
+                        loaded = true;
+            }
+            catch (Exception)
+            {
+                loaded = false;
+            }
+            Device.BeginInvokeOnMainThread(() => webView.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, webView.Source, url,
+                loaded ? WebNavigationResult.Success : WebNavigationResult.Failure)));
         }
 
         /// <summary>What the camera hands on when a code is in view.</summary>

@@ -1,6 +1,6 @@
 // Stands in for the Android head's DeviceInfo_Android (src/Android/DeviceInfo_Android.cs): the
-// app's name and version, the data folder's real free space, permissions granted, and the
-// phone's settings pages "shown" by printing.
+// app's name and version, the data folder's real free space (env HOST_FREE_BYTES caps it),
+// permissions granted, and the phone's settings pages "shown" by printing.
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -40,7 +40,12 @@ namespace Jalnevel.InstallerToolkit.Host
 
         public bool runningOnSimulatorOrEmulator() => false;
 
-        public long internalStorageFreeBytes() => new DriveInfo(Path.GetFullPath(dataFolder)).AvailableFreeSpace;
+        // Env HOST_FREE_BYTES caps the free space reported, to see the app's too-little-space alerts.
+        public long internalStorageFreeBytes()
+        {
+            long free = new DriveInfo(Path.GetFullPath(dataFolder)).AvailableFreeSpace;
+            return long.TryParse(Environment.GetEnvironmentVariable("HOST_FREE_BYTES"), out long cap) ? Math.Min(free, cap) : free;
+        }
 
         public long internalStorageTotalBytes() => new DriveInfo(Path.GetFullPath(dataFolder)).TotalSize;
 
