@@ -78,12 +78,24 @@ namespace Jalnevel.InstallerToolkit.Host
                 App = new App();
                 App.ModalPushed += (s, e) => Screen.SyncAppearing();
                 App.ModalPopped += (s, e) => Screen.SyncAppearing();
+                // Each view that joins the app gets its (stand-in) native view, as the renderers
+                // make one for each; only then does Forms lay it out.
+                App.DescendantAdded += (s, e) => EnablePlatform(e.Element);
+                EnablePlatform(App.MainPage);
                 // The activity starts after it is created: Forms sends start, then the first page
                 // appears once it is laid out.
                 App.SendStart();
             });
             Main.AfterEachWork = Screen.SyncAppearing;
             Main.Post(Screen.SyncAppearing);
+        }
+
+        static void EnablePlatform(Element element)
+        {
+            if (element is VisualElement visual)
+                visual.IsPlatformEnabled = true;
+            foreach (var child in ((IElementController)element).LogicalChildren)
+                EnablePlatform(child);
         }
 
         /// <summary>The screen and locale facts MainActivity reads off the phone (a 1080x1920 phone at density 3).</summary>

@@ -176,6 +176,14 @@ namespace Jalnevel.InstallerToolkit.Host
             foreach (var page in come)
                 if (appeared.Contains(page))
                     ((IPageController)page).SendAppearing();
+            // Then the page is laid out on the phone's screen (360x616 dp below the status bar);
+            // views added to it later are laid out by Forms itself.
+            foreach (var page in come)
+                if (appeared.Contains(page) && (page.Width <= 0 || page.Height <= 0))
+                {
+                    renderers.Attach(page);
+                    page.Layout(new Rectangle(0, 0, 360, 616));
+                }
         }
 
         /// <summary>Renders the screen as text and numbers what can be used. Main thread.</summary>
