@@ -173,9 +173,9 @@ namespace InstallerToolkit.Tests
             shown = app.Do("tap " + Item(shown, "Show Help Directory Contents"));
             Assert.Contains("envoyhelp_en_1 (dir)", shown);
 
-            // Show All Alerts shows every alert of the table, one after the other.
+            // Show All Alerts shows every alert of the table, one after the other, but its end marker.
             shown = app.Do("answer 0", "tap " + Item(shown, "Show All Alerts"), "answer 1");
-            var table = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Assets", "AllAlerts.xml")).Descendants("AlertID").Select(e => e.Value).ToList();
+            var table = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Assets", "AllAlerts.xml")).Descendants("AlertID").Select(e => e.Value).Where(id => id != "ZzzzAlertTestIsDone").ToList();
             for (int i = 0; i < table.Count + 2; i++)
             {
                 app.Host.Main.WaitIdle(20, 2000);
