@@ -1985,7 +1985,7 @@ namespace Jalnevel.InstallerToolkit
 						{
 							if (!string.IsNullOrEmpty(unassignedAcb))
 							{
-								JalnevelAcBattery existingAcb = Configuration.Instance.JalnevelDatabase.GetBatteriesBySerialNumber(unassignedAcb).FirstOrDefault();
+								JalnevelAcBattery existingAcb = Configuration.Instance.JalnevelDatabase.GetBatteriesBySerialNumber(unassignedAcb)?.FirstOrDefault();
 
 								if(existingAcb == null)
 								{
