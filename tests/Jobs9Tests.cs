@@ -158,9 +158,14 @@ namespace InstallerToolkit.Tests
         [Fact]
         public void Job5_SearchCloudAndRetrieve()
         {
-            foreach (var part in new[] { "A", "B", "C" })
+            foreach (var part in new[] { "A", "B" })
                 Cloud("POST", "/api/v2/activations", "system={\"system_name\":\"Birch " + tag + " " + part + "\",\"reference\":\"R" + tag + part
                     + "\",\"address\":{\"street1\":\"1 Birch Lane\",\"city\":\"Springfield\",\"state\":\"IL\",\"postal_code\":\"62701\",\"country\":\"US\"}}");
+            // The third is in a country with NSRs, so its overview lists its relay.
+            var german = JsonDocument.Parse(Cloud("POST", "/api/v2/activations", "system={\"system_name\":\"Birch " + tag + " C\",\"reference\":\"R" + tag
+                + "C\",\"address\":{\"street1\":\"Birkenweg 1\",\"city\":\"Berlin\",\"state\":\"BE\",\"postal_code\":\"10115\",\"country\":\"DE\"}}"));
+            string relay = "1223" + (Convert.ToInt32(tag, 16) % 100000000).ToString("D8");
+            Cloud("PUT", "/api/v3/systems/" + german.RootElement.GetProperty("system_id") + "/nsrs/" + relay + "?skip_in_use=true", "{\"serial_num\":\"" + relay + "\"}");
             app.Home();
             ClearLocalSystems();
             string s = OpenSystems();
@@ -176,6 +181,7 @@ namespace InstallerToolkit.Tests
             Assert.Contains("1 system found", s);
             s = app.Do("tap " + Item(s, "Birch " + tag + " C"), "tap " + Item(s, "Retrieve"));
             Assert.Contains("Birch " + tag + " C [SystemOverview]", s);
+            Assert.Contains("[" + (Item(s, "(tap) Relays") + 1) + "] " + relay, s);
         }
 
         [Fact]
