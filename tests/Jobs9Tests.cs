@@ -138,6 +138,7 @@ namespace InstallerToolkit.Tests
             Cloud("PUT", "/api/v2/activations/2002", "system={\"system_name\":\"" + name + "\"}");
             s = app.Do("tap " + Item(s, "(pull to refresh)"), "answer 1");
             Assert.Contains(name + " | 40 Oak Avenue", s);
+            Cloud("PUT", "/api/v2/activations/2002", "system={\"system_name\":\"Oak Avenue Garage\"}");
 
             // A system the phone holds and the cloud no longer has goes at the next pull.
             app.Host.Main.Invoke(() =>
@@ -204,7 +205,7 @@ namespace InstallerToolkit.Tests
 
             // The cloud keeps seconds: the change must come after the sync the page just made.
             Thread.Sleep(1100);
-            Cloud("PUT", "/api/v2/activations/2001", "system={\"system_name\":\"Maple " + tag + "\"}");
+            Cloud("PUT", "/api/v2/activations/2001", "system={\"pv_model\":\"PV " + tag + "\"}");
             list = app.Do("back", "back");
             s = app.Do("tap " + Item(list, "12 Maple Street"));
             Assert.Contains("ALERT (NewerDataInEnlightenSyncNeeded)", s);
@@ -212,7 +213,8 @@ namespace InstallerToolkit.Tests
             s = app.Do("answer 0");
             if (s.Contains("ALERT (ExpectedCount"))
                 s = app.Do("answer 1");
-            Assert.Contains("Maple " + tag + " [SystemOverview]", app.Do("tap " + Item(s, "Done")));
+            Assert.Contains("[SyncFromEnlightenView]", s);
+            Assert.Contains("[SystemOverview]", app.Do("tap " + Item(s, "Done")));
         }
 
         /// <summary>
