@@ -126,6 +126,7 @@ namespace Jalnevel.InstallerToolkit
                     if (onCompletionAction != null)
                         onCompletionAction(false);
                 }
+                activity.stopActivity();
             });
         }
 

@@ -1,6 +1,7 @@
 // Stands in for the Android head's array renderers (src/Android/PickerViewRenderer.cs,
-// ArrayGridViewRenderer.cs): each does the renderer's part for the shared page (registers
-// itself, writes what the pickers give, hands on the finger's taps) and no more.
+// ArrayGridViewRenderer.cs, UnderLineLabelRenderer.cs for NodeView's hidden label): each does
+// the renderer's part for the shared page (registers itself, writes what the pickers give, hands
+// on the finger's taps) and no more.
 using System;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -32,6 +33,27 @@ namespace Jalnevel.InstallerToolkit.Host
                 ((GridRenderer)grid._gridRenderer).Walk(sb, screen);
             else
                 return false;
+            return true;
+        }
+
+        /// <summary>
+        /// NodeView's hidden "SecretLocationButton" label (UnderLineLabelRenderer): a tap focuses
+        /// the serial number entry, a long press opens manual serial entry; false for other views.
+        /// </summary>
+        public static bool Walk(Element element, StringBuilder sb, int depth, Screen screen)
+        {
+            if (!(element is UnderLineText label) || label.TextKey != "SecretLocationButton")
+                return false;
+            screen.AddItem(sb, depth, "(tap)" + label.Text, () =>
+            {
+                Configuration.Instance.IsSelectionInProgress = true;
+                Configuration.Instance.currentNodeViewContext.DelayThenFocusSerialNumberEntry();
+            });
+            screen.AddItem(sb, depth, "(long press)" + label.Text, () =>
+            {
+                Configuration.Instance.IsSelectionInProgress = true;
+                Configuration.Instance.currentNodeViewContext.loadSerialAssignView();
+            });
             return true;
         }
 

@@ -90,6 +90,8 @@ namespace Jalnevel.InstallerToolkit.Host
         /// <summary>A custom view drawn as its renderer would; false for the others.</summary>
         public bool Walk(Element element, StringBuilder sb, int depth, Screen screen)
         {
+            if (ArrayRenderers.Walk(element, sb, depth, screen))
+                return true;
             switch (element)
             {
                 case ScanView scanView:
@@ -144,7 +146,8 @@ namespace Jalnevel.InstallerToolkit.Host
         {
             var modals = Application.Current.MainPage.Navigation.ModalStack;
             Page top = modals.Count > 0 ? modals[modals.Count - 1] : Application.Current.MainPage;
-            if (top is ScanPage scanPage)
+            var scanPage = Find<ScanPage>(top);
+            if (scanPage != null)
             {
                 Attach(scanPage);
                 ((ScannerRenderer)scanPage.renderer).Scan(code, true, c => scanPage.DidScanBarcode(c, "CODE128"));
