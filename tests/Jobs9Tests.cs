@@ -279,7 +279,8 @@ namespace InstallerToolkit.Tests
                         Thread.Sleep(1000);
                         host.StandardInput.WriteLine(command);
                     }
-                    host.WaitForExit(10000);
+                    if (!host.WaitForExit(10000))
+                        host.Kill();
                     lock (shown)
                         return shown.ToString();
                 }
