@@ -79,10 +79,11 @@ namespace Jalnevel.InstallerToolkit.OAuth
 				}
 				return new OauthResponse(account, OauthResponsStatus.Ok);
 			}
-			catch (TaskCanceledException)
+			catch (Exception ex) when (ex is TaskCanceledException || ex is HttpRequestException)
 			{
-				// HttpClient reports its timeout as a cancelled task.
-				DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "LoginToJalnevel - timeout");
+				// HttpClient reports its timeout as a cancelled task, and a server it cannot reach
+				// as a request exception: either way no answer came in time.
+				DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "LoginToJalnevel - timeout or no connection");
 				return new OauthResponse(null, OauthResponsStatus.Timeout);
 			}
 			catch (Exception ex)
