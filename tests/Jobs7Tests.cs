@@ -108,6 +108,8 @@ namespace InstallerToolkit.Tests
             shown = app.Do("answer 0");
             Assert.DoesNotContain("Alpha " + tag, Last(shown));
             Assert.Contains("Beta " + tag, Last(shown));
+            // the list stays filtered for the tests after this one unless the search is cleared
+            app.Do("type " + Item(shown, "(entry Name or reference ID)"));
         }
 
         [Fact]
