@@ -1,0 +1,199 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace InstallerToolkit.Tests
+{
+    /// <summary>
+    /// Issue 11: connecting to an Envoy (stubs/Servers: 127.0.0.2 is found by discovery, others
+    /// are typed), provisioning, the report, disconnecting, updating and swapping, as the user types them.
+    /// </summary>
+    [Collection("App")]
+    public class Jobs11Tests
+    {
+        readonly AppSession app;
+
+        public Jobs11Tests(AppSession app) => this.app = app;
+
+        /// <summary>The last screen printed.</summary>
+        static string Last(string shown)
+        {
+            int i = shown.LastIndexOf("==== ", StringComparison.Ordinal);
+            return i < 0 ? shown : shown.Substring(i);
+        }
+
+        /// <summary>The number of the item on the screen whose line holds text.</summary>
+        static string Item(string screen, string text) =>
+            Regex.Match(screen, @"\[(\d+)\][^\n]*" + Regex.Escape(text)).Groups[1].Value;
+
+        /// <summary>The app's own update notice (job 35), which may come up at any time; answered Download Later.</summary>
+        const string AppUpdateAlert = "ALERT (DownloadITK3AppBanner)";
+
+        /// <summary>Refreshes the screen until it shows what (the flows wait on the Envoy between steps).</summary>
+        string WaitFor(string shown, string what, int seconds = 30)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!Last(shown).Contains(what) && DateTime.UtcNow < end)
+            {
+                Thread.Sleep(300);
+                shown = app.Do(Last(shown).Contains(AppUpdateAlert) ? "answer 1" : "");
+            }
+            return Last(shown);
+        }
+
+        /// <summary>
+        /// Runs the command that starts a connection, then answers the prompts on the way as a
+        /// user going on would (no pre-scan, no update now, delete or keep what is only on the Envoy, the
+        /// first-time help) until the Envoy's page is ready or another alert stops the flow.
+        /// </summary>
+        string Connect(params string[] commands) => Connect(true, commands);
+
+        string Connect(bool deleteOnlyOnEnvoy, params string[] commands)
+        {
+            string screen = Last(app.Do(commands));
+            var end = DateTime.UtcNow.AddSeconds(60);
+            while (DateTime.UtcNow < end)
+            {
+                if (screen.Contains(AppUpdateAlert))
+                    screen = Last(app.Do("answer 1"));
+                else if (screen.Contains("ALERT (PreconnectScanMicrosOnly)") || screen.Contains("ALERT (EnvoyUpdateCellularCheck)") || screen.Contains("ALERT (EnvoyUpdateAvailable)"))
+                    screen = Last(app.Do("answer 0"));
+                else if (screen.Contains("ALERT (ProvDirectWantToDelete"))
+                    screen = Last(app.Do(deleteOnlyOnEnvoy ? "answer 0" : "answer 1"));
+                else if (screen.Contains("[ConfigEnvoyHelpPage]") && !screen.Contains("ALERT"))
+                    screen = Last(app.Do("tap " + Item(screen, "Continue")));
+                else if (screen.Contains("ALERT") || screen.Contains("[EnvoyWebView]") && screen.Contains("devices provisioned"))
+                    return screen;
+                else
+                {
+                    Thread.Sleep(300);
+                    screen = Last(app.Do());
+                }
+            }
+            return screen;
+        }
+
+        /// <summary>Done on the Envoy's page, then Disconnect: where the app goes next.</summary>
+        string Disconnect()
+        {
+            string screen = WaitFor(app.Do("tap 1"), "ALERT (EnvoyMobileReportAvailable)");
+            return WaitFor(app.Do("answer 2"), "[", 10);
+        }
+
+        /// <summary>What the Envoy stand-in at address holds in /prov (or changes it), as the phone's network sees it.</summary>
+        static string Prov(string address, HttpMethod method = null, string body = null)
+        {
+            using (var client = new HttpClient(new HttpClientHandler { Proxy = new WebProxy(Environment.GetEnvironmentVariable("SERVERS_PROXY")), UseProxy = true }))
+            {
+                var request = new HttpRequestMessage(method ?? HttpMethod.Get, "http://" + address + "/prov");
+                if (body != null)
+                    request.Content = new StringContent(body);
+                return client.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+            }
+        }
+
+        [Fact]
+        public void Job16_ConnectsToTheDiscoveredEnvoyAndRefusesTypedAddressesTheGatesStop()
+        {
+            app.Home();
+            string screen = WaitFor(app.Do("tap 1"), "122012345601");
+            Assert.Contains("[ConnectToEnvoyView]", screen);
+
+            // Typed addresses: nothing there, then an Envoy whose part number the manifest does not support.
+            screen = WaitFor(app.Do("tap " + Item(screen, "(button) Connect via IP Address"), "type 1 127.0.0.9"), "ALERT");
+            Assert.Contains("ALERT (GeneralEnvoyNetworkError)", screen);
+            screen = Last(app.Do("answer 0"));
+            screen = WaitFor(app.Do("tap " + Item(screen, "(button) Connect via IP Address"), "type 1 127.0.0.6"), "ALERT");
+            Assert.Contains("ALERT (EnvoyCannotBeUsedForBackbone)", screen);
+            screen = Last(app.Do("answer 0"));
+
+            screen = Connect("tap " + Item(screen, "122012345601"));
+            Assert.Contains("[EnvoyWebView]", screen);
+            Assert.Contains("Envoy 122012345601", screen);
+            screen = Disconnect();
+            if (screen.Contains("[AssociateSystemPage]"))
+                app.Do("tap " + Item(screen, "No Thanks"));
+        }
+
+        [Fact]
+        public void Job20_ProvisioningMakesTheEnvoyHoldTheSystemsInvertersAndThePageShowsReady()
+        {
+            // A device only on the Envoy, which the system does not have.
+            Prov("127.0.0.2", HttpMethod.Put, "{\"dev_types\":[{\"dev_type\":1,\"part_nums\":[{\"part_num\":\"800-00103-r05\",\"serial_nums\":[{\"sn\":\"121900000099\"}]}]}]}");
+            app.Home();
+            string screen = Last(app.Do("tap 2"));
+            if (!screen.Contains("Maple Street Residence") && !screen.Contains("ALERT"))
+                screen = Last(app.Do("tap " + Item(screen, "(pull to refresh)")));
+            if (screen.Contains("Get in-progress"))
+                screen = Last(app.Do("answer " + Regex.Match(screen, @"<(\d)> Get in-progress").Groups[1].Value));
+            screen = WaitFor(screen, "Maple Street Residence");
+            screen = WaitFor(app.Do("tap " + Item(screen, "Maple Street Residence")), "[SystemOverview]");
+            // A sync first, so the array's inverters are the Envoy's.
+            screen = WaitFor(app.Do("tap " + Item(screen, "(tap) Sync")), "ALERT");
+            screen = WaitFor(app.Do("answer 1"), "(button) Done");
+            screen = WaitFor(app.Do("tap " + Item(screen, "(button) Done")), "[SystemOverview]");
+
+            screen = Connect("tap " + Item(screen, "(tap) Connect"));
+            Assert.Contains("[EnvoyWebView]", screen);
+            Assert.Contains("2 devices provisioned", screen);
+            string prov = Prov("127.0.0.2");
+            Assert.Contains("121900000001", prov);
+            Assert.Contains("121900000002", prov);
+            Assert.DoesNotContain("121900000099", prov);
+            Assert.Contains("[SystemOverview]", Disconnect());
+        }
+
+        [Fact]
+        public void Job22_ReportFromTheEnvoysPageWithItsPdfInTheDataFolder()
+        {
+            app.Home();
+            string screen = WaitFor(app.Do("tap 1"), "122012345601");
+            screen = Connect("tap " + Item(screen, "122012345601"));
+            Assert.Contains("[EnvoyWebView]", screen);
+            screen = Last(app.Do("menu"));
+            screen = WaitFor(app.Do("tap " + Item(screen, "View Report")), "Serial number");
+            Assert.Contains("[EnvoyReportView]", screen);
+            Assert.Contains("Serial number: 122012345601", screen);
+            string pdf = Path.Combine(app.DataFolder, "Email", "Envoy_122012345601_Report.pdf");
+            if (File.Exists(pdf))
+                File.Delete(pdf);
+            app.Do("tap " + Item(screen, "(button) email"));
+            for (int i = 0; i < 50 && !(File.Exists(pdf) && new FileInfo(pdf).Length > 1000); i++)
+                Thread.Sleep(100);
+            Assert.StartsWith("%PDF", File.ReadAllText(pdf));
+            app.Do("tap " + Item(screen, "(button) Done"));
+            screen = Disconnect();
+            if (screen.Contains("[AssociateSystemPage]"))
+                app.Do("tap " + Item(screen, "No Thanks"));
+        }
+
+        [Fact]
+        public void Job23_DisconnectRecordsTheEnvoysDevicesAndLinksItToANewSystem()
+        {
+            // 127.0.0.4's Envoy is in no system and holds a microinverter the phone does not know.
+            Prov("127.0.0.4", HttpMethod.Put, "{\"dev_types\":[{\"dev_type\":1,\"part_nums\":[{\"part_num\":\"800-00103-r05\",\"serial_nums\":[{\"sn\":\"121900000077\"}]}]}]}");
+            app.Home();
+            string screen = WaitFor(app.Do("tap 1"), "[ConnectToEnvoyView]");
+            screen = Connect(false, "tap " + Item(screen, "(button) Connect via IP Address"), "type 1 127.0.0.4");
+            Assert.Contains("[EnvoyWebView]", screen);
+            screen = Disconnect();
+            Assert.Contains("[AssociateSystemPage]", screen);
+            screen = WaitFor(app.Do("tap " + Item(screen, "Create New System")), "[EditSystemPage]");
+            screen = Last(app.Do("type " + Item(screen, "System Name") + " Elm Street Garage", "type " + Item(screen, "Number of microinverters") + " 1",
+                "type " + Item(screen, "(entry Street address)") + " 1 Elm Street", "type " + Item(screen, "City") + " Springfield",
+                "type " + Item(screen, "Postal code") + " 62701", "type " + Item(screen, "First name") + " Eli", "type " + Item(screen, "Last name") + " Elm",
+                "type " + Item(screen, "Email") + " eli@example.com", "tap " + Item(screen, "#StateProvinceButton")));
+            screen = Last(app.Do("tap " + Item(screen, "Illinois")));
+            screen = WaitFor(app.Do("tap " + Item(screen, "(toolbar) Save")), "Elm Street Garage");
+            screen = WaitFor(app.Do("tap " + Item(screen, "Elm Street Garage")), "122012345603");
+            Assert.Contains("[SystemOverview]", screen);
+            var envoy = Jalnevel.InstallerToolkit.Configuration.Instance.JalnevelDatabase.GetEnvoyBySerialNumber("122012345603");
+            Assert.NotEqual(0, envoy.SystemId);
+            Assert.Contains(Jalnevel.InstallerToolkit.Configuration.Instance.JalnevelDatabase.GetUnassignedInvertersForEnvoyId(envoy.EnvoyId), d => d.Serial_Number == "121900000077");
+        }
+    }
+}
