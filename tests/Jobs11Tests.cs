@@ -64,6 +64,8 @@ namespace InstallerToolkit.Tests
                     screen = Last(app.Do("answer 0"));
                 else if (screen.Contains("ALERT (ProvDirectWantToDelete"))
                     screen = Last(app.Do(deleteOnlyOnEnvoy ? "answer 0" : "answer 1"));
+                else if (screen.Contains("[EnvoyCountryRegionView]") && !screen.Contains("ALERT"))
+                    screen = ChooseState(screen, "Illinois");
                 else if (screen.Contains("[ConfigEnvoyHelpPage]") && !screen.Contains("ALERT"))
                     screen = Last(app.Do("tap " + Item(screen, "Continue")));
                 else if (screen.Contains("ALERT") || screen.Contains("[EnvoyWebView]") && screen.Contains("devices provisioned"))
@@ -75,6 +77,16 @@ namespace InstallerToolkit.Tests
                 }
             }
             return screen;
+        }
+
+        /// <summary>On EnvoyCountryRegionView: the state (with the country shown) chosen, then Continue.</summary>
+        string ChooseState(string screen, string state)
+        {
+            // The state's picker button has no text; it follows the State field.
+            int stateButton = int.Parse(Item(screen, "(entry State)")) + 1;
+            screen = Last(app.Do("tap " + stateButton));
+            screen = Last(app.Do("tap " + Item(screen, state)));
+            return Last(app.Do("tap " + Item(screen, "Continue")));
         }
 
         /// <summary>Done on the Envoy's page, then Disconnect: where the app goes next.</summary>
@@ -117,6 +129,46 @@ namespace InstallerToolkit.Tests
             screen = Disconnect();
             if (screen.Contains("[AssociateSystemPage]"))
                 app.Do("tap " + Item(screen, "No Thanks"));
+        }
+
+        [Fact]
+        public void Job17_PrescannedSerialsAreStoredUnassignedForTheEnvoyAndProvisioned()
+        {
+            app.Home();
+            string screen = WaitFor(app.Do("tap 1"), "[ConnectToEnvoyView]");
+            // 127.0.0.5's Envoy is in no system.
+            screen = WaitFor(app.Do("tap " + Item(screen, "(button) Connect via IP Address"), "type 1 127.0.0.5"), "ALERT (PreconnectScanMicrosOnly)");
+            screen = WaitFor(app.Do("answer 1"), "[PreconnectScanPage]");
+            screen = WaitFor(app.Do("tap " + Item(screen, "(button) Scan")), "[ScanPage]");
+            screen = WaitFor(app.Do("scan 121900000201", "scan 121900000202", "tap " + Item(Last(app.Do()), "(done)")), "121900000202");
+            Assert.Contains("[PreconnectScanPage]", screen);
+
+            screen = Connect("tap " + Item(screen, "Connect to Envoy"));
+            Assert.Contains("2 devices provisioned", screen);
+            string prov = Prov("127.0.0.5");
+            Assert.Contains("121900000201", prov);
+            Assert.Contains("121900000202", prov);
+            var envoy = Jalnevel.InstallerToolkit.Configuration.Instance.JalnevelDatabase.GetEnvoyBySerialNumber("122012345604");
+            Assert.Equal(2, Jalnevel.InstallerToolkit.Configuration.Instance.JalnevelDatabase.GetUnassignedInvertersForEnvoyId(envoy.EnvoyId, true).Count);
+            screen = Disconnect();
+            if (screen.Contains("[AssociateSystemPage]"))
+                app.Do("tap " + Item(screen, "No Thanks"));
+        }
+
+        [Fact]
+        public void Job19_TheChosenCountryAndStateAreStoredForEnvoys()
+        {
+            app.Home();
+            // The page as the connection asks for it (for an Envoy release that needs a region,
+            // when the phone's systems do not all share one).
+            System.Threading.Tasks.Task<bool> chosen = null;
+            app.Host.Main.Invoke(() => chosen = Jalnevel.InstallerToolkit.EnvoyCountryRegionView.SelectCountryRegionAsync());
+            string screen = WaitFor(app.Do(), "[EnvoyCountryRegionView]");
+            Assert.Contains("United States", screen);
+            ChooseState(screen, "California");
+            Assert.True(chosen.Wait(5000) && chosen.Result);
+            Assert.Equal("US", Jalnevel.InstallerToolkit.Configuration.Instance.GetDefaultEnvoyCountry());
+            Assert.Equal("US-CA", Jalnevel.InstallerToolkit.Configuration.Instance.GetDefaultEnvoyState());
         }
 
         [Fact]
