@@ -247,5 +247,32 @@ namespace InstallerToolkit.Tests
             Assert.NotEqual(0, envoy.SystemId);
             Assert.Contains(Jalnevel.InstallerToolkit.Configuration.Instance.JalnevelDatabase.GetUnassignedInvertersForEnvoyId(envoy.EnvoyId), d => d.Serial_Number == "121900000077");
         }
+
+        /// <summary>The Swap Envoys menu with an old and a new serial, confirmed: the status page.</summary>
+        string Swap(string oldSerial, string newSerial)
+        {
+            app.Home();
+            string screen = Last(app.Do("menu"));
+            screen = WaitFor(app.Do("tap " + Item(screen, "Replace Envoy")), "[EnvoySwapPage]");
+            screen = WaitFor(app.Do("type " + Item(screen, "Old Envoy") + " " + oldSerial, "type " + Item(screen, "New Envoy") + " " + newSerial,
+                "tap " + Item(screen, "(button) Replace Envoy")), "ALERT (ReplaceEnvoyFinalWarning)");
+            screen = WaitFor(app.Do("answer 1"), "[EnvoySwapStatusPage]");
+            screen = WaitFor(screen, "(button)");
+            app.Do("tap " + Item(screen, "(button)"));
+            return screen;
+        }
+
+        [Fact]
+        public void Job25_SwapsAnEnvoyOnTheCloudAndExplainsAnUnknownOldSerial()
+        {
+            string screen = Swap("122012345602", "122012345698");
+            Assert.Contains("Envoy replacement started", screen);
+            Assert.Contains("2 microinverters and 1 AC Battery", screen);
+            // And back, so Oak Avenue Garage keeps its Envoy for the other tests.
+            Assert.Contains("Envoy replacement started", Swap("122012345698", "122012345602"));
+            screen = Swap("122099999999", "122012345697");
+            Assert.Contains("Envoy replacement failed", screen);
+            Assert.Contains("122099999999 was not found", screen);
+        }
     }
 }
