@@ -248,6 +248,31 @@ namespace InstallerToolkit.Tests
             Assert.Contains(Jalnevel.InstallerToolkit.Configuration.Instance.JalnevelDatabase.GetUnassignedInvertersForEnvoyId(envoy.EnvoyId), d => d.Serial_Number == "121900000077");
         }
 
+        [Fact]
+        public void Job24_ViewInEnlightenShowsTheEnvoysCloudPageAfterTheLoginCheck()
+        {
+            app.Home();
+            string screen = Last(app.Do("tap 2"));
+            if (!screen.Contains("Pine Road Farm"))
+            {
+                // Pine Road Farm is no longer in progress: Search Enlighten, all systems.
+                if (!screen.Contains("ALERT"))
+                    screen = Last(app.Do("tap " + Item(screen, "(pull to refresh)")));
+                screen = WaitFor(app.Do("answer " + Regex.Match(screen, @"<(\d)> Search Enlighten").Groups[1].Value), "[SearchEnlightenSystemsPage]");
+                screen = WaitFor(app.Do("toggle " + Item(screen, "#activeSystemsSwitch"), "type " + Item(screen, "Name or reference ID") + " Pine"), "Pine Road Farm");
+                screen = Last(app.Do("tap " + Item(screen, "Pine Road Farm")));
+                screen = Last(app.Do("tap " + Item(screen, "(button) Retrieve")));
+            }
+            else
+                screen = Last(app.Do("tap " + Item(screen, "Pine Road Farm")));
+            screen = WaitFor(screen, "122012345607");
+            screen = WaitFor(app.Do("tap " + Item(screen, "122012345607")), "[EnvoyDetailsPage]");
+            screen = WaitFor(app.Do("tap " + Item(screen, "View in Enlighten")), "(web page) https://");
+            Assert.Contains("[EnlightenWebView]", screen);
+            Assert.Contains("https://web.solarportal.example/systems/2003/envoys/3003", screen);
+            app.Do("tap " + Item(screen, "(toolbar) Done"));
+        }
+
         /// <summary>The Swap Envoys menu with an old and a new serial, confirmed: the status page.</summary>
         string Swap(string oldSerial, string newSerial)
         {
