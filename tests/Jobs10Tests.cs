@@ -136,6 +136,13 @@ namespace InstallerToolkit.Tests
             Do("answer 2");
         }
 
+        /// <summary>The seeded systems hold the discovered Envoy, which Job10 adds to a system of its own.</summary>
+        void DeletePulledSeedSystems()
+        {
+            DeleteSystem("Maple Street Residence");
+            DeleteSystem("Oak Avenue Garage");
+        }
+
         [Fact]
         public void Job10_EnvoyFromDiscoveryAndByTypedSerial()
         {
@@ -291,6 +298,7 @@ namespace InstallerToolkit.Tests
             Assert.Contains("(cell 0,0) 121500000001", Last(shown));
             Assert.Contains("(cell 0,1) 121500000002", Last(shown));
             DeleteSystem("J15 Synced");
+            DeletePulledSeedSystems();
 
             // Another system with the same Envoy: the server refuses it and the app says why.
             NewSystem("J15 Refused", 1);
@@ -321,9 +329,7 @@ namespace InstallerToolkit.Tests
             Assert.Contains("[RmaSendStatusPage]", Last(shown));
             Assert.Contains("\"new_serial_num\": \"121900000026\"", File.ReadAllText(Path.Combine(app.ServersData, "store.json")));
             Tap("(button) Done");
-            // The pulled systems hold the discovered Envoy, which other tests add to systems of their own.
-            DeleteSystem("Maple Street Residence");
-            DeleteSystem("Oak Avenue Garage");
+            DeletePulledSeedSystems();
         }
 
         [Fact]
