@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Jalnevel.InstallerToolkit;
+using Jalnevel.InstallerToolkit.Models;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace InstallerToolkit.Tests
+{
+    /// <summary>
+    /// The rules behind connecting to and provisioning an Envoy: canConnectToBackbone's part-number
+    /// and release gates (the running app's manifest from the cloud stand-in: supportedEnvoys
+    /// 800-00550/551/556, oldest release 3.0.0), the disabled-release and forced-update rules of a
+    /// given manifest (AppVersionChecker's unit-testing mode), and ProvEnvoyDirectViewModel's diff
+    /// between the phone and the Envoy stand-in's /prov at 127.0.0.2 (what is added, what deleted).
+    /// </summary>
+    [Collection("App")]
+    public class EnvoyRulesTests
+    {
+        readonly AppSession app;
+
+        public EnvoyRulesTests(AppSession app)
+        {
+            this.app = app;
+            app.Home();
+        }
+
+        static JalnevelEnvoy Envoy(string partNumber, string software) => new JalnevelEnvoy("127.0.0.2")
+        {
+            Serial_Number = "122012345601",
+            Part_Number = partNumber,
+            Software_Version = software,
+        };
+
+        /// <summary>canConnectToBackbone on the main thread, and the alert it left open (answered).</summary>
+        (bool, string) Connect(JalnevelEnvoy envoy)
+        {
+            bool result = false;
+            app.Host.Main.Invoke(() => result = envoy.canConnectToBackbone());
+            string shown = app.Do();
+            if (shown.Contains("ALERT"))
+                app.Do("answer 0");
+            return (result, shown);
+        }
+
+        [Fact]
+        public void PartNumberOutsideTheManifestIsRefused()
+        {
+            // 800-00553 is an Envoy-S the built-in list knows, but the manifest does not support it.
+            var (accepted, shown) = Connect(Envoy("800-00553-r01", "D5.0.49"));
+            Assert.False(accepted);
+            Assert.Contains("EnvoyCannotBeUsedForBackbone", shown);
+            (accepted, shown) = Connect(Envoy("800-00550-r03", "D5.0.49"));
+            Assert.True(accepted);
+            Assert.DoesNotContain("ALERT", shown);
+        }
+
+        [Fact]
+        public void ReleaseOlderThanTheManifestsOldestIsRefused()
+        {
+            var (accepted, shown) = Connect(Envoy("800-00551-r03", "D2.6.43"));
+            Assert.False(accepted);
+            Assert.Contains("EnvoySoftwareUpdate", shown);
+            // 3.5.0 is below the built-in 3.9.0 but not below the manifest's 3.0.0.
+            (accepted, _) = Connect(Envoy("800-00551-r03", "D3.5.0"));
+            Assert.True(accepted);
+        }
+
+        static AppVersionChecker Read(string controls)
+        {
+            string manifest = "{\"mobileApps\":[{\"name\":\"Installer.Toolkit.Android\",\"latestVersion\":\"1.0.0\",\"warnIfOlderThanVersion\":\"1.0.0\","
+                + "\"oldestSupportedVersion\":\"1.0.0\",\"disabledVersions\":[]}],"
+                + "\"appSpecificControls\":[{\"name\":\"Installer.Toolkit\",\"appVersions\":[{\"appVersion\":\"1.0.0\",\"oldestSupportedEnvoyRelease\":\"3.0.0\","
+                + "\"disabledEnvoyReleases\":[\"4.10.X\",\"5.0.49\"]}]," + controls + "}]}";
+            var checker = new AppVersionChecker(true);
+            checker.UpdateAppInfoFromEnlighten(true, "1.0.0", manifest).Wait();
+            return checker;
+        }
+
+        [Fact]
+        public void DisabledEnvoyReleasesAreRefusedWithXStandingForAnyNumber()
+        {
+            var checker = Read("\"envoyForcedUpdates\":[]");
+            bool valid;
+            Assert.True(checker.toolkitIsPreventedFromConnectingToEnvoy(new Version(4, 10, 35), out valid));
+            Assert.True(valid);
+            Assert.True(checker.toolkitIsPreventedFromConnectingToEnvoy(new Version(5, 0, 49), out valid));
+            Assert.False(checker.toolkitIsPreventedFromConnectingToEnvoy(new Version(5, 0, 50), out valid));
+            Assert.False(checker.toolkitIsPreventedFromConnectingToEnvoy(new Version(4, 9, 35), out valid));
+            Assert.True(valid);
+        }
+
+        [Fact]
+        public void UpdateIsForcedOnlyFromTheRangeToAtLeastTheMinimum()
+        {
+            var checker = Read("\"envoyForcedUpdates\":[{\"region\":\"all\",\"startingRelease\":\"4.2\",\"endingRelease\":\"4.10.*\",\"minimumUpdateRelease\":\"5.0.0\"}]");
+            Assert.True(checker.envoyUpdateShouldBeForced(new Version(4, 2, 27), new Version(5, 0, 49), "all"));
+            Assert.True(checker.envoyUpdateShouldBeForced(new Version(4, 10, 35), new Version(5, 0, 0), "all"));
+            Assert.False(checker.envoyUpdateShouldBeForced(new Version(4, 1, 99), new Version(5, 0, 49), "all"));
+            Assert.False(checker.envoyUpdateShouldBeForced(new Version(4, 11, 0), new Version(5, 0, 49), "all"));
+            Assert.False(checker.envoyUpdateShouldBeForced(new Version(4, 2, 27), new Version(4, 12, 0), "all"));
+        }
+
+        static HashSet<JalnevelInverter> Inverters(params string[] serials) =>
+            new HashSet<JalnevelInverter>(serials.Select(s => new JalnevelInverter { Serial_Number = s, Admin_State = 1 }));
+
+        /// <summary>This test's serials among the microinverters the Envoy's /prov holds.</summary>
+        static List<string> OnEnvoy(JalnevelEnvoy envoy)
+        {
+            var report = JsonConvert.DeserializeObject<ProvisionReport>(envoy.getProvisioning().Result);
+            return (report.dev_types ?? new List<devTypes>()).Where(t => t.dev_type == "1")
+                .SelectMany(t => t.part_nums).SelectMany(p => p.serial_nums).Select(s => s.sn).Where(s => s.StartsWith("12159999")).OrderBy(s => s).ToList();
+        }
+
+        /// <summary>
+        /// The Envoy holds A and B, the phone B and C: the diff asks before deleting A (the answer
+        /// given), then provisions; gives what the Envoy holds afterwards.
+        /// </summary>
+        List<string> Provision(string answer)
+        {
+            var envoy = Envoy("800-00550-r03", "D5.0.49");
+            const string a = "121599990001", b = "121599990002", c = "121599990003";
+            Assert.True(envoy.setProvisioning(Inverters(a, b).ToList()).Result);
+            var done = new TaskCompletionSource<bool>();
+            var model = new ProvEnvoyDirectViewModel(null, envoy, null);
+            app.Host.Main.Post(async () =>
+            {
+                try
+                {
+                    await model.ExaminingReceivedData(Inverters(a, b), Inverters(b, c));
+                    await model.ProvisionInverters();
+                    done.SetResult(true);
+                }
+                catch (Exception e)
+                {
+                    done.SetException(e);
+                }
+            });
+            string shown = app.Do();
+            Assert.Contains("ProvDirectWantToDeleteVerifiedSingular", shown);
+            app.Do(answer);
+            Assert.True(done.Task.Wait(30000));
+            var held = OnEnvoy(envoy);
+            envoy.provDelete(Inverters(a, b, c).ToList()).Wait();
+            return held;
+        }
+
+        [Fact]
+        public void ProvisioningAddsThePhonesDevicesAndDeletesTheEnvoysOnlyWhenAllowed()
+        {
+            Assert.Equal(new[] { "121599990002", "121599990003" }, Provision("answer 0"));
+            Assert.Equal(new[] { "121599990001", "121599990002", "121599990003" }, Provision("answer 1"));
+        }
+    }
+}
