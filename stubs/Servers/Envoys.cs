@@ -13,7 +13,7 @@
 //   POST /installer/upload.json, POST /installer/xapi?f=upload        multipart Envoy software file
 //   GET /installer/upgrade_start|upgrade_status, /installer/xapi?f=api_version|upgrade_init|upgrade_start|upgrade_status
 //       an upgrade finishes two seconds after its start and raises the software version to the one
-//       in the uploaded package name (-vMM.mm.pp)
+//       in the uploaded package name (-vMM.mm.pp); with only a pre-upgrade script (.rb) uploaded, it runs at once
 //   GET|DELETE /api/v1/sessions[?sessionId=]
 // The installer page, for the web view stand-in:
 //   GET /installer/setup/home?...               HTML page defining EnvoyBackboneApp (envoyUIReady,
@@ -224,6 +224,13 @@ namespace Servers
                 .Where(mm => mm.Success)
                 .Select(mm => new Version(int.Parse(mm.Groups[1].Value), int.Parse(mm.Groups[2].Value), int.Parse(mm.Groups[3].Value)))
                 .ToList();
+            if (versions.Count == 0 && (d["uploads"] as JsonArray ?? new JsonArray()).Any(u => ((string)u["name"]).EndsWith(".rb")))
+            {
+                // Only a pre-upgrade script was uploaded: it runs at once.
+                d["upgrade"] = new JsonObject { ["state"] = "done" };
+                d["uploads"] = new JsonArray();
+                return new JsonObject { ["status_code"] = 200, ["message_key"] = "upgrade.script_done", ["serial_num"] = (string)d["serial"] };
+            }
             if (versions.Count == 0)
             {
                 d["upgrade"] = new JsonObject { ["state"] = "failed" };
