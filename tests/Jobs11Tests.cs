@@ -52,6 +52,9 @@ namespace InstallerToolkit.Tests
         /// </summary>
         string Connect(params string[] commands) => Connect(true, commands);
 
+        /// <summary>Whether Connect takes an offered Envoy update, and whether one succeeded.</summary>
+        bool updateNow, updated;
+
         string Connect(bool deleteOnlyOnEnvoy, params string[] commands)
         {
             string screen = Last(app.Do(commands));
@@ -60,7 +63,14 @@ namespace InstallerToolkit.Tests
             {
                 if (screen.Contains(AppUpdateAlert))
                     screen = Last(app.Do("answer 1"));
-                else if (screen.Contains("ALERT (PreconnectScanMicrosOnly)") || screen.Contains("ALERT (EnvoyUpdateCellularCheck)") || screen.Contains("ALERT (EnvoyUpdateAvailable)"))
+                else if (screen.Contains("ALERT (EnvoyUpdateAvailable)"))
+                    screen = Last(app.Do(updateNow ? "answer 1" : "answer 0"));
+                else if (screen.Contains("ALERT (UpdateSuccessful)"))
+                {
+                    updated = true;
+                    screen = Last(app.Do("answer 0"));
+                }
+                else if (screen.Contains("ALERT (PreconnectScanMicrosOnly)") || screen.Contains("ALERT (EnvoyUpdateCellularCheck)"))
                     screen = Last(app.Do("answer 0"));
                 else if (screen.Contains("ALERT (ProvDirectWantToDelete"))
                     screen = Last(app.Do(deleteOnlyOnEnvoy ? "answer 0" : "answer 1"));
@@ -150,6 +160,33 @@ namespace InstallerToolkit.Tests
             Assert.Contains("121900000202", prov);
             var envoy = Jalnevel.InstallerToolkit.Configuration.Instance.JalnevelDatabase.GetEnvoyBySerialNumber("122012345604");
             Assert.Equal(2, Jalnevel.InstallerToolkit.Configuration.Instance.JalnevelDatabase.GetUnassignedInvertersForEnvoyId(envoy.EnvoyId, true).Count);
+            screen = Disconnect();
+            if (screen.Contains("[AssociateSystemPage]"))
+                app.Do("tap " + Item(screen, "No Thanks"));
+        }
+
+        [Fact]
+        public void Job18_TheDownloadedBundleUpdatesTheEnvoyThroughTheUpdatePage()
+        {
+            app.Home();
+            // Settings > Downloads brings the Envoy software bundle (job 28).
+            string screen = WaitFor(app.Do("tap 3"), "[SettingsPage]");
+            WaitFor(app.Do("tap " + Item(screen, "Downloads")), "Envoy Software");
+            string bundle = Path.Combine(app.DataFolder, "Library", "BundleFull", "pkg_versions.xml");
+            for (int i = 0; i < 100 && !File.Exists(bundle); i++)
+                Thread.Sleep(100);
+            Assert.True(File.Exists(bundle));
+
+            app.Home();
+            screen = WaitFor(app.Do("tap 1"), "[ConnectToEnvoyView]");
+            updateNow = true;
+            // 127.0.0.3's Envoy runs D4.10.35, below the bundle's 5.0.62.
+            screen = Connect("tap " + Item(screen, "(button) Connect via IP Address"), "type 1 127.0.0.3");
+            updateNow = false;
+            Assert.True(updated, screen);
+            Assert.Contains("[EnvoyWebView]", screen);
+            using (var client = new HttpClient(new HttpClientHandler { Proxy = new WebProxy(Environment.GetEnvironmentVariable("SERVERS_PROXY")), UseProxy = true }))
+                Assert.Contains("<software>D5.0.62</software>", client.GetStringAsync("http://127.0.0.3/info").Result);
             screen = Disconnect();
             if (screen.Contains("[AssociateSystemPage]"))
                 app.Do("tap " + Item(screen, "No Thanks"));
