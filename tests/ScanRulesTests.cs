@@ -12,7 +12,9 @@ namespace InstallerToolkit.Tests
     [Collection("App")]
     public class ScanRulesTests
     {
-        public ScanRulesTests(AppSession app) { }
+        readonly AppSession app;
+
+        public ScanRulesTests(AppSession app) => this.app = app;
 
         [Fact]
         public void LabelWithSerialAndPartNumberGivesBoth()
@@ -43,6 +45,8 @@ namespace InstallerToolkit.Tests
         [Fact]
         public void PlainCodesAreSortedByTheManifestsPatterns()
         {
+            // the patterns come with the version manifest, read once the app is up and logged in
+            app.Home();
             var microinverter = ScannedStringParserUtility.ParseSerialString("121234567801");
             Assert.True(microinverter.ScanSuccessful);
             Assert.Equal("121234567801", microinverter.PcuSerialNumber);
