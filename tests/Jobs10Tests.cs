@@ -21,8 +21,18 @@ namespace InstallerToolkit.Tests
 
         string shown = "";
 
-        /// <summary>Types the commands; what they showed is kept, its last screen is read by Item.</summary>
-        string Do(params string[] commands) => shown = app.Do(commands);
+        /// <summary>
+        /// Types the commands; what they showed is kept, its last screen is read by Item. The
+        /// newer-version notice (the servers' manifest names a later version) can come up on any
+        /// page; it is put off.
+        /// </summary>
+        string Do(params string[] commands)
+        {
+            shown = app.Do(commands);
+            if (Last(shown).Contains("ALERT (DownloadITK3AppBanner)"))
+                shown = app.Do("answer 1");
+            return shown;
+        }
 
         int Item(string text)
         {
@@ -313,7 +323,7 @@ namespace InstallerToolkit.Tests
         }
 
         [Fact]
-        public void Job26_RmaReplacementSubmitted()
+        public void Job26_RmaReplacementRefusedThenSubmitted()
         {
             PullInProgressSystems();
             WaitFor("Maple Street Residence");
@@ -321,6 +331,17 @@ namespace InstallerToolkit.Tests
             WaitFor("1 authorized replacement");
             Tap("1 authorized replacement");
             Tap("(button) Replace Microinverter");
+            Tap("(button) Next");
+            // By hand first, with a new serial already in use: the cloud refuses it.
+            Tap("keyboard_icon.png");
+            Tap("(button) Next");
+            Tap("keyboard_icon.png");
+            Type("(entry Serial number", "121900000001");
+            Tap("Submit Replacement");
+            WaitFor("The replacements failed.");
+            Tap("(button) OK");
+            Assert.Contains("The device is already in use in the system Maple Street Residence.", Last(shown));
+            Tap("(tap image) pencil.png");
             Tap("(button) Next");
             Do("scan 121900000002", "scan 121900000026");
             Assert.Contains("Replacement 121900000026", Last(shown));

@@ -120,8 +120,9 @@ namespace Jalnevel.InstallerToolkit
                 jalnevelRma.newSerial = scan.PcuSerialNumber;
             }
 
-            // Clearing the error code marks the record as ready to be submitted again with the
-            // newly scanned serial.
+            // Clearing the status and error codes marks the record as ready to be submitted again
+            // with the newly scanned serial.
+            jalnevelRma.enlStatusCode = 0;
             jalnevelRma.enlErrorCode = 0;
             Configuration.Instance.JalnevelDatabase.UpdateRmaInDb(jalnevelRma);
         }
