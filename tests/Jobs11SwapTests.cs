@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -12,8 +13,9 @@ using Xunit;
 namespace InstallerToolkit.Tests
 {
     /// <summary>
-    /// Issue 11's cloud jobs as the user types them: the Envoy or system viewed in the cloud (24)
-    /// and an Envoy swapped (25). Pine Road Farm (stage 4) is given an Envoy of the test's own.
+    /// Issue 11's cloud jobs as the user types them, the ways in Jobs11Tests does not take: the
+    /// system viewed in the cloud from the sync's result (24) and an Envoy swapped from its details
+    /// (25), on Pine Road Farm (stage 4), given an Envoy of the test's own for the swap.
     /// </summary>
     [Collection("App")]
     public class Jobs11SwapTests
@@ -34,7 +36,7 @@ namespace InstallerToolkit.Tests
         }
 
         /// <summary>A 12-digit serial of this test's own, from its tag.</summary>
-        string Serial(string prefix, int n) => prefix + ((Convert.ToInt32(tag, 16) % 1000000) * 100 + n).ToString("D8");
+        string Serial(int n) => "1220" + ((Convert.ToInt32(tag, 16) % 1000000) * 100 + n).ToString("D8");
 
         /// <summary>Refreshes the screen until it shows what, answering the app's update notice (Download Later).</summary>
         string WaitFor(string shown, string what)
@@ -64,12 +66,17 @@ namespace InstallerToolkit.Tests
             }
         }
 
-        /// <summary>Gives Pine Road Farm the Envoy serial (none when null) on the cloud.</summary>
-        static void PineRoadEnvoy(string serial) =>
-            Cloud("PUT", "/api/v2/activations/2003", "system={\"envoy_serial_numbers\":[" + (serial == null ? "" : "\"" + serial + "\"") + "]}");
+        /// <summary>Pine Road Farm's Envoys on the cloud (set to serials when given).</summary>
+        static string[] PineRoadEnvoys(params string[] serials)
+        {
+            if (serials.Length > 0)
+                Cloud("PUT", "/api/v2/activations/2003", "system={\"envoy_serial_numbers\":[\"" + string.Join("\",\"", serials) + "\"]}");
+            var envoys = JsonDocument.Parse(Cloud("GET", "/api/v2/systems/2003/envoys")).RootElement.GetProperty("envoys");
+            return envoys.EnumerateArray().Select(e => e.GetProperty("serial_number").GetString()).ToArray();
+        }
 
-        /// <summary>Pulls Pine Road Farm by the cloud search onto a phone with no systems and opens its Envoy's details.</summary>
-        string OpenPineRoadEnvoy(string serial)
+        /// <summary>Pulls Pine Road Farm (stage 4) by the cloud search onto a phone with no systems: its overview.</summary>
+        string OpenPineRoad()
         {
             app.Home();
             app.Host.Main.Invoke(() =>
@@ -80,68 +87,41 @@ namespace InstallerToolkit.Tests
             string s = app.Do("menu");
             s = WaitFor(app.Do("tap " + Item(s, "Systems")), "ALERT (NoSystems)");
             s = WaitFor(app.Do("answer 3", "toggle 2", "type 1 Pine Road"), "Pine Road Farm |");
-            s = WaitFor(app.Do("tap " + Item(s, "Pine Road Farm"), "tap " + Item(s, "Retrieve")), "[SystemOverview]");
-            return WaitFor(app.Do("tap " + Item(s, serial)), "[EnvoyDetailsPage]");
+            return WaitFor(app.Do("tap " + Item(s, "Pine Road Farm"), "tap " + Item(s, "Retrieve")), "[SystemOverview]");
         }
 
+        /// <summary>Job 24's other way in (Jobs11Tests takes the Envoy's details): the sync's result.</summary>
         [Fact]
-        public void Job24_ViewInEnlightenShowsTheEnvoysAndSystemsPagesAfterTheLoginCheck()
+        public void Job24_SyncResultShowsTheSystemsCloudPageAfterTheLoginCheck()
         {
-            string serial = Serial("1220", 1);
-            PineRoadEnvoy(serial);
-            string s = OpenPineRoadEnvoy(serial);
-            s = WaitFor(app.Do("tap " + Item(s, "View in Enlighten")), "(web page) https://");
-            Assert.Contains("[EnlightenWebView]", s);
-            Assert.Matches(@"\(web page\) https://web\.solarportal\.example/systems/2003/envoys/\d+\?locale=en&mobile=1&toolkit=1", s);
-
-            // The sync's result offers the system's page.
-            s = WaitFor(app.Do("tap " + Item(s, "Done"), "back"), "[SystemOverview]");
+            string s = OpenPineRoad();
             s = WaitFor(app.Do("tap " + Item(s, "Sync")), "Sync complete");
             s = WaitFor(app.Do("tap " + Item(s, "View in Enlighten")), "(web page) https://");
+            Assert.Contains("[EnlightenWebView]", s);
             Assert.Contains("(web page) https://web.solarportal.example/systems/2003/overview?locale=en&mobile=1&toolkit=1", s);
             s = WaitFor(app.Do("tap " + Item(s, "Done")), "[SyncFromEnlightenView]");
             app.Do("tap " + Item(s, "Done"));
-            PineRoadEnvoy(null);
         }
 
+        /// <summary>Job 25 from the Envoy's details (Jobs11Tests takes the menu): the old serial is given, not typed.</summary>
         [Fact]
-        public void Job25_SwapEnvoysFromTheMenuAndFromTheEnvoysDetails()
+        public void Job25_SwapFromTheEnvoysDetailsKeepsItsSerialAsTheOld()
         {
-            // An in-progress system whose Envoy has two microinverters.
-            string old = Serial("1220", 2), replacement = Serial("1220", 3);
-            var created = JsonDocument.Parse(Cloud("POST", "/api/v2/activations", "system={\"system_name\":\"Swap " + tag + "\",\"envoy_serial_numbers\":[\"" + old + "\"]}"));
-            int sid = created.RootElement.GetProperty("system_id").GetInt32();
-            var envoy = JsonDocument.Parse(Cloud("GET", "/api/v2/systems/" + sid + "/envoys")).RootElement.GetProperty("envoys")[0].GetProperty("envoy_id");
-            Cloud("PUT", "/api/v2/systems/" + sid + "/envoys/" + envoy + "/verified_inverters", "[\"" + Serial("1219", 1) + "\",\"" + Serial("1219", 2) + "\"]");
-
-            app.Home();
-            string s = app.Do("menu");
-            s = WaitFor(app.Do("tap " + Item(s, "Replace Envoy")), "[EnvoySwapPage]");
-            s = WaitFor(app.Do("type 1 122099999999", "type 3 " + replacement, "tap " + Item(s, "(button) Replace Envoy")), "ALERT (ReplaceEnvoyFinalWarning)");
-            s = WaitFor(app.Do("answer 1"), "[EnvoySwapStatusPage]");
-            s = WaitFor(s, "(button) OK");
-            Assert.Contains("The old Envoy 122099999999 was not found", s);
-
-            s = WaitFor(app.Do("tap " + Item(s, "OK"), "type 1 " + old), "[EnvoySwapPage]");
-            s = WaitFor(app.Do("tap " + Item(s, "(button) Replace Envoy")), "ALERT (ReplaceEnvoyFinalWarning)");
-            s = WaitFor(app.Do("answer 1"), "(button) Done");
-            Assert.Contains("Envoy replacement started", s);
-            Assert.Contains("take over 2 microinverters", s);
-            Assert.Contains("[LandingView]", Last(app.Do("tap " + Item(s, "Done"))));
-            Assert.Contains(replacement, Cloud("GET", "/api/v2/systems/" + sid + "/envoys"));
-
-            // From the Envoy's details the old serial is given and cannot be typed over.
-            string fixedOld = Serial("1220", 4), fixedNew = Serial("1220", 5);
-            PineRoadEnvoy(fixedOld);
-            s = OpenPineRoadEnvoy(fixedOld);
+            string old = Serial(1), replacement = Serial(2);
+            var before = PineRoadEnvoys();
+            PineRoadEnvoys(before.Append(old).ToArray());
+            string s = OpenPineRoad();
+            s = WaitFor(app.Do("tap " + Item(s, old)), "[EnvoyDetailsPage]");
             s = WaitFor(app.Do("tap " + Item(s, "(button) Replace Envoy")), "[EnvoySwapPage]");
             Assert.DoesNotContain("(entry Old Envoy)", s);
-            Assert.Contains("\n" + fixedOld, s);
-            s = WaitFor(app.Do("type 1 " + fixedNew, "tap " + Item(s, "(button) Replace Envoy")), "ALERT (ReplaceEnvoyFinalWarning)");
+            Assert.Contains("\n" + old, s);
+            s = WaitFor(app.Do("type " + Item(s, "(entry New Envoy)") + " " + replacement, "tap " + Item(s, "(button) Replace Envoy")), "ALERT (ReplaceEnvoyFinalWarning)");
             s = WaitFor(app.Do("answer 1"), "(button) Done");
+            Assert.Contains("Envoy replacement started", s);
             s = WaitFor(app.Do("tap " + Item(s, "Done")), "[SystemOverview]");
-            Assert.Contains("] " + fixedNew, WaitFor(s, fixedNew));
-            PineRoadEnvoy(null);
+            Assert.Contains("] " + replacement, WaitFor(s, replacement));
+            Assert.Contains(replacement, PineRoadEnvoys());
+            PineRoadEnvoys(before);
         }
     }
 }
