@@ -233,7 +233,12 @@ namespace InstallerToolkit.Tests
             Assert.Contains("121900000001", prov);
             Assert.Contains("121900000002", prov);
             Assert.DoesNotContain("121900000099", prov);
-            Assert.Contains("[SystemOverview]", Disconnect());
+            screen = Disconnect();
+            Assert.Contains("[SystemOverview]", screen);
+            // The report kept from the connection opens from the Envoy's row (job 22).
+            screen = WaitFor(app.Do("tap " + Regex.Match(screen, @"\[(\d+)\] \(tap\)[^\n]*Summary Report").Groups[1].Value), "Serial number");
+            Assert.Contains("[EnvoyReportView]", screen);
+            app.Do("tap " + Item(screen, "(button) Done"));
         }
 
         [Fact]
@@ -243,6 +248,12 @@ namespace InstallerToolkit.Tests
             string screen = WaitFor(app.Do("tap 1"), "122012345601");
             screen = Connect("tap " + Item(screen, "122012345601"));
             Assert.Contains("[EnvoyWebView]", screen);
+            // The page's contextual help and grid profile preview.
+            string help = WaitFor(app.Do("tap " + Item(screen, "(link) Help")), "[EnvoyHelpPage]");
+            Assert.Contains("help/envoyhelp_en_1/connect.htm", help);
+            app.Do("back");
+            Assert.Contains("[EnvoyProfilePage]", WaitFor(app.Do("tap " + Item(screen, "(link) Grid profile")), "[EnvoyProfilePage]"));
+            app.Do("back");
             screen = Last(app.Do("menu"));
             screen = WaitFor(app.Do("tap " + Item(screen, "View Report")), "Serial number");
             Assert.Contains("[EnvoyReportView]", screen);

@@ -18,7 +18,8 @@
 // The installer page, for the web view stand-in:
 //   GET /installer/setup/home?...               HTML page defining EnvoyBackboneApp (envoyUIReady,
 //       report.gotAllResponses, report.generateReport, report.previewReport, getAjaxErrors,
-//       getAjaxTimeouts, getErrorCounts) with the report inlined; sets the sessionId cookie
+//       getAjaxTimeouts, getErrorCounts) with the report inlined, links to the profile preview
+//       (.../showprofile) and to contextual help (.../help/connect); sets the sessionId cookie
 //   GET /installer/toolkit/state.json           {"ready":true,"gotAllResponses":true,"sessionId"}
 //   GET /installer/toolkit/report.json          the report (EnvoyReport shape) built from the provisioned devices
 //   GET /installer/toolkit/errors.json          {"ajaxErrors":[],"ajaxTimeouts":[],"errorCounts":{"errors":0,"timeouts":0}}
@@ -269,6 +270,14 @@ namespace Servers
                 // No report_date: the app puts its own (ticks) in front of what the page gives.
                 ["serial"] = (string)d["serial"], ["sw_version"] = (string)d["software"], ["envoy_type"] = (string)d["part_number"],
                 ["connection_type"] = "ethernet", ["last_report_date"] = now,
+                ["agf_reports"] = new JsonObject
+                {
+                    ["profile_id"] = "1", ["profile_name"] = "IEEE 1547 default",
+                    ["profile_data"] = new JsonObject { ["groups"] = new JsonObject { ["vrt"] = new JsonObject { ["label"] = "Voltage ride-through", ["parameters"] = new JsonObject
+                    {
+                        ["ov1"] = new JsonObject { ["parameter_type"] = "agf", ["label"] = "Over voltage 1", ["display_value"] = "264.0", ["units"] = "V" }
+                    } } } }
+                },
                 ["tpm_profile"] = new JsonObject { ["profile_id"] = "1", ["translated_name"] = "IEEE 1547 default", ["translated_spec_name"] = "IEEE 1547", ["is_default"] = 1 },
                 ["tpm_status_groups"] = new JsonObject { ["ok"] = inverters.DeepClone() },
                 ["tpm_status_names"] = new JsonObject { ["ok"] = "Producing" },
@@ -292,7 +301,8 @@ namespace Servers
                 + "    gotAllResponses: function () { return true; },\n"
                 + "    generateReport: function () { return JSON.stringify(this.data); },\n"
                 + "    previewReport: function () { return JSON.stringify(this.data); }\n  }\n};\n</script></head>\n"
-                + "<body><h1>Envoy " + d["serial"] + "</h1><p>Software " + d["software"] + ", " + Prov(d).Count + " devices provisioned.</p></body></html>\n";
+                + "<body><h1>Envoy " + d["serial"] + "</h1><p>Software " + d["software"] + ", " + Prov(d).Count + " devices provisioned.</p>\n"
+                + "<p><a href=\"/installer/setup/home/showprofile\">Grid profile</a> <a href=\"/installer/help/connect\">Help</a></p></body></html>\n";
             var resp = Response.Text(200, html, "text/html; charset=utf-8");
             resp.Headers.Add(new("Set-Cookie", "sessionId=" + session + "; Path=/"));
             return resp;
