@@ -91,11 +91,25 @@ namespace InstallerToolkit.Tests
         public string Home()
         {
             string shown = Do();
-            if (shown.Contains("ALERT"))
-                shown = Do("answer 0");
-            if (shown.Contains("[LoginView]"))
-                Do("type 1 installer@example.com", "type 2 install-test-1", "tap 3");
-            return Do("menu", "tap 1");
+            for (int tries = 0; tries < 8; tries++)
+            {
+                // A page left on top without the menu (a modal a test did not close) is backed out of.
+                if (LastAlertOpen(shown))
+                    shown = Do("answer 0");
+                else if (shown.Contains("[LoginView]"))
+                    shown = Do("type 1 installer@example.com", "type 2 install-test-1", "tap 3");
+                else if (Do("menu").Contains("no menu on this page"))
+                    shown = Do("back");
+                else
+                    return Do("tap 1");
+            }
+            return shown;
+        }
+
+        static bool LastAlertOpen(string shown)
+        {
+            int alert = shown.LastIndexOf("ALERT");
+            return alert >= 0 && shown.IndexOf("====", alert) < 0;
         }
 
         public void Dispose()
