@@ -343,7 +343,8 @@ namespace InstallerToolkit.Tests
             Assert.Contains("The device is already in use in the system Maple Street Residence.", Last(shown));
             Tap("(tap image) pencil.png");
             Tap("(button) Next");
-            Do("scan 121900000002", "scan 121900000026");
+            Do("scan 121900000002");
+            Do("scan 121900000026");
             Assert.Contains("Replacement 121900000026", Last(shown));
             Tap("Submit Replacement");
             WaitFor("Replaced by 121900000026");
