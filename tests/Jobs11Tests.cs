@@ -286,7 +286,14 @@ namespace InstallerToolkit.Tests
             screen = Last(app.Do("type " + Item(screen, "System Name") + " Elm Street Garage", "type " + Item(screen, "Number of microinverters") + " 1",
                 "type " + Item(screen, "(entry Street address)") + " 1 Elm Street", "type " + Item(screen, "City") + " Springfield",
                 "type " + Item(screen, "Postal code") + " 62701", "type " + Item(screen, "First name") + " Eli", "type " + Item(screen, "Last name") + " Elm",
-                "type " + Item(screen, "Email") + " eli@example.com", "tap " + Item(screen, "#StateProvinceButton")));
+                "type " + Item(screen, "Email") + " eli@example.com"));
+            // The country last chosen for a system is offered first; this one is in the United States.
+            if (!screen.Contains("(entry Country) = United States"))
+            {
+                screen = Last(app.Do("tap " + Item(screen, "#CountryButton")));
+                screen = Last(app.Do("tap " + Item(screen, "United States")));
+            }
+            screen = Last(app.Do("tap " + Item(screen, "#StateProvinceButton")));
             screen = Last(app.Do("tap " + Item(screen, "Illinois")));
             screen = WaitFor(app.Do("tap " + Item(screen, "(toolbar) Save")), "Elm Street Garage");
             screen = WaitFor(app.Do("tap " + Item(screen, "Elm Street Garage")), "122012345603");
