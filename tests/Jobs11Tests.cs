@@ -89,10 +89,15 @@ namespace InstallerToolkit.Tests
             return screen;
         }
 
-        /// <summary>On EnvoyCountryRegionView: the state (with the country shown) chosen, then Continue.</summary>
+        /// <summary>On EnvoyCountryRegionView: the United States and one of its states chosen, then Continue.</summary>
         string ChooseState(string screen, string state)
         {
-            // The state's picker button has no text; it follows the State field.
+            // The pickers' buttons have no text; each follows its field.
+            if (!screen.Contains("(entry Country) = United States"))
+            {
+                screen = Last(app.Do("tap " + (int.Parse(Item(screen, "(entry Country)")) + 1)));
+                screen = Last(app.Do("tap " + Item(screen, "United States")));
+            }
             int stateButton = int.Parse(Item(screen, "(entry State)")) + 1;
             screen = Last(app.Do("tap " + stateButton));
             screen = Last(app.Do("tap " + Item(screen, state)));
@@ -201,7 +206,6 @@ namespace InstallerToolkit.Tests
             System.Threading.Tasks.Task<bool> chosen = null;
             app.Host.Main.Invoke(() => chosen = Jalnevel.InstallerToolkit.EnvoyCountryRegionView.SelectCountryRegionAsync());
             string screen = WaitFor(app.Do(), "[EnvoyCountryRegionView]");
-            Assert.Contains("United States", screen);
             ChooseState(screen, "California");
             Assert.True(chosen.Wait(5000) && chosen.Result);
             Assert.Equal("US", Jalnevel.InstallerToolkit.Configuration.Instance.GetDefaultEnvoyCountry());
