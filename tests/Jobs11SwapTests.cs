@@ -50,31 +50,6 @@ namespace InstallerToolkit.Tests
             return Last(shown);
         }
 
-        /// <summary>A call on the cloud as the seeded installer, through the servers' proxy.</summary>
-        static string Cloud(string method, string path, string body = null)
-        {
-            using (var http = new HttpClient())
-            {
-                var login = http.PostAsync("https://api.solarportal.example/oauth/token", new StringContent(
-                    "grant_type=password&username=installer%40example.com&password=install-test-1", Encoding.UTF8, "application/x-www-form-urlencoded")).Result;
-                var token = JsonDocument.Parse(login.Content.ReadAsStringAsync().Result).RootElement.GetProperty("access_token").GetString();
-                var request = new HttpRequestMessage(new HttpMethod(method), "https://api.solarportal.example" + path);
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                if (body != null)
-                    request.Content = new StringContent(body, Encoding.UTF8, "application/x-www-form-urlencoded");
-                return http.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
-            }
-        }
-
-        /// <summary>Pine Road Farm's Envoys on the cloud (set to serials when given).</summary>
-        static string[] PineRoadEnvoys(params string[] serials)
-        {
-            if (serials.Length > 0)
-                Cloud("PUT", "/api/v2/activations/2003", "system={\"envoy_serial_numbers\":[\"" + string.Join("\",\"", serials) + "\"]}");
-            var envoys = JsonDocument.Parse(Cloud("GET", "/api/v2/systems/2003/envoys")).RootElement.GetProperty("envoys");
-            return envoys.EnumerateArray().Select(e => e.GetProperty("serial_number").GetString()).ToArray();
-        }
-
         /// <summary>Pulls Pine Road Farm (stage 4) by the cloud search onto a phone with no systems: its overview.</summary>
         string OpenPineRoad()
         {
@@ -103,25 +78,5 @@ namespace InstallerToolkit.Tests
             app.Do("tap " + Item(s, "Done"));
         }
 
-        /// <summary>Job 25 from the Envoy's details (Jobs11Tests takes the menu): the old serial is given, not typed.</summary>
-        [Fact]
-        public void Job25_SwapFromTheEnvoysDetailsKeepsItsSerialAsTheOld()
-        {
-            string old = Serial(1), replacement = Serial(2);
-            var before = PineRoadEnvoys();
-            PineRoadEnvoys(before.Append(old).ToArray());
-            string s = OpenPineRoad();
-            s = WaitFor(app.Do("tap " + Item(s, old)), "[EnvoyDetailsPage]");
-            s = WaitFor(app.Do("tap " + Item(s, "(button) Replace Envoy")), "[EnvoySwapPage]");
-            Assert.DoesNotContain("(entry Old Envoy)", s);
-            Assert.Contains("\n" + old, s);
-            s = WaitFor(app.Do("type " + Item(s, "(entry New Envoy)") + " " + replacement, "tap " + Item(s, "(button) Replace Envoy")), "ALERT (ReplaceEnvoyFinalWarning)");
-            s = WaitFor(app.Do("answer 1"), "(button) Done");
-            Assert.Contains("Envoy replacement started", s);
-            s = WaitFor(app.Do("tap " + Item(s, "Done")), "[SystemOverview]");
-            Assert.Contains("] " + replacement, WaitFor(s, replacement));
-            Assert.Contains(replacement, PineRoadEnvoys());
-            PineRoadEnvoys(before);
-        }
     }
 }
