@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using Jalnevel.InstallerToolkit.Host;
 using Xunit;
 
@@ -111,6 +112,22 @@ namespace InstallerToolkit.Tests
             int alert = shown.LastIndexOf("ALERT");
             return alert >= 0 && shown.IndexOf("====", alert) < 0;
         }
+
+        /// <summary>The number of the last line on screen that holds text.</summary>
+        public static int Item(string screen, string text)
+        {
+            var lines = screen.Split('\n');
+            for (int i = lines.Length - 1; i >= 0; i--)
+            {
+                var m = Regex.Match(lines[i], @"\[(\d+)\]");
+                if (lines[i].Contains(text) && m.Success)
+                    return int.Parse(m.Groups[1].Value);
+            }
+            throw new Xunit.Sdk.XunitException("not on screen: " + text + "\n" + screen);
+        }
+
+        /// <summary>The last page the screen printed.</summary>
+        public static string Last(string screen) => screen.Substring(screen.LastIndexOf("==== "));
 
         public void Dispose()
         {

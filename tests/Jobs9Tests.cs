@@ -14,6 +14,8 @@ using Jalnevel.InstallerToolkit;
 using Jalnevel.InstallerToolkit.Models;
 using Xunit;
 
+using static InstallerToolkit.Tests.AppSession;
+
 namespace InstallerToolkit.Tests
 {
     /// <summary>
@@ -27,22 +29,6 @@ namespace InstallerToolkit.Tests
         readonly string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
 
         public Jobs9Tests(AppSession app) => this.app = app;
-
-        /// <summary>The number of the last line on screen that holds text.</summary>
-        static int Item(string screen, string text)
-        {
-            var lines = screen.Split('\n');
-            for (int i = lines.Length - 1; i >= 0; i--)
-            {
-                var m = Regex.Match(lines[i], @"\[(\d+)\]");
-                if (lines[i].Contains(text) && m.Success)
-                    return int.Parse(m.Groups[1].Value);
-            }
-            throw new Xunit.Sdk.XunitException("not on screen: " + text + "\n" + screen);
-        }
-
-        /// <summary>The last page the screen printed.</summary>
-        static string Last(string screen) => screen.Substring(screen.LastIndexOf("==== "));
 
         /// <summary>A change made on the cloud by the installer's company, through the servers' proxy.</summary>
         static string Cloud(string method, string path, string body = null)
