@@ -7,7 +7,8 @@ namespace InstallerToolkit.Tests
 {
     /// <summary>
     /// Issue 10's jobs as a user types them: Envoys, arrays, scanning, AC batteries, NSRs, sync,
-    /// RMA and the service menu, each on a system of its own made through Systems "+".
+    /// RMA and the service menu, and issue 11's combined Envoy reset (job 21), each on a system of
+    /// its own made through Systems "+".
     /// </summary>
     [Collection("App")]
     public class Jobs10Tests
@@ -242,6 +243,70 @@ namespace InstallerToolkit.Tests
             DeleteSystem("J12 Scans");
         }
 
+        /// <summary>
+        /// Debug's "Use New Array View" switch flipped: Debug is in the menu once the QA password
+        /// is typed at login; Production is picked again there.
+        /// </summary>
+        void ToggleNewArrayView()
+        {
+            app.Home();
+            Do("menu");
+            if (!Last(shown).Contains("Debug"))
+            {
+                Tap("Settings");
+                Tap("Log Out");
+                Do("answer 0");
+                Tap("Log In");
+                Do("type 2 <qa2>");
+                if (Last(shown).Contains("ALERT"))
+                    Do("answer 1");
+                Do("back", "menu");
+            }
+            Tap("Debug");
+            Tap("(button) Production");
+            Do("toggle " + Regex.Match(Last(shown), @"Use New Array View\n\s*\[(\d+)\]").Groups[1].Value);
+        }
+
+        [Fact]
+        public void Job12_NewArrayViewScansAModuleAndSavesAnAddedOne()
+        {
+            ToggleNewArrayView();
+            try
+            {
+                NewSystem("J12 Cocos", 2);
+                AddEnvoy("122012345622");
+                AddArray("Roof", 1, 2);
+                Tap("Roof | 2 modules");
+                WaitFor("[CocosPanelArrayPage]");
+                Tap("(button) Scan");
+                if (Last(shown).Contains("(SelectScanningDevice)"))
+                    Do("answer 2");
+                if (Last(shown).Contains("#manualDeviceEntry"))
+                    Tap("(button) Manual");
+                Do("scan 121200000021");
+                Assert.Contains("ok: Scanned: 121200000021", Last(shown));
+                Assert.Contains("Scanned: 1", Last(shown));
+                Do("back");
+                Tap("Roof | 2 modules");
+                Tap("(button) Add");
+                Tap("(button) Save");
+                Do("back");
+                WaitFor("Roof | 3 modules");
+                Tap("Roof | 3 modules");
+                Assert.Contains("Scanned: 1", WaitFor("[CocosPanelArrayPage]"));
+            }
+            finally
+            {
+                // The switch back off (picking Production logs out), and the QA controls hidden again by the production password.
+                ToggleNewArrayView();
+                Do("menu");
+                Tap("Settings");
+                Tap("Log In");
+                Do("type 2 <production>");
+                DeleteSystem("J12 Cocos");
+            }
+        }
+
         [Fact]
         public void Job13_BatteriesScannedAndOneDeleted()
         {
@@ -320,6 +385,45 @@ namespace InstallerToolkit.Tests
             WaitFor("Sync incomplete");
             Tap("(button) Done");
             DeleteSystem("J15 Refused");
+        }
+
+        [Fact]
+        public void Job21_CombinedEnvoyIsResetThenProvisionedAndTheSystemMarkedCE()
+        {
+            // 127.0.0.8's Envoy is a combined one (mode cte); it is reached by its address from a system with a scanned module.
+            NewSystem("J21 Combined", 1);
+            AddEnvoy("122012345608");
+            AddArray("Roof", 1, 1);
+            Tap("Roof");
+            OpenCell("0,0");
+            Tap("Tap to scan");
+            Do("scan 121200000081");
+            BackTo("[SystemOverview]");
+            Tap("(tap) Connect");
+            WaitFor("[SearchingForEnvoyView]");
+            Tap("(button) Connect via IP Address");
+            Do("type 1 127.0.0.8");
+            WaitFor("ALERT (CETermsAndConditions)");
+            Do("answer 2");
+            for (int i = 0; i < 40 && !Last(shown).Contains("ALERT (CEWhatIsGoingToHappen)"); i++)
+                Do(Last(shown).Contains("ALERT (EnvoyUpdate") ? "answer 0" : "");
+            Do("answer 1");
+            Assert.Contains("[CommEnvoyView]", Last(shown));
+            // The app gives the Envoy 100 s to come back from its reset before it provisions it.
+            for (int i = 0; i < 200 && !Last(shown).Contains("[EnvoyWebView]"); i++)
+            {
+                Thread.Sleep(1000);
+                Do(Last(shown).Contains("[ConfigEnvoyHelpPage]") ? "tap " + Item("Continue") : "");
+            }
+            Assert.Contains("Envoy 122012345608", Last(shown));
+            Assert.Contains("1 devices provisioned", Last(shown));
+            var envoy = Jalnevel.InstallerToolkit.Configuration.Instance.JalnevelDatabase.GetEnvoyBySerialNumber("122012345608");
+            Assert.True(Jalnevel.InstallerToolkit.Configuration.Instance.JalnevelDatabase.GetSystemById((int)envoy.SystemId).Is_a_CE_System);
+            Tap("(toolbar) Done");
+            WaitFor("ALERT (EnvoyMobileReportAvailable)");
+            Do("answer 2");
+            WaitFor("[SystemOverview]");
+            DeleteSystem("J21 Combined");
         }
 
         [Fact]
