@@ -195,6 +195,14 @@ namespace InstallerToolkit.Tests
             screen = Disconnect();
             if (screen.Contains("[AssociateSystemPage]"))
                 app.Do("tap " + Item(screen, "No Thanks"));
+
+            // 127.0.0.10's D4.0.30 is in the manifest's forced range: declining the update ends the connection.
+            app.Home();
+            screen = WaitFor(app.Do("tap 1"), "[ConnectToEnvoyView]");
+            screen = Connect("tap " + Item(screen, "(button) Connect via IP Address"), "type 1 127.0.0.10");
+            Assert.Contains("ALERT (EnvoyUpdateRequired)", screen);
+            screen = WaitFor(app.Do("answer 0"), "[ConnectToEnvoyView]");
+            Assert.DoesNotContain("ALERT", screen);
         }
 
         [Fact]
