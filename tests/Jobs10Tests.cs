@@ -328,6 +328,8 @@ namespace InstallerToolkit.Tests
             AddEnvoy("122012345614");
             Tap("(tap) Relays");
             Do("scan 122300000141");
+            // The scan page closes once the scan is shown, which can take longer than the screen's settling.
+            WaitFor("[SystemOverview]");
             Tap("(tap) Relays");
             Tap("keyboard_icon.png");
             Type("(entry Serial number", "122300000142");
