@@ -165,9 +165,13 @@ namespace InstallerToolkit.Tests
             Assert.Contains("121900000202", prov);
             var envoy = Jalnevel.InstallerToolkit.Configuration.Instance.JalnevelDatabase.GetEnvoyBySerialNumber("122012345604");
             Assert.Equal(2, Jalnevel.InstallerToolkit.Configuration.Instance.JalnevelDatabase.GetUnassignedInvertersForEnvoyId(envoy.EnvoyId, true).Count);
+            // Job 23's other way: the Envoy in no system is linked to an existing one found by search.
             screen = Disconnect();
-            if (screen.Contains("[AssociateSystemPage]"))
-                app.Do("tap " + Item(screen, "No Thanks"));
+            screen = WaitFor(app.Do("tap " + Item(screen, "Find a System")), "[SearchAllSystemsPage]");
+            screen = WaitFor(app.Do("type " + Item(screen, "Name or reference ID") + " Oak", "tap " + Item(screen, "(button) Search")), "Oak Avenue Garage");
+            screen = WaitFor(app.Do("tap " + Item(screen, "Oak Avenue Garage"), "tap " + Item(screen, "(button) Select")), "[SystemOverview]");
+            Assert.Contains("Oak Avenue Garage", screen);
+            Assert.Contains("122012345604", screen);
         }
 
         [Fact]
