@@ -107,6 +107,13 @@ namespace InstallerToolkit.Tests
             return shown;
         }
 
+        /// <summary>Home, then an item of the slide-out menu: what the screen showed.</summary>
+        public string Open(string menuItem)
+        {
+            Home();
+            return Do("tap " + Item(Do("menu"), menuItem));
+        }
+
         static bool LastAlertOpen(string shown)
         {
             int alert = shown.LastIndexOf("ALERT");

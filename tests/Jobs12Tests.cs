@@ -50,13 +50,6 @@ namespace InstallerToolkit.Tests
             return done();
         }
 
-        string Open(string menuItem)
-        {
-            app.Home();
-            string menu = app.Do("menu");
-            return app.Do("tap " + Item(menu, menuItem));
-        }
-
         [Fact]
         public void EnvoyDownloadsAreStoredDeletedAndNeedFreeSpace()
         {
@@ -68,7 +61,7 @@ namespace InstallerToolkit.Tests
             Assert.True(WaitFor(() => softwareHere() && File.Exists(Path.Combine(library, "help", "envoyhelp_en_1", "Default.htm")) &&
                 Directory.GetFiles(Path.Combine(library, "profiles")).Length > 0));
 
-            string shown = Open("Settings");
+            string shown = app.Open("Settings");
             shown = app.Do("tap " + Item(shown, "#EnvoyDownloadCell"));
             Assert.Equal(3, Regex.Matches(shown.Substring(shown.LastIndexOf("[EnvoyDownloadPage]")), "Download Complete").Count);
             string cellular = Setting("AutoDownloadCellular");
@@ -105,7 +98,7 @@ namespace InstallerToolkit.Tests
         public void VideoLibraryListsTheVideosAndApModeHelpIsAcknowledged()
         {
             Assert.True(WaitFor(() => Directory.Exists(Path.Combine(app.DataFolder, "Library", "videos", "envoy_ap_mode"))));
-            string shown = Open("Video Library");
+            string shown = app.Open("Video Library");
             Assert.Contains("Installing an Envoy", shown);
             Assert.Matches(@"\(video\) file://\S+/videos/envoy_intro/envoy_intro_\w+\.mp4", shown);
             Assert.Contains("(video) https://s3.amazonaws.com/mobile-videos.solarportal.example/assigning_microinverters/all/world/en/assigning_microinverters.mp4", shown);
@@ -115,7 +108,7 @@ namespace InstallerToolkit.Tests
             Environment.SetEnvironmentVariable("ENVOY_ADDRESSES", "");
             try
             {
-                Open("Connect to Envoy");
+                app.Open("Connect to Envoy");
                 shown = Until("[ApModeHelpPage]", 25);
             }
             finally
@@ -133,14 +126,14 @@ namespace InstallerToolkit.Tests
         [Fact]
         public void HelpShowsTheManifestsHelpAddress()
         {
-            Open("Help");
+            app.Open("Help");
             Assert.Contains("(web page) https://web.solarportal.example/toolkit-help/en", Until("(web page)"));
         }
 
         [Fact]
         public void SupportSendsACopyOfTheDatabase()
         {
-            string shown = Open("Settings");
+            string shown = app.Open("Settings");
             shown = app.Do("tap " + Item(shown, "#SupportCell"));
             shown = app.Do("tap " + Item(shown, "Email Database"));
             Assert.Contains("open mailto:toolkit_support@company.example?subject=Installer Toolkit database&body=", shown);
@@ -152,7 +145,7 @@ namespace InstallerToolkit.Tests
         [Fact]
         public void HiddenPasswordsSwitchTheEnvironmentAndDebugActs()
         {
-            string shown = Open("Settings");
+            string shown = app.Open("Settings");
             shown = app.Do("tap " + Item(shown, "Log Out"), "answer 0");
             shown = app.Do("tap " + Item(shown, "Log In"), "type 2 <qa2>");
             Assert.Equal("QA", Setting("CurrentEnvironment"));
@@ -185,7 +178,7 @@ namespace InstallerToolkit.Tests
             shown += app.Do();
             Assert.Empty(table.Except(Regex.Matches(shown, @"ALERT \(([^)]+)\)").Select(m => m.Groups[1].Value)));
 
-            shown = Open("Settings");
+            shown = app.Open("Settings");
             shown = app.Do("tap " + Item(shown, "Log In"), "type 2 <bogus>");
             Assert.Equal("Bogus", Setting("CurrentEnvironment"));
             app.Do("type 2 <production>");

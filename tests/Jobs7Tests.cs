@@ -19,16 +19,10 @@ namespace InstallerToolkit.Tests
 
         public Jobs7Tests(AppSession app) => this.app = app;
 
-        string Open(string menuItem)
-        {
-            app.Home();
-            return app.Do("tap " + Item(app.Do("menu"), menuItem));
-        }
-
         /// <summary>Systems › + › the new system's page.</summary>
         string AddSystemPage()
         {
-            string shown = Open("Systems");
+            string shown = app.Open("Systems");
             if (Last(shown).Contains("ALERT (NoSystems)"))
                 return app.Do("answer 1");
             return app.Do("tap " + Item(shown, "(toolbar)"));
@@ -119,7 +113,7 @@ namespace InstallerToolkit.Tests
         [Fact]
         public void Job31_BarcodeInputIsChosenAndStored()
         {
-            string shown = Open("Settings");
+            string shown = app.Open("Settings");
             shown = app.Do("tap " + Item(shown, "#BarcodeCell"));
             shown = app.Do("tap " + Item(shown, "(tap)"));
             Assert.Contains("ALERT (SelectScanner)", shown);
@@ -133,7 +127,7 @@ namespace InstallerToolkit.Tests
         [Fact]
         public void Job33_AboutShowsTheVersion()
         {
-            string shown = Open("Settings");
+            string shown = app.Open("Settings");
             shown = app.Do("tap " + Item(shown, "About"));
             Assert.Contains("[AboutPage]", Last(shown));
             Assert.Contains("1.0.0", Last(shown));
