@@ -450,8 +450,10 @@ namespace InstallerToolkit.Tests
             Tap("(tap image) pencil.png");
             Tap("(button) Next");
             Do("scan 121900000002");
+            // Each scan page gives way to the next once its scan is shown, which can outlast the screen's settling.
+            WaitFor("[RmaScanNewPage]");
             Do("scan 121900000026");
-            Assert.Contains("Replacement 121900000026", Last(shown));
+            WaitFor("Replacement 121900000026");
             Tap("Submit Replacement");
             WaitFor("Replaced by 121900000026");
             Assert.Contains("[RmaSendStatusPage]", Last(shown));
