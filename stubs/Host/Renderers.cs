@@ -233,7 +233,9 @@ namespace Jalnevel.InstallerToolkit.Host
             {
                 if (!done)
                     LastScanned.Insert(0, (good ? "ok: " : "bad: ") + text);
-                await Task.Delay(500);
+                // Shown for a moment, shorter than the screen's settling (500 ms), so that a page
+                // that closes after its scan has closed before the screen is printed.
+                await Task.Delay(250);
             }
 
             public void Resume() { }
