@@ -8,6 +8,8 @@ using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
+using static InstallerToolkit.Tests.AppSession;
+
 namespace InstallerToolkit.Tests
 {
     /// <summary>Jobs 28, 29, 30, 32 and 34 of JOBS.md as typed on the text screen.</summary>
@@ -17,10 +19,6 @@ namespace InstallerToolkit.Tests
         readonly AppSession app;
 
         public Jobs12Tests(AppSession app) => this.app = app;
-
-        /// <summary>The number of the item on the last screen shown whose line holds text.</summary>
-        static string Item(string shown, string text) =>
-            Regex.Match(shown.Split('\n').Last(l => l.Contains(text)), @"\[(\d+)\]").Groups[1].Value;
 
         /// <summary>The number of the first item after the label's line on the last screen shown.</summary>
         static string ItemAfter(string shown, string label)
