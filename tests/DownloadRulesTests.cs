@@ -86,6 +86,31 @@ namespace InstallerToolkit.Tests
             }
         }
 
+        [Fact]
+        public void DownloadedHelpManifestIsFoundAgainAfterARestart()
+        {
+            var help = EnvoyHelpDownload.Instance;
+            string kept = help.currentHelpManifest?.xmlFileContents;
+            Directory.CreateDirectory(Path.Combine(app.DataFolder, "Library", "help", "envoyhelp_en_1"));
+            try
+            {
+                SendResult served = EnlightenAPI.GetEnvoyHelpManifest().GetAwaiter().GetResult();
+                Assert.True(served.success);
+                help.ProcessManifestFile(served.content);
+                // A new start reads the manifest saved on the phone, without the network.
+                help.currentHelpManifest = null;
+                help.ReadInCurrentManifestFromDevice();
+                Assert.Equal(EnvoyHelpDownload.EnvoyHelpGetRequestStatus.Success,
+                    EnvoyHelpDownload.GetHelpForEnvoyRelease("5.0", out string path, out _, out _));
+                Assert.EndsWith("envoyhelp_en_1", path);
+            }
+            finally
+            {
+                if (kept != null)
+                    help.ProcessManifestFile(kept);
+            }
+        }
+
         [Theory]
         [InlineData("US", "en", "Installing an Envoy", "envoy_intro/all/world/en")]
         [InlineData("DE", "en", "Installing an Envoy in Germany", "envoy_intro/all/de/all")]

@@ -383,14 +383,10 @@ namespace Jalnevel.InstallerToolkit
                 string currentManifestFilepath = Path.Combine(helpFilesDirPath, CURRENT_MANIFEST_FILENAME);
                 if (File.Exists(currentManifestFilepath))
                 {
-                    using (StreamReader reader = new StreamReader(currentManifestFilepath))
-                    {
-                        XmlSerializer serializer = new XmlSerializer(typeof(EnvoyHelpManifest));
-                        // Restores the manifest saved by ProcessManifestFile, so help lookups work
-                        // offline before the server is contacted. If the file is missing or
-                        // unreadable, currentHelpManifest keeps its previous value.
-                        currentHelpManifest = (EnvoyHelpManifest)serializer.Deserialize(reader);
-                    }
+                    // Restores the manifest text saved by ProcessManifestFile and parses it as a
+                    // download is, so help lookups work offline before the server is contacted.
+                    // If the file is missing or can't be read, currentHelpManifest keeps its previous value.
+                    ProcessManifestFile(File.ReadAllText(currentManifestFilepath));
                     DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "EnvoyHelpDownload.ReadInCurrentManifestFromDevice done trying to read");
                 }
             }
@@ -517,19 +513,18 @@ namespace Jalnevel.InstallerToolkit
                     // Save smaller file (no need to dl anew)
                     if (currentHelpManifest != null)
                     {
-                        // Serialize and save the current manifest file
+                        // Save the current manifest file
                         string currentManifestFilepath = Path.Combine(helpFilesDirPath, CURRENT_MANIFEST_FILENAME);
                         if (File.Exists(currentManifestFilepath))
                         {
                             File.Delete(currentManifestFilepath);
                         }
 
-                        // The parsed manifest is written back so the next launch can read it
+                        // The manifest text is written as downloaded so the next launch can read it
                         // without the network.
                         using (StreamWriter writer = new StreamWriter(currentManifestFilepath, append: false))
                         {
-                            var serializer = new XmlSerializer(typeof(EnvoyHelpManifest));
-                            serializer.Serialize(writer, currentHelpManifest);
+                            writer.Write(currentHelpManifest.xmlFileContents);
                         }
                     }
 
