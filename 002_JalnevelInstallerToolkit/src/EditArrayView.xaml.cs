@@ -68,7 +68,7 @@ namespace Jalnevel.InstallerToolkit
     	 
     	// The binding replaces the text set just above with the converter's result whenever
     	// EnvoyId changes, for example after ArraySelectEnvoyPage assigns a new one.
-    	serialNumberLabel.SetBinding(Label.TextProperty, new Binding("EnvoyId", BindingMode.TwoWay, new EnvoyValueToLocalizedString(), null, null, selectedArray));
+    	serialNumberLabel.SetBinding(Label.TextProperty, new Binding("EnvoyId", BindingMode.OneWay, new EnvoyValueToLocalizedString(), null, null, selectedArray));
     	
     	Image envoyImage = new Image()
             {
@@ -192,7 +192,7 @@ namespace Jalnevel.InstallerToolkit
                 WidthRequest = 50,
                 HorizontalTextAlignment = TextAlignment.End,
                 StyleId = "tilt_0_"};
-    	tiltValueLabel.SetBinding(Label.TextProperty, new Binding("Tilt"));
+    	tiltValueLabel.SetBinding(Label.TextProperty, new Binding("Tilt_float"));
 
             Label azimuthLabel = new Label
             {

@@ -84,7 +84,7 @@ namespace Jalnevel.InstallerToolkit.Host
                 }
                 else
                 {
-                    first = page.array.Tilt;
+                    first = (int)page.array.Tilt_float;
                     second = page.array.Azimuth;
                 }
             }
@@ -121,7 +121,7 @@ namespace Jalnevel.InstallerToolkit.Host
                 }
                 else
                 {
-                    page.array.Tilt = first;
+                    page.array.Tilt_float = first;
                     page.array.Azimuth = second;
                 }
                 page.Disconnect();
@@ -130,7 +130,7 @@ namespace Jalnevel.InstallerToolkit.Host
 
         /// <summary>
         /// The array grid: the module counts, the module image (locate a node), one cell per node
-        /// (row,column; its inverter serial once scanned); a node's cell opens NodeView after the
+        /// (row,column; its inverter serial once scanned; the node just located is marked); a node's cell opens NodeView after the
         /// scanning-input and camera checks. Coming from the Scan tool with one module, that
         /// module opens after a second. Each drawing reads the database, so UpdateGridPage has
         /// nothing to redraw.
@@ -200,7 +200,8 @@ namespace Jalnevel.InstallerToolkit.Host
                         if (nodes.IndexOf(position) == -1)
                             continue;
                         string serial = db.GetInverterSerialNumberForNodeId(db.GetNodeId(arrayId, r, c));
-                        screen.AddItem(sb, 1, "(cell " + r + "," + c + ") " + (string.IsNullOrEmpty(serial) ? "-" : serial), () => Click(position));
+                        string located = grid.justLocatedNode && position == Configuration.Instance.currentIndexPosition ? " (located)" : "";
+                        screen.AddItem(sb, 1, "(cell " + r + "," + c + ") " + (string.IsNullOrEmpty(serial) ? "-" : serial) + located, () => Click(position));
                     }
             }
 

@@ -109,7 +109,7 @@ namespace Jalnevel.InstallerToolkit.Android
                 }
                 else
                 {
-                    rowsPicker.Value = page.array.Tilt;
+                    rowsPicker.Value = (int)page.array.Tilt_float;
                     columnsPicker.Value = page.array.Azimuth;
                 }
 
@@ -150,7 +150,7 @@ namespace Jalnevel.InstallerToolkit.Android
                 }
                 else
                 {
-                    page.array.Tilt = rowsPicker.Value;
+                    page.array.Tilt_float = rowsPicker.Value;
                     page.array.Azimuth = columnsPicker.Value;
                 }
                 
