@@ -22,13 +22,13 @@ namespace Jalnevel.InstallerToolkit
             NavigationPage.SetHasNavigationBar(this, true);
             Title = Localization.JalnevelLocalization.GetLocalizedString("ViewActivationCheckList");
 
-            // Done closes the modal first and then lets the sync view finish, returning to the
-            // main page; the order matches the stack being unwound.
+            // Done closes the modal first and then lets the sync view finish and close, returning
+            // to the system; the order matches the stack being unwound.
             ToolbarItems.Add(new ToolbarItem(Localization.JalnevelLocalization.GetLocalizedString("DoneButtonText"), null, async () =>
             {
                 //pop off the sync view and activation view and then main page
                 await Navigation.PopModalAsync();
-                await syncFromEnlightenModel.view.finish(false);
+                await syncFromEnlightenModel.view.finish(true);
 
                 DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "Done Button Pressed");
             }));
