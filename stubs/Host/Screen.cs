@@ -385,8 +385,10 @@ namespace Jalnevel.InstallerToolkit.Host
                     AddLine(sb, depth, "(progress " + (int)(progressBar.Progress * 100) + "%)");
                     return;
                 case WebView webView:
-                    string source = webView.Source is UrlWebViewSource url ? url.Url : webView.Source is HtmlWebViewSource html ? "html: " + Shorten(html.Html) : "";
-                    AddLine(sb, depth, "(web page) " + source);
+                    AddLine(sb, depth, "(web page) " + (webView.Source is UrlWebViewSource url ? url.Url : webView.Source is HtmlWebViewSource ? "html:" : ""));
+                    if (webView.Source is HtmlWebViewSource html)
+                        foreach (var line in Html.Text(html.Html).Split('\n'))
+                            AddLine(sb, depth + 1, line);
                     return;
                 case Image image:
                     if (tap != null)
@@ -416,8 +418,6 @@ namespace Jalnevel.InstallerToolkit.Host
             foreach (var child in ((IElementController)element).LogicalChildren)
                 Walk(child, sb, depth, inRow);
         }
-
-        static string Shorten(string text) => text == null ? "" : text.Length > 60 ? text.Substring(0, 60) + "..." : text;
 
         static List<string> PickerItems(Picker picker)
         {

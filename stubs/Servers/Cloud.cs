@@ -400,7 +400,7 @@ namespace Servers
                 var inv = mod["inverter_id"] == null ? null : FindInt(Inverters, "inverter_id", (int)mod["inverter_id"]);
                 if (inv != null)
                 {
-                    mo["serial_num"] = (string)inv["serial_num"];
+                    mo["serial_num"] = (string)inv["pv_module_serial_num"] ?? (string)inv["serial_num"];
                     mo["inverter"] = new JsonObject { ["serial_num"] = (string)inv["serial_num"], ["inverter_id"] = (int)inv["inverter_id"] };
                     if (inv["ac_module_serial_num"] != null) mo["ac_module"] = new JsonObject { ["serial_num"] = (string)inv["ac_module_serial_num"] };
                 }

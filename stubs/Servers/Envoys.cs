@@ -264,7 +264,6 @@ namespace Servers
                 ["serial"] = (string)x["sn"], ["lr_date"] = now, ["lr_watts"] = type == 1 ? 240 : 0, ["part_number"] = (string)x["part_num"],
                 ["profile_status"] = 0, ["device_record_type"] = recordType, ["relay"] = "closed", ["has_lr_data"] = true
             }).ToArray());
-            var inverters = Devices(1, "pcu");
             return new JsonObject
             {
                 // No report_date: the app puts its own (ticks) in front of what the page gives.
@@ -279,10 +278,8 @@ namespace Servers
                     } } } }
                 },
                 ["tpm_profile"] = new JsonObject { ["profile_id"] = "1", ["translated_name"] = "IEEE 1547 default", ["translated_spec_name"] = "IEEE 1547", ["is_default"] = 1 },
-                ["tpm_status_groups"] = new JsonObject { ["ok"] = inverters.DeepClone() },
-                ["tpm_status_names"] = new JsonObject { ["ok"] = "Producing" },
                 ["tpm_parameters"] = new JsonArray(),
-                ["microinverters"] = inverters, ["ac_batteries"] = Devices(11, "acb"), ["nsrs"] = Devices(12, "nsr")
+                ["microinverters"] = Devices(1, "pcu"), ["ac_batteries"] = Devices(11, "acb"), ["nsrs"] = Devices(12, "nsr")
             };
         }
 
