@@ -124,6 +124,44 @@ namespace CocosSharp
         }
 
         /// <summary>
+        /// The touch listeners registered on this node and on the nodes under it: on a scene, those
+        /// the engine hands a touch on the game view to.
+        /// </summary>
+        public List<CCEventListenerTouchAllAtOnce> TouchListeners
+        {
+            get
+            {
+                List<CCEventListenerTouchAllAtOnce> found = new List<CCEventListenerTouchAllAtOnce>();
+                foreach (CCEventListener listener in listeners)
+                {
+                    CCEventListenerTouchAllAtOnce touchListener = listener as CCEventListenerTouchAllAtOnce;
+                    if (touchListener != null)
+                    {
+                        found.Add(touchListener);
+                    }
+                }
+                foreach (CCNode child in children)
+                {
+                    found.AddRange(child.TouchListeners);
+                }
+                return found;
+            }
+        }
+
+        /// <summary>
+        /// The point, in this node's space, taken through its transform and its parents' up to the
+        /// scene: the world space a touch's location is in.
+        /// </summary>
+        public CCPoint ConvertToWorldspace(CCPoint nodePoint)
+        {
+            for (CCNode node = this; node != null; node = node.Parent)
+            {
+                nodePoint = node.ToParentSpace(nodePoint);
+            }
+            return nodePoint;
+        }
+
+        /// <summary>
         /// The content rectangle taken through this node's transform and its parents' up to the
         /// enclosing layer, as the box that holds it. The layer's space stands for the world here:
         /// it is the space the callers hit-test in (ZoomLayer's node space).

@@ -1,10 +1,14 @@
 // Stands in for the Android head's array renderers (src/Android/PickerViewRenderer.cs,
-// ArrayGridViewRenderer.cs, UnderLineLabelRenderer.cs for NodeView's hidden label): each does
-// the renderer's part for the shared page (registers itself, writes what the pickers give, hands
-// on the finger's taps) and no more.
+// ArrayGridViewRenderer.cs, UnderLineLabelRenderer.cs for NodeView's hidden label, CocosSharp.Forms'
+// CocosSharpView renderer for the new array view): each does the renderer's part for the shared
+// page (registers itself, writes what the pickers give, hands on the finger's taps) and no more.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
+using CocosSharp;
+using Jalnevel.InstallerToolkit.CocosSharp;
 using Jalnevel.InstallerToolkit.Localization;
 using Xamarin.Forms;
 
@@ -38,10 +42,13 @@ namespace Jalnevel.InstallerToolkit.Host
 
         /// <summary>
         /// NodeView's hidden "SecretLocationButton" label (UnderLineLabelRenderer): a tap focuses
-        /// the serial number entry, a long press opens manual serial entry; false for other views.
+        /// the serial number entry, a long press opens manual serial entry; the panel array's
+        /// CocosSharpView (WalkPanels); false for other views.
         /// </summary>
         public static bool Walk(Element element, StringBuilder sb, int depth, Screen screen)
         {
+            if (element is CocosSharpView && element.Parent is CocosPanelArrayView arrayView)
+                return WalkPanels(arrayView, sb, depth, screen);
             if (!(element is UnderLineText label) || label.TextKey != "SecretLocationButton")
                 return false;
             screen.AddItem(sb, depth, "(tap)" + label.Text, () =>
@@ -55,6 +62,49 @@ namespace Jalnevel.InstallerToolkit.Host
                 Configuration.Instance.currentNodeViewContext.loadSerialAssignView();
             });
             return true;
+        }
+
+        /// <summary>
+        /// The panel array's game view: a tap on a panel (its serial or "-") or on the empty area
+        /// just below the panels is a touch at that point in world space, Began then Ended, handed
+        /// to the touch listeners of the panels' scene; false before the scene has panels.
+        /// </summary>
+        static bool WalkPanels(CocosPanelArrayView arrayView, StringBuilder sb, int depth, Screen screen)
+        {
+            var panels = arrayView.nodes.OfType<PanelNode>().ToList();
+            if (panels.Count == 0)
+                return false;
+            foreach (var panel in panels)
+                screen.AddItem(sb, depth, "(panel) " + (panel.currentSerialNumber() ?? "-") + (panel.selected ? " selected" : ""),
+                    () => Touch(panel, panel.ConvertToWorldspace(CCPoint.Zero)));
+            screen.AddItem(sb, depth, "(empty area)", () => Touch(panels[0], new CCPoint(panels[0].ConvertToWorldspace(CCPoint.Zero).X, Bottom(panels) - 1)));
+            return true;
+        }
+
+        /// <summary>The lowest corner of the panels' pictures, in world space.</summary>
+        static float Bottom(List<PanelNode> panels)
+        {
+            float bottom = float.MaxValue;
+            foreach (var panel in panels)
+            {
+                var size = panel.sprite.ContentSize;
+                foreach (var corner in new[] { CCPoint.Zero, new CCPoint(size.Width, 0), new CCPoint(0, size.Height), new CCPoint(size.Width, size.Height) })
+                    bottom = Math.Min(bottom, panel.sprite.ConvertToWorldspace(corner).Y);
+            }
+            return bottom;
+        }
+
+        /// <summary>A finger's tap at a point in world space, to the touch listeners of the node's scene.</summary>
+        static void Touch(CCNode node, CCPoint location)
+        {
+            while (node.Parent != null)
+                node = node.Parent;
+            var touches = new List<CCTouch> { new CCTouch(0, location) };
+            var listeners = node.TouchListeners;
+            foreach (var listener in listeners)
+                listener.OnTouchesBegan?.Invoke(touches, new CCEvent());
+            foreach (var listener in listeners)
+                listener.OnTouchesEnded?.Invoke(touches, new CCEvent());
         }
 
         /// <summary>
