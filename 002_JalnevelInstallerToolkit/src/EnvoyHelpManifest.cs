@@ -12,7 +12,8 @@ namespace Jalnevel.InstallerToolkit
 
         /// <summary>
         /// Accepts a "helpSets" element on read and only makes sure the list exists. The getter's
-        /// placeholder text is what gets written out.
+        /// placeholder text is what a serializer writes out, so the manifest is saved as downloaded
+        /// (EnvoyHelpDownload.ProcessManifestFile).
         /// </summary>
         [XmlElement("helpSets")]
         public string helpSetsListContainer
@@ -128,7 +129,7 @@ namespace Jalnevel.InstallerToolkit
 
         /// <summary>
         /// Reading a bundleFile element fills filename and version, which are not serialized
-        /// themselves. Because the getter returns null, a saved manifest never contains them.
+        /// themselves. Because the getter returns null, a serialized manifest never contains them.
         /// </summary>
         [XmlElement("bundleFile")]
         public BundleFile fileContainer
