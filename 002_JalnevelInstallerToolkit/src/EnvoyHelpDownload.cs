@@ -510,7 +510,7 @@ namespace Jalnevel.InstallerToolkit
                         currentHelpManifest.helpSets.Add(newEnvoyHelpSet);
                     }
 
-                    // Save smaller file (no need to dl anew)
+                    // Save the manifest (no need to dl anew)
                     if (currentHelpManifest != null)
                     {
                         // Save the current manifest file

@@ -180,10 +180,10 @@ namespace Jalnevel.InstallerToolkit.Host
 
         /// <summary>
         /// The array grid: the module counts, the module image (locate a node), one cell per node
-        /// (row,column; its inverter serial once scanned; the node just located is marked); a node's cell opens NodeView after the
-        /// scanning-input and camera checks. Coming from the Scan tool with one module, that
-        /// module opens after a second. Each drawing reads the database, so UpdateGridPage has
-        /// nothing to redraw.
+        /// (row,column; its inverter serial once scanned; the node just located is marked); a
+        /// node's cell opens NodeView after the scanning-input and camera checks. Coming from the
+        /// Scan tool with one module, that module opens after a second. Each drawing reads the
+        /// database, so UpdateGridPage has nothing to redraw.
         /// </summary>
         class GridRenderer : IUpdateGridView
         {
