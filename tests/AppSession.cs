@@ -102,7 +102,11 @@ namespace InstallerToolkit.Tests
                 else if (Do("menu").Contains("no menu on this page"))
                     shown = Do("back");
                 else
-                    return Do("tap 1");
+                {
+                    // The app's own update notice (job 35) may open over Home; it is answered (Later) first.
+                    shown = Do("tap 1");
+                    return LastAlertOpen(shown) && shown.Contains("ALERT (DownloadITK3AppBanner)") ? shown + Do("answer 1") : shown;
+                }
             }
             return shown;
         }

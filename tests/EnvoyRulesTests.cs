@@ -1,10 +1,19 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Jalnevel.InstallerToolkit;
 using Jalnevel.InstallerToolkit.Models;
 using Newtonsoft.Json;
+using PdfSharpCore.Pdf;
+using PdfSharpCore.Pdf.Advanced;
+using PdfSharpCore.Pdf.IO;
+using Xfinium.Pdf;
 using Xunit;
 
 namespace InstallerToolkit.Tests
@@ -14,7 +23,8 @@ namespace InstallerToolkit.Tests
     /// and release gates (the running app's manifest from the cloud stand-in: supportedEnvoys
     /// 800-00550/551/556, oldest release 3.0.0), the disabled-release and forced-update rules of a
     /// given manifest (AppVersionChecker's unit-testing mode), and ProvEnvoyDirectViewModel's diff
-    /// between the phone and the Envoy stand-in's /prov at 127.0.0.2 (what is added, what deleted).
+    /// between the phone and the Envoy stand-in's /prov at 127.0.0.2 (what is added, what deleted),
+    /// and EnvoyReportView's reading of a report in a release's form.
     /// </summary>
     [Collection("App")]
     public class EnvoyRulesTests
@@ -152,6 +162,64 @@ namespace InstallerToolkit.Tests
         {
             Assert.Equal(new[] { "121599990002", "121599990003" }, Provision("answer 0"));
             Assert.Equal(new[] { "121599990001", "121599990002", "121599990003" }, Provision("answer 1"));
+        }
+
+        /// <summary>The text a PDF draws, one line per string shown, read back through each font's ToUnicode map
+        /// (PdfSharpCore writes one glyph per range and wraps long strings).</summary>
+        static string PdfText(PdfFixedDocument doc)
+        {
+            var saved = new MemoryStream();
+            doc.Save(saved);
+            var text = new StringBuilder();
+            foreach (PdfSharpCore.Pdf.PdfPage page in PdfReader.Open(saved, PdfDocumentOpenMode.ReadOnly).Pages)
+            {
+                var fonts = page.Resources.Elements.GetDictionary("/Font");
+                var maps = fonts.Elements.Keys.ToDictionary(name => name, name =>
+                {
+                    var cmap = Encoding.ASCII.GetString(fonts.Elements.GetDictionary(name).Elements.GetDictionary("/ToUnicode").Stream.UnfilteredValue);
+                    return Regex.Matches(cmap, @"<([0-9A-Fa-f]{4})>\s*<[0-9A-Fa-f]{4}>\s*<([0-9A-Fa-f]{4})>").ToDictionary(m => m.Groups[1].Value.ToUpperInvariant(), m => (char)Convert.ToInt32(m.Groups[2].Value, 16));
+                });
+                Dictionary<string, char> map = null;
+                foreach (var content in page.Contents.Elements.Select(e => ((PdfReference)e).Value).OfType<PdfDictionary>())
+                    foreach (Match m in Regex.Matches(Encoding.ASCII.GetString(content.Stream.UnfilteredValue), @"(/\w+) [\d.]+ Tf|<([0-9A-Fa-f\s]*)>\s*Tj"))
+                    {
+                        var hex = Regex.Replace(m.Groups[2].Value, @"\s", "").ToUpperInvariant();
+                        if (m.Groups[1].Success)
+                            map = maps[m.Groups[1].Value];
+                        else
+                            text.AppendLine(string.Concat(Enumerable.Range(0, hex.Length / 4).Select(k => map[hex.Substring(k * 4, 4)])));
+                    }
+            }
+            return text.ToString();
+        }
+
+        [Fact]
+        public void ReportBefore4_4CountsEachMicroinverterOnceInHtmlAndPdf()
+        {
+            var envoy = new JalnevelEnvoy("127.0.0.4") { Serial_Number = "122012345603", Part_Number = "800-00556-r03", Software_Version = "D3.18.10" };
+            var micros = Inverters("121599990041", "121599990042").ToList();
+            var client = new HttpClient(new HttpClientHandler { Proxy = new WebProxy(Environment.GetEnvironmentVariable("SERVERS_PROXY")), UseProxy = true });
+            // Only these two: what another test left on this Envoy goes first.
+            client.DeleteAsync("http://127.0.0.4/prov").Result.EnsureSuccessStatusCode();
+            Assert.True(envoy.setProvisioning(micros).Result);
+            try
+            {
+                envoy.Envoy_Report_Data = client.GetStringAsync("http://127.0.0.4/installer/toolkit/report.json").Result;
+                Assert.Contains("tpm_status_groups", envoy.Envoy_Report_Data);
+                EnvoyReportView view = null;
+                app.Host.Main.Invoke(() => view = new EnvoyReportView(envoy));
+                string pdf = PdfText(view.doc);
+                foreach (var shown in new[] { view.htmlData, pdf })
+                {
+                    Assert.Contains("2 microinverters", shown);
+                    Assert.Contains("IEEE 1547 default", shown);
+                    Assert.Single(Regex.Matches(shown, "121599990041"));
+                }
+            }
+            finally
+            {
+                envoy.provDelete(micros).Wait();
+            }
         }
     }
 }

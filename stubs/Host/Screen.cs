@@ -581,15 +581,18 @@ namespace Jalnevel.InstallerToolkit.Host
             int n = 0;
             bool hasNumber = parts.Length > 1 && int.TryParse(parts[1], out n);
             Item item = hasNumber && n >= 1 && n <= items.Count ? items[n - 1] : null;
+            Alert alert;
+            lock (alerts)
+                alert = alerts.LastOrDefault();
+            // A phone's alert is modal: the page behind it takes nothing until it is answered.
+            if (alert != null && command != "answer" && command != "quit")
+                return "an alert is open: answer with one of: " + string.Join(", ", alert.Buttons.Select(b => b.Key));
             switch (command)
             {
                 case "quit":
                     Quit = true;
                     return null;
                 case "answer":
-                    Alert alert;
-                    lock (alerts)
-                        alert = alerts.LastOrDefault();
                     if (alert == null)
                         return "no alert is open";
                     if (!hasNumber || !alert.Buttons.Any(b => b.Key == n))

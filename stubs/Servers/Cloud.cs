@@ -2,7 +2,8 @@
 // the OAuth1 xAuth sign-in; signatures are not checked), the /api/v2 and /api/v3 calls of the app
 // (systems, users, Envoys, inverters, arrays, battery arrays, NSRs, commissioning, replacements,
 // Envoy software location, grid profile package), the service manager's RMAs and a small web
-// page for the web host. Answers are computed from the request and the Store.
+// page for the web host and for a system's activation checklist (no token). Answers are computed
+// from the request and the Store.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -75,7 +76,7 @@ namespace Servers
         Response Route(Request r)
         {
             var p = r.Path.TrimEnd('/');
-            if (r.Host.StartsWith("web.") || r.Host.StartsWith("qa2.")) return WebPage(r);
+            if (r.Host.StartsWith("web.") || r.Host.StartsWith("qa2.") || Regex.IsMatch(p, @"^/activations/\d+/checklist$")) return WebPage(r);
             if (p == "" && (r.Method == "GET" || r.Method == "HEAD")) return Response.Text(200, "ok");
             if (p == "/oauth/token" && r.Method == "POST") return OAuth2Token(r);
             if (p == "/oauth/access_token") return OAuth1SignIn(r);
@@ -638,11 +639,11 @@ namespace Servers
             return resp;
         }
 
-        // ---------------------------------------------------------------- web pages (web.* host)
+        // ---------------------------------------------------------------- web pages (web.* host, activation checklists)
 
         Response WebPage(Request r)
         {
-            var m = Regex.Match(r.Path, @"/(builder|systems)/(\d+)");
+            var m = Regex.Match(r.Path, @"/(builder|systems|activations)/(\d+)");
             JsonObject s;
             lock (store) s = m.Success ? FindInt(Systems, "system_id", int.Parse(m.Groups[2].Value)) : null;
             var title = s != null ? System.Net.WebUtility.HtmlEncode((string)s["system_name"]) : "Installer web";

@@ -21,7 +21,8 @@
 //       getAjaxTimeouts, getErrorCounts) with the report inlined, links to the profile preview
 //       (.../showprofile) and to contextual help (.../help/connect); sets the sessionId cookie
 //   GET /installer/toolkit/state.json           {"ready":true,"gotAllResponses":true,"sessionId"}
-//   GET /installer/toolkit/report.json          the report (EnvoyReport shape) built from the provisioned devices
+//   GET /installer/toolkit/report.json          the report (EnvoyReport shape, in the form of the Envoy's
+//       release) built from the provisioned devices
 //   GET /installer/toolkit/errors.json          {"ajaxErrors":[],"ajaxTimeouts":[],"errorCounts":{"errors":0,"timeouts":0}}
 using System.Security.Cryptography;
 using System.Text;
@@ -256,31 +257,70 @@ namespace Servers
             return new JsonObject { ["status_code"] = code, ["reason_code"] = 0, ["message_key"] = "upgrade." + (state ?? "idle"), ["timestamp"] = Store.Now, ["serial_num"] = (string)d["serial"] };
         }
 
+        /// <summary>
+        /// The report in the form of the Envoy's release, each device once. Every release names the
+        /// selected profile (tpm_profile, which a combined Envoy's reset restores). Before 4.4 the
+        /// microinverters come grouped by profile status (before 3.11 as bare serials) with the
+        /// status names, the profile's parameters and meter_info; from 4.4 agf_reports holds the
+        /// parameters. The device lists come from 4.1 (microinverters) and 4.3 (AC batteries,
+        /// relays), the meters from 3.15; the production meter is the Envoy's integrated one (imeter).
+        /// </summary>
         JsonObject Report(JsonObject d)
         {
             var now = Store.Now * 1000.0;
-            JsonArray Devices(int type, string recordType) => new JsonArray(Prov(d).Where(x => (int)x["dev_type"] == type).Select(x => (JsonNode)new JsonObject
+            var v = SoftwareVersion(d);
+            bool meter = (bool?)d["imeter"] == true;
+            // No device is set to the profile yet (2 would be set, 3 factory, 6 alt_vf).
+            const int status = 0;
+            JsonNode Device(JsonNode x, string recordType) => new JsonObject
             {
-                ["serial"] = (string)x["sn"], ["lr_date"] = now, ["lr_watts"] = type == 1 ? 240 : 0, ["part_number"] = (string)x["part_num"],
-                ["profile_status"] = 0, ["device_record_type"] = recordType, ["relay"] = "closed", ["has_lr_data"] = true
-            }).ToArray());
-            return new JsonObject
+                ["serial"] = (string)x["sn"], ["lr_date"] = now, ["lr_watts"] = recordType == "pcu" ? 240 : 0, ["part_number"] = (string)x["part_num"],
+                ["profile_status"] = status, ["device_record_type"] = recordType, ["relay"] = "closed", ["has_lr_data"] = true
+            };
+            JsonArray Devices(int type, string recordType) => new JsonArray(Prov(d).Where(x => (int)x["dev_type"] == type).Select(x => Device(x, recordType)).ToArray());
+            var report = new JsonObject
             {
                 // No report_date: the app puts its own (ticks) in front of what the page gives.
                 ["serial"] = (string)d["serial"], ["sw_version"] = (string)d["software"], ["envoy_type"] = (string)d["part_number"],
                 ["connection_type"] = "ethernet", ["last_report_date"] = now,
-                ["agf_reports"] = new JsonObject
+                ["tpm_profile"] = new JsonObject { ["profile_id"] = "1", ["translated_name"] = "IEEE 1547 default", ["translated_spec_name"] = "IEEE 1547", ["is_default"] = 1 },
+                ["tpm_parameters"] = new JsonArray()
+            };
+            if (v < new Version(4, 4))
+            {
+                var micros = v < new Version(3, 11)
+                    ? new JsonArray(Prov(d).Where(x => (int)x["dev_type"] == 1).Select(x => (JsonNode)(string)x["sn"]).ToArray())
+                    : Devices(1, "pcu");
+                report["tpm_status_groups"] = micros.Count == 0 ? new JsonObject() : new JsonObject { [status.ToString()] = micros };
+                report["tpm_status_names"] = new JsonObject { [status.ToString()] = "not set" };
+                report["tpm_parameters"] = new JsonArray(new JsonObject { ["translated_name"] = "Over voltage 1", ["translated_value"] = "264.0 V" });
+                report["meter_info"] = new JsonObject { ["has_meter"] = meter, ["meter_enabled"] = meter, ["metering_status"] = "normal", ["lifetime_energy"] = "0 Wh" };
+            }
+            else
+            {
+                report["agf_reports"] = new JsonObject
                 {
                     ["profile_id"] = "1", ["profile_name"] = "IEEE 1547 default",
                     ["profile_data"] = new JsonObject { ["groups"] = new JsonObject { ["vrt"] = new JsonObject { ["label"] = "Voltage ride-through", ["parameters"] = new JsonObject
                     {
                         ["ov1"] = new JsonObject { ["parameter_type"] = "agf", ["label"] = "Over voltage 1", ["display_value"] = "264.0", ["units"] = "V" }
                     } } } }
-                },
-                ["tpm_profile"] = new JsonObject { ["profile_id"] = "1", ["translated_name"] = "IEEE 1547 default", ["translated_spec_name"] = "IEEE 1547", ["is_default"] = 1 },
-                ["tpm_parameters"] = new JsonArray(),
-                ["microinverters"] = Devices(1, "pcu"), ["ac_batteries"] = Devices(11, "acb"), ["nsrs"] = Devices(12, "nsr")
-            };
+                };
+            }
+            if (v >= new Version(4, 1))
+                report["microinverters"] = Devices(1, "pcu");
+            if (v >= new Version(4, 3))
+            {
+                report["ac_batteries"] = Devices(11, "acb");
+                report["nsrs"] = Devices(12, "nsr");
+            }
+            if (v >= new Version(3, 15))
+                report["meters"] = !meter ? new JsonObject() : new JsonObject { ["production"] = new JsonObject
+                {
+                    ["eid"] = (string)d["serial"] + "01", ["state"] = "enabled", ["metering_status"] = "normal", ["phase_mode"] = "single",
+                    ["phase_count"] = "1", ["status_flags"] = new JsonArray(), ["lifetime_energy"] = "0 Wh"
+                } };
+            return report;
         }
 
         Response HomePage(JsonObject d)
