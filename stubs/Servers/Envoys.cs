@@ -283,8 +283,7 @@ namespace Servers
                 // No report_date: the app puts its own (ticks) in front of what the page gives.
                 ["serial"] = (string)d["serial"], ["sw_version"] = (string)d["software"], ["envoy_type"] = (string)d["part_number"],
                 ["connection_type"] = "ethernet", ["last_report_date"] = now,
-                ["tpm_profile"] = new JsonObject { ["profile_id"] = "1", ["translated_name"] = "IEEE 1547 default", ["translated_spec_name"] = "IEEE 1547", ["is_default"] = 1 },
-                ["tpm_parameters"] = new JsonArray()
+                ["tpm_profile"] = new JsonObject { ["profile_id"] = "1", ["translated_name"] = "IEEE 1547 default", ["translated_spec_name"] = "IEEE 1547", ["is_default"] = 1 }
             };
             if (v < new Version(4, 4))
             {
@@ -298,6 +297,7 @@ namespace Servers
             }
             else
             {
+                report["tpm_parameters"] = new JsonArray();
                 report["agf_reports"] = new JsonObject
                 {
                     ["profile_id"] = "1", ["profile_name"] = "IEEE 1547 default",
