@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -136,6 +137,10 @@ namespace InstallerToolkit.Tests
             }
             throw new Xunit.Sdk.XunitException("not on screen: " + text + "\n" + screen);
         }
+
+        /// <summary>An HTTP client that reaches the stand-ins as the phone's network does, through the servers' proxy.</summary>
+        public static HttpClient Network() =>
+            new HttpClient(new HttpClientHandler { Proxy = new WebProxy(Environment.GetEnvironmentVariable("SERVERS_PROXY")), UseProxy = true });
 
         /// <summary>The last page the screen printed.</summary>
         public static string Last(string screen) => screen.Substring(screen.LastIndexOf("==== "));

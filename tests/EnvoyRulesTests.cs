@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -198,7 +196,7 @@ namespace InstallerToolkit.Tests
         {
             var envoy = new JalnevelEnvoy("127.0.0.4") { Serial_Number = "122012345603", Part_Number = "800-00556-r03", Software_Version = "D3.18.10" };
             var micros = Inverters("121599990041", "121599990042").ToList();
-            var client = new HttpClient(new HttpClientHandler { Proxy = new WebProxy(Environment.GetEnvironmentVariable("SERVERS_PROXY")), UseProxy = true });
+            using var client = AppSession.Network();
             // Only these two: what another test left on this Envoy goes first.
             client.DeleteAsync("http://127.0.0.4/prov").Result.EnsureSuccessStatusCode();
             Assert.True(envoy.setProvisioning(micros).Result);

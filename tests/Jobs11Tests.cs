@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -114,7 +113,7 @@ namespace InstallerToolkit.Tests
         /// <summary>What the Envoy stand-in at address holds in /prov (or changes it), as the phone's network sees it.</summary>
         static string Prov(string address, HttpMethod method = null, string body = null)
         {
-            using (var client = new HttpClient(new HttpClientHandler { Proxy = new WebProxy(Environment.GetEnvironmentVariable("SERVERS_PROXY")), UseProxy = true }))
+            using (var client = AppSession.Network())
             {
                 var request = new HttpRequestMessage(method ?? HttpMethod.Get, "http://" + address + "/prov");
                 if (body != null)
@@ -194,7 +193,7 @@ namespace InstallerToolkit.Tests
             updateNow = false;
             Assert.True(updated, screen);
             Assert.Contains("[EnvoyWebView]", screen);
-            using (var client = new HttpClient(new HttpClientHandler { Proxy = new WebProxy(Environment.GetEnvironmentVariable("SERVERS_PROXY")), UseProxy = true }))
+            using (var client = AppSession.Network())
                 Assert.Contains("<software>D5.0.62</software>", client.GetStringAsync("http://127.0.0.3/info").Result);
             screen = Disconnect();
             if (screen.Contains("[AssociateSystemPage]"))
