@@ -88,7 +88,7 @@ namespace ObtaVel.iOS
 
 		// @property (nonatomic, getter = _cancelDelegate, setter = setCancelDelegate:, weak) id<SBSCancelDelegate> cancelDelegate;
 		[NullAllowed, Export("cancelDelegate", ArgumentSemantic.Weak)]
-		NSObject WeakCancelDelegate { get; set; }
+		NSObject WeakCancelDelegate { [Bind("_cancelDelegate")] get; set; }
 
 		// Setter-only typed view of WeakCancelDelegate: assigning here replaces whatever object
 		// was stored there. Because the native property is weak, the assigned CancelDelegate
