@@ -13,11 +13,11 @@ namespace TorsaNex
 	interface SIBarcodePicker
 	{
 		// @property (nonatomic, strong) SIOverlayController * overlayController;
-		[Export ("setOverlayController:", ArgumentSemantic.Strong)]
+		[Export ("overlayController", ArgumentSemantic.Strong)]
 		SIOverlayController OverlayController { set; }
 
 		// -(void)setSize:(CGSize)size;
-		[Export ("setSize:", ArgumentSemantic.Assign)]
+		[Export ("size", ArgumentSemantic.Assign)]
 		SizeF Size { set; }
 
 		// +(void)prepareWithAppKey:(NSString *)appKey;
@@ -151,7 +151,7 @@ namespace TorsaNex
 		void SetScanningHotSpotHeight (float height);
 
 		// @property AVCaptureVideoOrientation cameraPreviewOrientation;
-		[Export ("setCameraPreviewOrientation:", ArgumentSemantic.Assign)]
+		[Export ("cameraPreviewOrientation", ArgumentSemantic.Assign)]
 		AVCaptureVideoOrientation CameraPreviewOrientation { set; }
 
 		// -(void)force2dRecognition:(BOOL)force;
@@ -184,11 +184,11 @@ namespace TorsaNex
 		NSObject WeakDelegate { get; set; }
 
 		// @property (nonatomic, strong) UIToolbar * toolBar;
-		[Export ("setToolBar:", ArgumentSemantic.Strong)]
+		[Export ("toolBar", ArgumentSemantic.Strong)]
 		UIToolbar ToolBar { set; }
 
 		// @property (nonatomic, strong) UISearchBar * manualSearchBar;
-		[Export ("setManualSearchBar:", ArgumentSemantic.Strong)]
+		[Export ("manualSearchBar", ArgumentSemantic.Strong)]
 		UISearchBar ManualSearchBar { set; }
 
 		// -(void)showToolBar:(BOOL)show;
