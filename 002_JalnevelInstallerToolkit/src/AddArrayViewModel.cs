@@ -242,8 +242,8 @@ namespace Jalnevel.InstallerToolkit
                             jalnevelArray.EnvoyId = selEnvoy.EnvoyId;
                             jalnevelArray.SystemId = systemOverview.systemInfo.System.SystemId;
                             // New arrays are placed at Enlighten origin {X=0,Y=0}, with the
-                            // rectangle centred on it. Edits copy the stored position back below,
-                            // but keep the rectangle computed here.
+                            // rectangle centred on it. Edits copy the stored position back below
+                            // and centre the rectangle on that position instead.
                             jalnevelArray.Enlighten_Position = new System.Drawing.Point(0, 0).ToString();
                             jalnevelArray.Enlighten_Rect = enlightenRect(jalnevelArray.Enlighten_Position).ToString();
                             jalnevelArray.Updated_Locally = true;
@@ -295,6 +295,7 @@ namespace Jalnevel.InstallerToolkit
                                 {
                                     jalnevelArray.ArrayId = addArrayInfo.ArrayId;
                                     jalnevelArray.Enlighten_Position = addArrayInfo.Enlighten_Position;
+                                    jalnevelArray.Enlighten_Rect = enlightenRect(jalnevelArray.Enlighten_Position).ToString();
                                     jalnevelArray.Enl_Center_X = addArrayInfo.Enl_Center_X;
                                     jalnevelArray.Enl_Center_Y = addArrayInfo.Enl_Center_Y;
                                     jalnevelArray.Enl_X_Min = addArrayInfo.Enl_X_Min;
