@@ -217,6 +217,7 @@ namespace Jalnevel.InstallerToolkit.Android
                     alertDialog.Dismiss();
                 };
 
+                alertDialog.SetCancelable(false);
                 alertDialog.Show();
             });
 
@@ -252,6 +253,7 @@ namespace Jalnevel.InstallerToolkit.Android
             btnTwo.Click += SecondButtonClick;
             btnCancel.Click += FourthButtonClick;
 
+            alertDialog.SetCancelable(false);
             alertDialog.Show();
         }
 
@@ -285,6 +287,7 @@ namespace Jalnevel.InstallerToolkit.Android
             btnThree.Click += ThirdButtonClick;
             btnCancel.Click += FourthButtonClick;
 
+            alertDialog.SetCancelable(false);
             alertDialog.Show();
         }
 
