@@ -4,23 +4,30 @@ namespace Jalnevel.InstallerToolkit.Android
 {
     /// <summary>
     /// Each call creates a new MediaPlayer from the application context and starts it. The player
-    /// is not released here.
+    /// is released once playback completes.
     /// </summary>
     public class AudioService_Android : IAudioService
     {
         public void playSuccessAudio()
         {
-            MediaPlayer.Create(global::Android.App.Application.Context, Resource.Raw.fineAudio).Start();
+            play(Resource.Raw.fineAudio);
         }
 
         public void playFailureAudio()
         {
-            MediaPlayer.Create(global::Android.App.Application.Context, Resource.Raw.tryAgainAudio).Start();
+            play(Resource.Raw.tryAgainAudio);
         }
 
         public void playAutoOffAudio()
         {
-            MediaPlayer.Create(global::Android.App.Application.Context, Resource.Raw.autoOffAudio).Start();
+            play(Resource.Raw.autoOffAudio);
+        }
+
+        private void play(int resId)
+        {
+            var player = MediaPlayer.Create(global::Android.App.Application.Context, resId);
+            player.Completion += (sender, e) => player.Release();
+            player.Start();
         }
     }
 }
