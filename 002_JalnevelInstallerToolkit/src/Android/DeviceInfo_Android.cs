@@ -85,10 +85,10 @@ namespace Jalnevel.InstallerToolkit.Android
         }
 
         public bool HaveLocationAuthorization() {
-            // Any SDK level below OreoMr1 counts as authorized without asking the system. From
+            // Any SDK level below M counts as authorized without asking the system. From
             // that level on, only the coarse location grant is checked.
-            if ((int)BuildVersionCodes.OreoMr1 > (int)global::Android.OS.Build.VERSION.SdkInt) {
-                // Only pre-Oreo-MR1 Androids need and use this permission
+            if ((int)BuildVersionCodes.M > (int)global::Android.OS.Build.VERSION.SdkInt) {
+                // Only pre-Marshmallow Androids need and use this permission
                 return true;
             }
             else if (Xamarin.Forms.Forms.Context.CheckSelfPermission((global::Android.Manifest.Permission.AccessCoarseLocation)) 
