@@ -31,14 +31,14 @@ namespace Jalnevel.InstallerToolkit.Android
 
             /// <summary>
             /// Errors are acted on only while pageShowing is true, which OnDetachedFromWindow
-            /// clears. A host lookup failure tells the page and blanks the web view.
+            /// clears. A main-frame host lookup failure tells the page and blanks the web view.
             /// </summary>
             public override void OnReceivedError(global::Android.Webkit.WebView view, IWebResourceRequest request, WebResourceError error)
             {
                 DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "OnReceivedError " + error.ErrorCode.ToString());
                 if (enlightenWebViewRenderer.pageShowing)
                 {
-                    if (error.ErrorCode == ClientError.HostLookup)
+                    if (error.ErrorCode == ClientError.HostLookup && request.IsForMainFrame)
                     {
                         enlightenWebViewRenderer.enlightenWebViewPage.HandleErrorPageAppeared();
                         enlightenWebViewRenderer.nativeWebView.LoadUrl("about:blank");
