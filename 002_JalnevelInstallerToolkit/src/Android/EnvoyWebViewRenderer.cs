@@ -208,6 +208,7 @@ namespace Jalnevel.InstallerToolkit.Android
             // The ready wait is skipped while pageFinishedLoading is true, so clearing it here
             // lets the ready wait start again.
             envoyWebViewPage.pageFinishedLoading = false;
+            waitingExtraTime = false;
             DependencyService.Get<ISleepService>().disableSleep();
             envoyWebViewPage.reportCanBeGenerated = false;
 
@@ -459,9 +460,9 @@ namespace Jalnevel.InstallerToolkit.Android
                 // Errors after the page stops showing are ignored.
                 if (envoyWebViewRenderer.pageShowing)
                 {
-                    // Only host lookup failures switch to the error page and blank the web view;
-                    // other errors are only logged.
-                    if (error.ErrorCode == ClientError.HostLookup)
+                    // Only main-frame host lookup failures switch to the error page and blank the
+                    // web view; other errors are only logged.
+                    if (error.ErrorCode == ClientError.HostLookup && request.IsForMainFrame)
                     {
                         envoyWebViewRenderer.envoyWebViewPage.HandleErrorPageAppeared();
                         envoyWebViewRenderer.nativeWebView.LoadUrl("about:blank");
