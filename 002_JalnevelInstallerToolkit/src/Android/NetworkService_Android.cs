@@ -144,6 +144,7 @@ namespace Jalnevel.InstallerToolkit.Android
                 }
 
                 MyZeroconfHandler zChandle = new MyZeroconfHandler(action);
+                Task resolveTask = null;
 
                 try
                 {
@@ -151,11 +152,15 @@ namespace Jalnevel.InstallerToolkit.Android
 
                     // The search may run for up to DEFAULT_BONJOUR_TIMEOUT seconds (600 s); the
                     // cancel token set above is what ends it sooner.
-                    Zeroconf.ZeroconfResolver.ResolveAsync(SEARCH_SERVICE_TYPE, TimeSpan.FromSeconds(DEFAULT_BONJOUR_TIMEOUT), 10, 1000, zChandle.zcProcessResolvedEntry, mDnsCancelToken.Token);
+                    resolveTask = Zeroconf.ZeroconfResolver.ResolveAsync(SEARCH_SERVICE_TYPE, TimeSpan.FromSeconds(DEFAULT_BONJOUR_TIMEOUT), 10, 1000, zChandle.zcProcessResolvedEntry, mDnsCancelToken.Token);
+                    resolveTask.ContinueWith(t => multicastLock.Release());
                 }
                 finally
                 {
-                    multicastLock.Release();
+                    if (resolveTask == null)
+                    {
+                        multicastLock.Release();
+                    }
                 }
 
                 // Retries run until this run's token is cancelled, re-asking every IP that
@@ -545,7 +550,8 @@ namespace Jalnevel.InstallerToolkit.Android
                 int netId = wifiManager.AddNetwork(config);
 
                 // Repeats disconnect, enable and reconnect every 10 s until the desired SSID is
-                // current; there is no retry limit or cancellation here.
+                // current, for at most four attempts.
+                int connectRetries = 0;
                 do
                 {
                     wifiManager.Disconnect();
@@ -564,7 +570,7 @@ namespace Jalnevel.InstallerToolkit.Android
                         DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "After reconnect invoked, SSID is null");
                     }
                 }
-                while (currentSsid == null || !currentSsid.Equals(desiredSsid));
+                while (++connectRetries < 4 && (currentSsid == null || !currentSsid.Equals(desiredSsid)));
             });
 
             desiredSsidActivation.Start();
