@@ -40,7 +40,7 @@ namespace Jalnevel.InstallerToolkit.Android
         /// </summary>
         private bool initScanning()
         {
-            picker.StartScanning();
+            picker?.StartScanning();
             return false;
         }
 
