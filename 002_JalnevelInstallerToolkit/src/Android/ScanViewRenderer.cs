@@ -101,14 +101,17 @@ namespace Jalnevel.InstallerToolkit.Android
             scanSettings.GetSymbologySettings(Barcode.SymbologyCode128).SetActiveSymbolCounts(symbolCounts);
             scanSettings.RestrictedAreaScanningEnabled = false;
             scanSettings.SetScanningHotSpot(0.5f, scanView.scanHeight);
+            if (!scanView.autoAccept)
+            {
+                scanSettings.ScanningHotSpotHeight = 0.1F;
+                scanSettings.HighDensityModeEnabled = true;
+            }
             picker = new JalnevelBarcodePicker(Context, scanSettings);
             
             // Manual mode (autoAccept false) gets a narrow hot spot, a custom viewfinder, and the
             // hold button and label added below.
             if (!scanView.autoAccept)
             {
-                scanSettings.ScanningHotSpotHeight = 0.1F;
-                scanSettings.HighDensityModeEnabled = true;
                 picker.OverlayView.SetViewfinderDimension
                    (scanView.viewFinderWidthFraction,
                     scanView.viewFinderHeightFraction,
