@@ -31,6 +31,8 @@ namespace Jalnevel.InstallerToolkit.Android
         {
             base.OnElementChanged(e);
             UnderLineText view = Element as UnderLineText;
+            if (view == null)
+                return;
             global::Android.Widget.TextView textView = Control as global::Android.Widget.TextView;
 
             if (view.TextKey.Equals("WhiteUnderline"))
