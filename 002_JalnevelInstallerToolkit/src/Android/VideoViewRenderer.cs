@@ -23,6 +23,11 @@ namespace Jalnevel.InstallerToolkit.Android
         {
             base.OnElementChanged(e);
 
+            if (Element == null)
+            {
+                return;
+            }
+
             var view = Element;            
 
             imageView = new ImageView(this.Context);
