@@ -55,9 +55,15 @@ namespace Jalnevel.InstallerToolkit
             {
                 DependencyService.Get<IOrientationService>().allowOnlyPortraintOrientation();
                 NavigationPage.SetHasNavigationBar(this, true);
-                // PopAsync from inside the constructor runs before this page has finished being
-                // pushed, so the pop targets whatever page is then on top.
-                Navigation.PopAsync();
+                // The pop waits until this page first appears, so it removes this page and not
+                // whatever page is on top while the constructor runs.
+                System.EventHandler popOnAppearing = null;
+                popOnAppearing = async (sender, e) =>
+                {
+                    Appearing -= popOnAppearing;
+                    await Navigation.PopAsync();
+                };
+                Appearing += popOnAppearing;
             }
 
 
