@@ -286,7 +286,7 @@ namespace Jalnevel.InstallerToolkit.CocosSharp
 
         /// <summary>
         /// Boxes run from centre plus or minus these half-extents, swapped for 90 or 270 rotations,
-        /// and the other unit uses the main unit's size. Edges that only touch do not count as
+        /// and each unit uses its own size. Edges that only touch do not count as
         /// overlap.
         /// </summary>
         private bool detectOverlap(JalnevelProductNode mainNode)
@@ -337,20 +337,22 @@ namespace Jalnevel.InstallerToolkit.CocosSharp
                 float otherNodeRight;
                 float otherNodeBottom;
                 float otherNodeTop;
+                int otherNodeWidth = otherNode.GetType() == typeof(PanelNode) ? 48 : 148;
+                int otherNodeHeight = 98;
 
                 if ((int)otherNode.Rotation == 0 || (int)otherNode.Rotation == 180)
                 {
-                    otherNodeLeft = otherNode.PositionX - mainNodeWidth;
-                    otherNodeRight = otherNode.PositionX + mainNodeWidth;
-                    otherNodeBottom = otherNode.PositionY - mainNodeHeight;
-                    otherNodeTop = otherNode.PositionY + mainNodeHeight;
+                    otherNodeLeft = otherNode.PositionX - otherNodeWidth;
+                    otherNodeRight = otherNode.PositionX + otherNodeWidth;
+                    otherNodeBottom = otherNode.PositionY - otherNodeHeight;
+                    otherNodeTop = otherNode.PositionY + otherNodeHeight;
                 }
                 else
                 {
-                    otherNodeLeft = otherNode.PositionX - mainNodeHeight;
-                    otherNodeRight = otherNode.PositionX + mainNodeHeight;
-                    otherNodeBottom = otherNode.PositionY - mainNodeWidth;
-                    otherNodeTop = otherNode.PositionY + mainNodeWidth;
+                    otherNodeLeft = otherNode.PositionX - otherNodeHeight;
+                    otherNodeRight = otherNode.PositionX + otherNodeHeight;
+                    otherNodeBottom = otherNode.PositionY - otherNodeWidth;
+                    otherNodeTop = otherNode.PositionY + otherNodeWidth;
                 }
 
                 if (mainNodeLeft < otherNodeRight && mainNodeRight > otherNodeLeft && mainNodeBottom < otherNodeTop && mainNodeTop > otherNodeBottom && mainNode != otherNode)
