@@ -54,6 +54,8 @@ namespace Jalnevel.InstallerToolkit.CocosSharp
                 this.gameView.DesignResolution = new CCSizeI(width, height);
 
                 var perimeter = 100;
+                if (!Configuration.Instance.JalnevelDatabase.GetBatteriesFromDbByAcbArrayId(this.array.ArrayId).Any())
+                    return;
                 // Indexing [0] expects at least one battery stored for the array. Bounds use the
                 // top-left corner, with the Y axis negated for the scene.
                 var minX = Configuration.Instance.JalnevelDatabase.GetBatteriesFromDbByAcbArrayId(this.array.ArrayId)[0].Enlighten_Left - perimeter;
