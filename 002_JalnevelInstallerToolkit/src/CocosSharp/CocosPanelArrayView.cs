@@ -245,14 +245,24 @@ namespace Jalnevel.InstallerToolkit.CocosSharp
 
                 if (array.GetType() == typeof(JalnevelArray))
                 {
-                    // Indexing [0] expects the array to have at least one node stored; an empty
-                    // array throws here. The first node seeds the bounds and the loop widens them.
-                    this.minX = Configuration.Instance.JalnevelDatabase.GetNodesByArrayId(this.array.GetId())[0].Enl_X - PanelNode.ScaledWidth / 2 - this.perimeter;
-                    this.maxX = Configuration.Instance.JalnevelDatabase.GetNodesByArrayId(this.array.GetId())[0].Enl_X + PanelNode.ScaledWidth / 2 + this.perimeter;
-                    // Stored Y is negated to turn it into the scene's upward Y axis. The bounds
-                    // add half a panel plus the perimeter margin on every side.
-                    this.minY = Configuration.Instance.JalnevelDatabase.GetNodesByArrayId(this.array.GetId())[0].Enl_Y * - 1 - PanelNode.ScaledHeight / 2 - this.perimeter;
-                    this.maxY = Configuration.Instance.JalnevelDatabase.GetNodesByArrayId(this.array.GetId())[0].Enl_Y * -1 + PanelNode.ScaledHeight / 2 + this.perimeter;
+                    // An array with no stored nodes uses the design resolution as its bounds.
+                    // Otherwise the first node seeds the bounds and the loop widens them.
+                    if (!Configuration.Instance.JalnevelDatabase.GetNodesByArrayId(this.array.GetId()).Any())
+                    {
+                        this.minX = 0;
+                        this.maxX = width;
+                        this.minY = 0;
+                        this.maxY = height;
+                    }
+                    else
+                    {
+                        this.minX = Configuration.Instance.JalnevelDatabase.GetNodesByArrayId(this.array.GetId())[0].Enl_X - PanelNode.ScaledWidth / 2 - this.perimeter;
+                        this.maxX = Configuration.Instance.JalnevelDatabase.GetNodesByArrayId(this.array.GetId())[0].Enl_X + PanelNode.ScaledWidth / 2 + this.perimeter;
+                        // Stored Y is negated to turn it into the scene's upward Y axis. The bounds
+                        // add half a panel plus the perimeter margin on every side.
+                        this.minY = Configuration.Instance.JalnevelDatabase.GetNodesByArrayId(this.array.GetId())[0].Enl_Y * - 1 - PanelNode.ScaledHeight / 2 - this.perimeter;
+                        this.maxY = Configuration.Instance.JalnevelDatabase.GetNodesByArrayId(this.array.GetId())[0].Enl_Y * -1 + PanelNode.ScaledHeight / 2 + this.perimeter;
+                    }
 
                     foreach (JalnevelNode node in Configuration.Instance.JalnevelDatabase.GetNodesByArrayId(this.array.GetId()))
                     {
@@ -264,12 +274,22 @@ namespace Jalnevel.InstallerToolkit.CocosSharp
                 }
                 else //Battery Node 
                 {
-                    this.minX = Configuration.Instance.JalnevelDatabase.GetBatteriesFromDbByAcbArrayId(this.array.GetId())[0].Enlighten_Left - this.perimeter;
-                    this.maxX = Configuration.Instance.JalnevelDatabase.GetBatteriesFromDbByAcbArrayId(this.array.GetId())[0].Enlighten_Left + BatteryNode.ScaledWidth + this.perimeter;
-                    // Battery bounds use the top-left corner, so the full scaled size is added on
-                    // one side rather than half on each side.
-                    this.minY = Configuration.Instance.JalnevelDatabase.GetBatteriesFromDbByAcbArrayId(this.array.GetId())[0].Enlighten_Top * -1 - BatteryNode.ScaledHeight - this.perimeter;
-                    this.maxY = Configuration.Instance.JalnevelDatabase.GetBatteriesFromDbByAcbArrayId(this.array.GetId())[0].Enlighten_Top * -1 + this.perimeter;
+                    if (!Configuration.Instance.JalnevelDatabase.GetBatteriesFromDbByAcbArrayId(this.array.GetId()).Any())
+                    {
+                        this.minX = 0;
+                        this.maxX = width;
+                        this.minY = 0;
+                        this.maxY = height;
+                    }
+                    else
+                    {
+                        this.minX = Configuration.Instance.JalnevelDatabase.GetBatteriesFromDbByAcbArrayId(this.array.GetId())[0].Enlighten_Left - this.perimeter;
+                        this.maxX = Configuration.Instance.JalnevelDatabase.GetBatteriesFromDbByAcbArrayId(this.array.GetId())[0].Enlighten_Left + BatteryNode.ScaledWidth + this.perimeter;
+                        // Battery bounds use the top-left corner, so the full scaled size is added on
+                        // one side rather than half on each side.
+                        this.minY = Configuration.Instance.JalnevelDatabase.GetBatteriesFromDbByAcbArrayId(this.array.GetId())[0].Enlighten_Top * -1 - BatteryNode.ScaledHeight - this.perimeter;
+                        this.maxY = Configuration.Instance.JalnevelDatabase.GetBatteriesFromDbByAcbArrayId(this.array.GetId())[0].Enlighten_Top * -1 + this.perimeter;
+                    }
 
                     foreach (JalnevelAcBattery battery in Configuration.Instance.JalnevelDatabase.GetBatteriesFromDbByAcbArrayId(this.array.GetId()))
                     {
