@@ -43,8 +43,8 @@ namespace Jalnevel.InstallerToolkit
 		}
 
 		/// <summary>
-		/// Returns 0 when there is no report data, or when both the profile id and the yaml name
-		/// are empty; 0 means there is no profile to restore.
+		/// Returns 0 when there is no report data, or when the profile id is empty; 0 means there
+		/// is no profile to restore.
 		/// </summary>
 		private int GetProfileIdForSystem()
 		{
@@ -63,14 +63,13 @@ namespace Jalnevel.InstallerToolkit
 					deployed_profile_id = envoyReportData.tpm_profile.profile_id;
 					yaml_profile_name = envoyReportData.tpm_profile.yaml_profile_name;
 				}
-				if (string.IsNullOrEmpty(deployed_profile_id) && string.IsNullOrEmpty(yaml_profile_name))
+				if (string.IsNullOrEmpty(deployed_profile_id))
 				{
 					currentProfileId = 0;
 				}
 				else
 				{
-					// Runs whenever the yaml name is set, even if the profile id is empty;
-					// int.Parse then throws, and StartResettingEnvoy's catch aborts the sequence.
+					// Runs only when the profile id is set.
 					currentProfileId = int.Parse(deployed_profile_id);
 				}
 			}
