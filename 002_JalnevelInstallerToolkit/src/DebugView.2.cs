@@ -471,6 +471,10 @@ namespace Jalnevel.InstallerToolkit
 						DisplayAlert("ACB Support Locally Disabled", "However AC Battery support is enabled in the manifest file, so it is still enabled.", "OK");
 					}
 				}
+				else
+				{
+					Configuration.Instance.SetAcbLocallySupported(acbSupported: true);
+				}
 			};
 			acbLocalSettingLayout.Children.Add(acbLocalSettingSwitch);
 			totalSupportLayout.Children.Add(acbManifestSettingLayout);
