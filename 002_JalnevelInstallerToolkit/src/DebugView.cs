@@ -30,9 +30,10 @@ namespace Jalnevel.InstallerToolkit
 						if (Configuration.Instance.GetShowServerControl() == true)
 						{
 							// Each "Refresh" with server control shown adds the same layout
-							// instance again, so the selector must not already be in the list.
+							// instance only when the selector is not already in the list.
 							// Xamarin.Forms allows a view to have only one parent.
-							mainSettingsPageLayout.Children.Add(enlightenServerSelectionLayout);
+							if (!mainSettingsPageLayout.Children.Contains(enlightenServerSelectionLayout))
+								mainSettingsPageLayout.Children.Add(enlightenServerSelectionLayout);
 							debugViewModel.SetEnvironmentUI(Configuration.Instance.GetCurrentEnvironment().ToString());
 						}
 					}
