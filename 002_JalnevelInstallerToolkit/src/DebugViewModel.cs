@@ -773,7 +773,7 @@ namespace Jalnevel.InstallerToolkit
                     returnValue &= setCheckFailed();
                     DebugWrite.WriteLine(DBG_LEVEL.CRITICAL, "checkArrays: ((array.SystemId != 0) && (currentSystem == null)) " + array.SystemId.ToString());
                 }
-                else
+                else if (currentSystem != null)
                 {
                     returnValue &= CheckArrayForEnvoy(array, currentSystem, systemIds, envoyIds, arrayIds, nodeIds, inverterIds) && returnValue;
                 }
