@@ -224,13 +224,13 @@ namespace Jalnevel.InstallerToolkit
         }
 
         /// <summary>
-        /// A null value throws NullReferenceException here, outside any catch.
+        /// A null value is written as an empty string.
         /// </summary>
         public static void WriteLine(DBG_LEVEL debugLevel, object value)
         {
             if (AllowedToShowSomewhere(debugLevel))
             {
-                WriteLineOut(value.ToString());
+                WriteLineOut(Convert.ToString(value));
             }
         }
 
