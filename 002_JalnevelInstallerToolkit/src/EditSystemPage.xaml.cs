@@ -1368,7 +1368,7 @@ namespace Jalnevel.InstallerToolkit
 
 					// Owner fields from the form are saved only for a user with no
 					// EnlightenUserId.
-					if (ownerUser.EnlightenUserId == 0)
+					if (user.EnlightenUserId == 0)
 					{
 						Configuration.Instance.JalnevelDatabase.AddOrUpdateUserInDb(ownerUser);
 					}
