@@ -77,9 +77,19 @@ namespace Jalnevel.InstallerToolkit
 			}
 			catch (Exception e)
 			{
-				// Any construction failure is only logged, which can leave the page without
-				// content.
+				// Any construction failure is logged and the page shows only a Cancel button.
 				DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "EnvoyCountryRegionView Exception message = " + e.Message);
+				var closeBtn = new Button
+				{
+					Text = JalnevelLocalization.GetLocalizedString("Cancel"),
+					StyleId = "CancelButton",
+				};
+				closeBtn.Clicked += async (object sender, EventArgs args) =>
+				{
+					await Navigation.PopModalAsync();
+					this.tcs.TrySetResult(false);
+				};
+				Content = closeBtn;
 			}
 		}
 
@@ -111,7 +121,7 @@ namespace Jalnevel.InstallerToolkit
 				displayCountry = JalnevelLocalization.GetLocalizedString(countryCode);
 				// Only countries flagged "YES" need a region, so for the rest a country alone is
 				// enough to continue.
-				if (eCountry.displaystateorprovince.Equals("YES"))
+				if (eCountry != null && eCountry.displaystateorprovince.Equals("YES"))
 				{
 					regionFullySelected = (!String.IsNullOrEmpty(stateCode)) ? true : false;
 				}
