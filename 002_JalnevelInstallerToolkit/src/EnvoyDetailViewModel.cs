@@ -10,6 +10,7 @@ namespace Jalnevel.InstallerToolkit
 	{
 		public EnvoyDetailViewModel(INavigation navigation, JalnevelEnvoy selectedEnvoy, List<JalnevelArray> relatedArrays, SystemOverview systemOverview) : base(navigation, selectedEnvoy)
 		{
+			this.systemOverview = systemOverview;
 			try
 			{
 				Configuration.Instance.backEnvoyDetailCommand = false;
