@@ -261,6 +261,7 @@ namespace Jalnevel.InstallerToolkit {
 		protected override void OnAppearing() {
 			DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "EnvoyDownloadPage.OnAppearing() called.");
 			showingSomethingWentWrong = false;
+			UseBetaSwitch.SetBinding(Switch.IsToggledProperty, new Binding("UseBetaProperty", source: Configuration.Instance));
 			MessagingCenter.Subscribe<EnvoyHelpDownloadMessage>(this, "EnvoyHelpDownloadFinished", sender => HandleEnvoyHelpDownloadMessage());
 			MessagingCenter.Subscribe<EnvoySoftwareUpdateMessage>(this, "EnvoySoftwareUpdateDownloadFinished", sender => HandleEnvoySoftwareUpdateMessage());
 			MessagingCenter.Subscribe<EnvoyProfileDownloadMessage>(this, "EnvoyProfileDownloadFinished", sender => HandleEnvoyProfileDownloadMessage());
