@@ -888,8 +888,13 @@ namespace Jalnevel.InstallerToolkit
             bool requestCanceled = false;
             string dnldPathAndFilename = System.IO.Path.Combine(dnldStatus.dnldRequest.sourcePath, dnldStatus.dnldRequest.filename);
 
-            // This throws if tracking was already cleared by a cancel. The catch below then resets
-            // the state to Idle.
+            // Tracking is cleared by a cancel or a finished run, and whoever cleared it has already
+            // set the state back to Idle, so a late callback is ignored.
+            if (helpDownloadTracking == null)
+            {
+                DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "HelpFileDownloadFinishedAction: No download is being tracked");
+                return;
+            }
             foreach (FileDownloadTracking trackFile in helpDownloadTracking)
             {
                 string listPathAndFilename = System.IO.Path.Combine(trackFile.request.sourcePath, trackFile.request.filename);
@@ -921,6 +926,7 @@ namespace Jalnevel.InstallerToolkit
                     case DownloadState.Timeout:
                         if (!trackFile.okIfFileNotPresent)
                         {
+                            allFilesDownloadedSuccessfully = false;
                             allFilesDownloadedSuccessfullyOrOk = false;
                         }
                         break;
