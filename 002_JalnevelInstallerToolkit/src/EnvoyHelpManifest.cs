@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Serialization;
 
 namespace Jalnevel.InstallerToolkit
@@ -81,18 +82,15 @@ namespace Jalnevel.InstallerToolkit
             if (other == null)
                 return false;
 
-            // List.Equals is reference equality, so two separately built sets are never equal. For
-            // equal lists, each locale set must equal every locale set in the other.
-            if (envoyReleases.Equals(other.envoyReleases))
+            // Release lists are compared element by element. Each locale set must match one
+            // locale set in the other, and both must hold the same number of locale sets.
+            if (envoyReleases.SequenceEqual(other.envoyReleases) && localeSets.Count == other.localeSets.Count)
             {
                 foreach (EnvoyHelpLocaleSet localeSet in localeSets)
                 {
-                    foreach (EnvoyHelpLocaleSet otherLocaleSet in other.localeSets)
+                    if (!other.localeSets.Contains(localeSet))
                     {
-                        if (!localeSet.Equals(otherLocaleSet))
-                        {
-                            return false;
-                        }
+                        return false;
                     }
                 }
                 return true;
