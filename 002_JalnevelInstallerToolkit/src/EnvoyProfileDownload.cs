@@ -528,9 +528,20 @@ namespace Jalnevel.InstallerToolkit
                         DeleteAllStoredProfiles();
 
                         // we're ok with free space; store it after deleting the stored packages.
-                        using (FileStream fileStream = new FileStream(profilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+                        try
                         {
-                            await response.Content.CopyToAsync(fileStream);
+                            using (FileStream fileStream = new FileStream(profilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+                            {
+                                await response.Content.CopyToAsync(fileStream);
+                            }
+                        }
+                        catch
+                        {
+                            if (File.Exists(profilePath))
+                            {
+                                File.Delete(profilePath);
+                            }
+                            throw;
                         }
 
                         // store last downloaded update date and etag
