@@ -1390,7 +1390,7 @@ namespace Jalnevel.InstallerToolkit
                         {
                             mainProfileName = report.tpm_profile.translated_name;
                         }
-                        specName = report.tpm_profile.translated_spec_name;
+                        specName = report.tpm_profile?.translated_spec_name;
                         tpm_status_groups = report.tpm_status_groups;
                         tpm_parameters = report.tpm_parameters;
                     }
@@ -1571,7 +1571,7 @@ namespace Jalnevel.InstallerToolkit
                     {
                         mainProfileName = report.tpm_profile.translated_name;
                     }
-                    specName = report.tpm_profile.translated_spec_name;
+                    specName = report.tpm_profile?.translated_spec_name;
                     tpm_status_groups = report.tpm_status_groups;
                     tpm_parameters = report.tpm_parameters;
                 }
@@ -2347,6 +2347,7 @@ namespace Jalnevel.InstallerToolkit
 
                 // Reset the Y coordinate to the top
                 currentY = marginTop;
+                this.currentY = currentY;
             }
 
             // The rule spans from marginLeft to the same inset from the right edge.
