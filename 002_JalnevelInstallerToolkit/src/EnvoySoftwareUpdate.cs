@@ -440,13 +440,12 @@ namespace Jalnevel.InstallerToolkit
 
             if (tryAgain)
             {
-                // The recursive check runs before the counter drops, so nested retries still see
-                // the old count. A chain of failures can run more than two times before the count
-                // reaches zero.
+                // The counter drops before the recursive check, and the re-check is automatic, so
+                // nested retries see the reduced count and a chain of failures stops at zero.
                 if (retriesRemaining > 0)
                 {
-                    await CheckUpgradeServerForEnvoySoftwareUpdateAsync(userInitiated);
                     retriesRemaining--;
+                    await CheckUpgradeServerForEnvoySoftwareUpdateAsync(false);
                 }
                 else
                 {
@@ -798,9 +797,14 @@ namespace Jalnevel.InstallerToolkit
         {
             FileDownloadTracking thisFileTracking = null;
             string reqUrl = Path.Combine(dnldStatus.dnldRequest.sourcePath, dnldStatus.dnldRequest.filename);
-            // Throws if tracking was already cleared, which can happen when a progress report
-            // arrives after a cancel.
-            foreach (FileDownloadTracking tracker in envoySwDownloadTracking)
+            // Tracking may already be cleared when a progress report arrives after a cancel; the
+            // report is then ignored.
+            List<FileDownloadTracking> tracking = envoySwDownloadTracking;
+            if (tracking == null)
+            {
+                return;
+            }
+            foreach (FileDownloadTracking tracker in tracking)
             {
                 String srcUrl = Path.Combine(tracker.request.sourcePath, tracker.request.filename);
                 if (reqUrl.Equals(srcUrl))
@@ -849,7 +853,13 @@ namespace Jalnevel.InstallerToolkit
             // Every tracker is scanned, not only the finished one, so allDone and noErrorsFound
             // describe the whole set after this file's state is recorded. Files are matched by
             // source path plus filename.
-            foreach (FileDownloadTracking tracker in envoySwDownloadTracking)
+            List<FileDownloadTracking> tracking = envoySwDownloadTracking;
+            if (tracking == null)
+            {
+                DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "FileDownloadFinishedAction: No download set is being tracked");
+                return;
+            }
+            foreach (FileDownloadTracking tracker in tracking)
             {
                 String srcUrl = Path.Combine(tracker.request.sourcePath, tracker.request.filename);
                 if (reqUrl.Equals(srcUrl))
