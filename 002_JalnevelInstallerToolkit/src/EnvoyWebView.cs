@@ -151,6 +151,7 @@ namespace Jalnevel.InstallerToolkit
 
         public void startLoadTimeout()
         {
+            stopLoadTimeout();
             myTimer = new System.Threading.Timer(WebviewTimeoutAlert, null, ENVOY_BACKBONE_MAX_LOAD_TIME_IN_MS, 0);
         }
         public void stopLoadTimeout()
@@ -311,6 +312,8 @@ namespace Jalnevel.InstallerToolkit
                    (answer == -4)
                   )
                 {
+
+                    pageDone = true;
 
                     // The user wants to "diconnect" which means we will update the local (and remote database) via our presenter...
                     DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "EnvoyWebView.DonePop(): Disconnected from an Envoy that is associated with a system - Update the unassigned inverter list.");
@@ -1008,7 +1011,7 @@ namespace Jalnevel.InstallerToolkit
                     ToolkitAlerts.DisplayAlertWithId("InverterSerialNumberNotFound", parameters);
 
                  }
-                else if (theArray.SystemId != accessedThroughSystem.SystemId)
+                else if (accessedThroughSystem == null || theArray.SystemId != accessedThroughSystem.SystemId)
                 {
 
                     // No array in current system with this serial number, but - it's in another system - so tell the user
