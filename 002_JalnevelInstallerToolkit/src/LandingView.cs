@@ -2,6 +2,7 @@ using Jalnevel.InstallerToolkit.Alerts;
 using Jalnevel.InstallerToolkit.Localization;
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
@@ -16,6 +17,7 @@ namespace Jalnevel.InstallerToolkit
         // Used to start/stop the background download reminder
         bool landingPageShowing = false;
         Task downloadAlertTask = null;
+        CancellationTokenSource downloadAlertCancellation = null;
         const int downloadAlertFrequencyInMin = 60;
 
         public LandingView(SystemListMasterPage masterPage)
@@ -267,14 +269,15 @@ namespace Jalnevel.InstallerToolkit
             }          
             else 
             {
-                // The loop never exits; its Task cannot be cancelled, so OnDisappearing only drops
-                // the reference and each new appearance may start another loop. landingPageShowing
-                // is what keeps a hidden page from alerting.
+                // The loop runs until OnDisappearing cancels its token, so each appearance has
+                // one loop. landingPageShowing is what keeps a hidden page from alerting.
+                downloadAlertCancellation = new CancellationTokenSource();
+                CancellationToken downloadAlertToken = downloadAlertCancellation.Token;
                 downloadAlertTask = new Task(async () =>
                 {
                     bool preventOverlappingAlerts = false;
-                    while (true)
-                    { // can't be stopped ... just thrown away
+                    while (!downloadAlertToken.IsCancellationRequested)
+                    { // stopped by OnDisappearing through the cancellation token
                         bool profileDownloadPending = await EnvoyDownloadPage.IsProfileDownloadPendingButAutoPrevented();
                         bool softwareDownloadPending = await EnvoyDownloadPage.IsSoftwareDownloadPendingButAutoPrevented();
                         DateTime now = DateTime.Now;
@@ -295,6 +298,7 @@ namespace Jalnevel.InstallerToolkit
                             sinceLastDownloadWarning = profileDownloadPending ? sinceProfileDownloadWarning : sinceSoftwareDownloadWarning;
                         }
                         if ((profileDownloadPending || softwareDownloadPending) && landingPageShowing && !preventOverlappingAlerts
+                            && !downloadAlertToken.IsCancellationRequested
                             && sinceLastDownloadWarning.TotalMinutes > downloadAlertFrequencyInMin)
                         {
                             // Only the timestamps of downloads that are actually pending are
@@ -337,7 +341,8 @@ namespace Jalnevel.InstallerToolkit
                             // minutes.
                             sleepTime = (int)((downloadAlertFrequencyInMin - sinceLastDownloadWarning.TotalMinutes) * 60 * 1000);
                         }
-                        await Task.Delay(sleepTime);
+                        try { await Task.Delay(sleepTime, downloadAlertToken); }
+                        catch (TaskCanceledException) { break; }
                     }
                 });
                 downloadAlertTask.Start();
@@ -345,9 +350,14 @@ namespace Jalnevel.InstallerToolkit
         }
         protected override void OnDisappearing()
         {
-            // Cleared first so a running reminder loop stops raising alerts even though the loop
-            // itself keeps running.
+            // Cleared first so a running reminder loop stops raising alerts; the loop itself ends
+            // through its cancellation token.
             landingPageShowing = false;
+            if (downloadAlertCancellation != null)
+            {
+                downloadAlertCancellation.Cancel();
+                downloadAlertCancellation = null;
+            }
             if (downloadAlertTask != null)
             {
                 // Disposing a Task that has not completed throws; the exception is swallowed and
