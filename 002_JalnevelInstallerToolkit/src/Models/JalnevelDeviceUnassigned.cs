@@ -113,8 +113,8 @@ namespace Jalnevel.InstallerToolkit.Models
                 foreach (JalnevelInverter jalnevelInverter in jalnevelInverters)
                 {
                     JalnevelDeviceUnassigned alreadyExisting = Configuration.Instance.JalnevelDatabase.GetUnassignedDeviceFromDbBySerialNumber(jalnevelInverter.Serial_Number);
-                    // A new serial is inserted with its full details. An existing one is only
-                    // moved to the new gateway and system.
+                    // A new serial is inserted with its full details. An existing one is moved to
+                    // the new gateway and system and takes the incoming device type.
                     if (alreadyExisting == null)
                     {
                         //In some cases partial info is passed from GUI, so we need to deal with that and only update if we have the envoyId and serial number
@@ -141,9 +141,8 @@ namespace Jalnevel.InstallerToolkit.Models
                     {
                         alreadyExisting.EnvoyId = envoyId;
                         alreadyExisting.SystemId = systemId;
-                        // An existing row is always reset to type 0, whatever type the incoming
-                        // inverter has.
-                        alreadyExisting.DeviceType = 0;
+                        // An existing row takes the type of the incoming device.
+                        alreadyExisting.DeviceType = jalnevelInverter.DeviceType;
                         Configuration.Instance.JalnevelDatabase.UpdateUnassignedDeviceInDb(alreadyExisting);
                     }
                 }
