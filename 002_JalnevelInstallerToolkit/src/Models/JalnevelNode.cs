@@ -97,14 +97,15 @@ namespace Jalnevel.InstallerToolkit.Models
             }
             catch (Exception ex)
             {
-                // Errors are logged and swallowed, so callers cannot tell a partial or rolled-back
-                // grid from a complete one. If a caller's transaction is in use, rows added before
-                // the failure stay inside it.
+                // Errors are logged and rethrown, so callers can tell a failed grid from a complete
+                // one. If a caller's transaction is in use, rows added before the failure stay
+                // inside it for the caller to roll back.
                 DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "AddEnphseNodes exception::" + ex.Message);
                 if (!bAlreadyOpen)
                 {
                     Configuration.Instance.JalnevelDatabase.Rollback();
                 }
+                throw;
             }
         }
 
@@ -249,6 +250,7 @@ namespace Jalnevel.InstallerToolkit.Models
                 {
                     Configuration.Instance.JalnevelDatabase.Rollback();
                 }
+                throw;
             }
         }
     }
