@@ -721,12 +721,13 @@ namespace Jalnevel.InstallerToolkit.Models
             return shouldDelete;
         }
 
-        // Method to View system is not note work outside o US
+        // TPM is shown for every system except those in mainland US
         public bool userCanViewTPMForSystem()
         {
             bool showTPMButton = true;
-            // Don't show TPM History button for systems outside of US
-            if (this.Country.Equals("US") && (!this.State.Substring(3, 2).Equals("HI") && !this.State.Substring(3, 2).Equals("AK")))
+            // Don't show TPM History button for US systems outside HI and AK; a US system with no
+            // state keeps it
+            if (this.Country.Equals("US") && this.State.Length >= 5 && (!this.State.Substring(3, 2).Equals("HI") && !this.State.Substring(3, 2).Equals("AK")))
             {
                 showTPMButton = false;
             }
@@ -881,9 +882,9 @@ namespace Jalnevel.InstallerToolkit.Models
             // back, and the caller owns the outcome. Exceptions are logged and not rethrown, so
             // callers learn of failure only through the return value.
             bool passedInTransaction = Configuration.Instance.JalnevelDatabase.IsInTransaction();
-            // Until DeleteSystemFromDb returns, this holds the SystemId, so an exception raised
-            // before that point returns the id rather than a row count.
-            int numRowsDeleted = this.SystemId;
+            // Until DeleteSystemFromDb returns, this holds 0, so an exception raised before that
+            // point returns 0 rows deleted.
+            int numRowsDeleted = 0;
             // Start transaction here
             try
             {
