@@ -1299,7 +1299,7 @@ namespace Jalnevel.InstallerToolkit
                         DependencyService.Get<IAudioService>().playFailureAudio();
                         var infoToShow = new Dictionary<string, string>();
                         infoToShow.Add("%{serialNumber}", scannedData.PcuSerialNumber);
-                        infoToShow.Add("%{systemName}", jalnevelSystem.SystemName);
+                        infoToShow.Add("%{systemName}", jalnevelSystem?.SystemName ?? string.Empty);
                         ToolkitAlerts.DisplayAlertWithId("DuplicateSerialNumber", HandleError, infoToShow);
                         return;
                     }
