@@ -67,6 +67,10 @@ namespace Jalnevel.InstallerToolkit
                     {
                         await Navigation.PushAsync(new RmaScanOriginalPage(isModule, inverter)); ;
                     }
+                    else
+                    {
+                        tapped = false;
+                    }
                 }
             };
         }
