@@ -16,6 +16,8 @@ namespace Jalnevel.InstallerToolkit
 
         private bool isModule;
 
+        private bool replacementDone;
+
         public RmaManualEntryNewPage(bool isModule, JalnevelDeviceBase inverter)
         {
             this.isModule = isModule;
@@ -48,6 +50,11 @@ namespace Jalnevel.InstallerToolkit
             // microinverters.
             if (data.ScanSuccessful && ((isModule && data.PvSerialNumber != null) || (!isModule && data.PcuSerialNumber != null)))
             {
+                if (replacementDone)
+                {
+                    return;
+                }
+                replacementDone = true;
                 AcmRma.performReplacement(isModule, data, inverter);
                 // The scan page underneath is removed, and then this page is popped, returning to
                 // the page that started the flow.
