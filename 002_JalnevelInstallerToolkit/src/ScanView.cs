@@ -66,6 +66,7 @@ namespace Jalnevel.InstallerToolkit
         public float viewFinderHeightFraction = 0.1f;
         public float viewFinderWidthFraction = 0.8f;
         public float scanHeight = 0.5f;
+        private float? baseScanHeight;
 
         public int torchSize = 40;
         public int torchPadding = 5;
@@ -115,9 +116,10 @@ namespace Jalnevel.InstallerToolkit
             buttonX = -1;
             buttonY = (int)(height - buttonHeight);
 
-            // This moves the scan centre up by half the button's share of the height. Because it
-            // subtracts from the field, every later size allocation moves it up again.
-            scanHeight -= (float)((buttonHeight / height) / 2);
+            // This moves the scan centre up by half the button's share of the height, measured
+            // from the value the field held before the first size allocation.
+            baseScanHeight = baseScanHeight ?? scanHeight;
+            scanHeight = baseScanHeight.Value - (float)((buttonHeight / height) / 2);
 
             if (autoAccept)
             {
@@ -221,11 +223,17 @@ namespace Jalnevel.InstallerToolkit
 
             Console.WriteLine("Accepting Scan");
             // This flag is the only guard against processing scans concurrently. Every path out of
-            // processScan must leave it false, and the line after the await clears it again.
+            // processScan must leave it false, and the finally block around the await clears it again.
             acceptRunning = true;
 
-            await processScan(localScanResult);
-            acceptRunning = false;
+            try
+            {
+                await processScan(localScanResult);
+            }
+            finally
+            {
+                acceptRunning = false;
+            }
 
             if(scans.Count > 0)
             {
