@@ -269,7 +269,7 @@ namespace Jalnevel.InstallerToolkit
 
 		/// <summary>
 		/// Starts discovery. Each envoy found is reported through PopulateEnvoys, possibly more
-		/// than once and off the main thread.
+		/// than once, and each report is handled on the main thread.
 		/// </summary>
 		public void SearchEnvoys()
 		{
@@ -278,7 +278,7 @@ namespace Jalnevel.InstallerToolkit
 				this.IsBusy = true;
 				try
 				{
-					DependencyService.Get<INetworkServices>().DiscoverEnvoys(this.PopulateEnvoys);
+					DependencyService.Get<INetworkServices>().DiscoverEnvoys(envoy => Device.BeginInvokeOnMainThread(() => this.PopulateEnvoys(envoy)));
 				}
 				catch (System.Net.WebException wex)
 				{
@@ -330,8 +330,7 @@ namespace Jalnevel.InstallerToolkit
 					// to the old list alone does not.
 					this.EnvoyList = this.EnvoyList.OrderBy(e => e.Serial_Number).ToList();
 				}
-				// The view's height is changed on the main thread because this callback may arrive
-				// on another thread.
+				// The view's height is changed on the main thread.
 				Device.BeginInvokeOnMainThread(() => { this.selectEnvoyView.SetListViewHeight(); });
 			}
 			catch (Exception e)
