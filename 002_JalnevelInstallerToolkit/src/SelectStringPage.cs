@@ -106,12 +106,18 @@ namespace Jalnevel.InstallerToolkit
 			listView.GroupHeaderTemplate = new DataTemplate(typeof(ListViewHeaderCell));
 
 			listView.GroupShortNameBinding = new Binding("FirstLetter");
+				bool selectionHandled = false;
 				listView.ItemSelected += async (sender, e) =>
 				{
+					if (selectionHandled)
+					{
+						return;
+					}
+					selectionHandled = true;
 					// Selecting an item pops the modal first and then completes the task with that
 					// item.
 					await Navigation.PopModalAsync();
-					this.tcs.SetResult((T) e.SelectedItem);
+					this.tcs.TrySetResult((T) e.SelectedItem);
 				};
 				Content = listView;
 		}
