@@ -109,8 +109,9 @@ namespace Jalnevel.InstallerToolkit
             {
                 picker.Items.Add(pickerValue.ToString());
             }
-            // The index maps back to the stored count, so the current value shows as selected.
-            picker.SelectedIndex = this.system.Expected_PCU_Count - pickerStartingValue;
+            // The index maps back to the stored count, so the current value shows as selected;
+            // a stored count below the start value selects the first entry.
+            picker.SelectedIndex = Math.Max(0, this.system.Expected_PCU_Count - pickerStartingValue);
             picker.SelectedIndexChanged += delegate
             {
                 DebugWrite.WriteLine(DBG_LEVEL.DEBUGGING, "Picker - SelectedIndexChanged");
