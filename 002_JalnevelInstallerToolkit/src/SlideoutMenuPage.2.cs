@@ -255,10 +255,17 @@ namespace Jalnevel.InstallerToolkit
             {
                 // Started with no await, so the library page opens at once while the server check
                 // runs alongside it. Task.Start with an async lambda returns at the first await,
-                // and the lambda's exceptions are not seen here.
+                // so the lambda logs its own exceptions.
                 Task task = new Task(async () =>
                 {
-                    await VideoHelpDownload.Instance.CheckServerForVideoHelpDownloadAsync();
+                    try
+                    {
+                        await VideoHelpDownload.Instance.CheckServerForVideoHelpDownloadAsync();
+                    }
+                    catch (Exception e)
+                    {
+                        DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "CheckServerForVideoHelpDownloadAsync Exception message = " + e.Message);
+                    }
                 });
                 
                 task.Start();
