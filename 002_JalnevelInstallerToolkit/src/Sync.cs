@@ -382,6 +382,8 @@ namespace Jalnevel.InstallerToolkit
 						else
 						{
 							shouldImmediatelyReturnFromSyncVC = true;
+							this.syncCancel();
+							FinishSync();
 							exitSync();
 						}
 					}
@@ -451,6 +453,11 @@ namespace Jalnevel.InstallerToolkit
 
 		void exitSync()
 		{
+			if (this.syncFromEnlightenModel == null)
+			{
+				return;
+			}
+
 			if (shouldImmediatelyReturnFromSyncVC && returnAfterSync)
 			{
 				Device.BeginInvokeOnMainThread(async () => {
@@ -1605,8 +1612,8 @@ namespace Jalnevel.InstallerToolkit
 
 						firstPoly.Add(new Xamarin.Forms.Point((double)array1.Enl_X_Min, (double)array1.Enl_Y_Min));
 						firstPoly.Add(new Xamarin.Forms.Point((double)array1.Enl_X_Min, (double)array1.Enl_Y_Max));
-						firstPoly.Add(new Xamarin.Forms.Point((double)array1.Enl_X_Max, (double)array1.Enl_Y_Min));
 						firstPoly.Add(new Xamarin.Forms.Point((double)array1.Enl_X_Max, (double)array1.Enl_Y_Max));
+						firstPoly.Add(new Xamarin.Forms.Point((double)array1.Enl_X_Max, (double)array1.Enl_Y_Min));
 
 						bool isLastArray = false;
 						int k = j + 1;
@@ -1621,8 +1628,8 @@ namespace Jalnevel.InstallerToolkit
 								
 								secondPoly.Add(new Xamarin.Forms.Point((double)array2.Enl_X_Min, (double)array2.Enl_Y_Min));
 								secondPoly.Add(new Xamarin.Forms.Point((double)array2.Enl_X_Min, (double)array2.Enl_Y_Max));
-								secondPoly.Add(new Xamarin.Forms.Point((double)array2.Enl_X_Max, (double)array2.Enl_Y_Min));
 								secondPoly.Add(new Xamarin.Forms.Point((double)array2.Enl_X_Max, (double)array2.Enl_Y_Max));
+								secondPoly.Add(new Xamarin.Forms.Point((double)array2.Enl_X_Max, (double)array2.Enl_Y_Min));
 												
 								if(Sync.doPloygonsIntersect(firstPoly, secondPoly))
 								{
@@ -3433,6 +3440,7 @@ namespace Jalnevel.InstallerToolkit
 
 						// Save it before we cancel, otherwise we'll lose this info.
 						Configuration.Instance.JalnevelDatabase.AddOrUpdateEnvoyInDb(synlEnvoy);
+						retVal = false;
 					}
 				}
 
