@@ -1380,6 +1380,10 @@ namespace Jalnevel.InstallerToolkit
                     // The sync may have rewritten the system row, so the in-memory copy is
                     // reloaded before the envoy association below uses it.
                     this.systemInfo.System = Configuration.Instance.JalnevelDatabase.GetSystemById(systemInfo.System.SystemId);
+                    if (this.systemInfo.System == null)
+                    {
+                        return;
+                    }
                 }
                     
                 //
