@@ -463,7 +463,7 @@ namespace Jalnevel.InstallerToolkit
 					sync = true;
 				}
 
-				if (enlightenAvailable)
+				if (enlightenAvailable && Configuration.Instance.IsWorkingWithEnlighten())
 				{
 					if (sync)
 					{
