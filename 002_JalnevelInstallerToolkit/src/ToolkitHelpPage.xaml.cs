@@ -35,7 +35,7 @@ namespace Jalnevel.InstallerToolkit
             ToolbarItems.Add(new ToolbarItem("BKW", "content_arrow_left.png", () =>
             {
                 DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "Back Button Pressed");
-                if (toolkitHelpWebView.CanGoBack)
+                if (toolkitHelpWebView?.CanGoBack == true)
                 {
                     toolkitHelpWebView.GoBack();
                 }
@@ -49,7 +49,7 @@ namespace Jalnevel.InstallerToolkit
             ToolbarItems.Add(new ToolbarItem("FWD", "content_arrow_right.png", () => 
             {
                 DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "Forward Button Pressed");
-                if (toolkitHelpWebView.CanGoForward)
+                if (toolkitHelpWebView?.CanGoForward == true)
                 {
                     toolkitHelpWebView.GoForward();
                 }
@@ -106,7 +106,8 @@ namespace Jalnevel.InstallerToolkit
 
             // This timer will wake up if the webview does not get back to us and inform us of a page load failure.
             // Webview dedicates 20 seconds for DNS response, during which there is not way to cancel. So for now, lets use 30.
-            pageLoadTimer = new Timer(timeoutWaitingForPageToLoad, null, WAIT_FOR_PAGE_LOAD_TIME_IN_MS, 0);
+            if (helpActivityIndicator.IsVisible)
+                pageLoadTimer = new Timer(timeoutWaitingForPageToLoad, null, WAIT_FOR_PAGE_LOAD_TIME_IN_MS, 0);
         }
 
         protected override void OnDisappearing()
