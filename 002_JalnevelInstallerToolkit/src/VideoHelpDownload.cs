@@ -768,8 +768,12 @@ namespace Jalnevel.InstallerToolkit
 			bool allGood = true;
 			bool aCancel = false;
 			string aSrcPath = System.IO.Path.Combine (dnldStatus.dnldRequest.sourcePath, dnldStatus.dnldRequest.filename);
-			// videoDownloadTracking is null after CancelDownloadRequestsInProgress, so a late
-			// callback after cancelling would throw here, outside the try below.
+			// videoDownloadTracking is null after CancelDownloadRequestsInProgress, which has
+			// already ended the run, so a late callback after cancelling is ignored.
+			if (this.videoDownloadTracking == null) {
+				DebugWrite.WriteLine (DBG_LEVEL.VERBOSE, "VideoFileDownloadFinishedAction: No download is being tracked");
+				return;
+			}
 			foreach (FileDownloadTracking fts in this.videoDownloadTracking) {
 				string fSrcPath = System.IO.Path.Combine(fts.request.sourcePath, fts.request.filename);
 				// Matching is by source folder plus remote name; a callback for an untracked file
@@ -1275,7 +1279,7 @@ namespace Jalnevel.InstallerToolkit
 		/// <summary>
 		/// Picks one manifest per video id. Preference order: device-region with device-locale,
 		/// then device-region with locale "all", then region "world" with device-locale, then
-		/// region "all" with locale "all"; returns null when none of these four fits. Within a
+		/// region "all" or "world" with locale "all"; returns null when none of these four fits. Within a
 		/// bucket the last matching entry wins.
 		/// </summary>
 		private static ServerManifestXmlFileEntry getBestPlatformRegionLocaleMatch(List<ServerManifestXmlFileEntry> manifests)
@@ -1297,7 +1301,7 @@ namespace Jalnevel.InstallerToolkit
 				if (platformAllFound && !sme.platform.Equals(myPlatform)) // we don't check platform against the right one as if we didn't find one, we'll return it anyway!
 					continue;
 				if (sme.locale.Equals ("all")) {
-					if (sme.region.Equals ("all")) {
+					if (sme.region.Equals ("all") || sme.region.Equals ("world")) {
 						regionAllAllLang = sme;
 					} else if (sme.region.Equals (Configuration.Instance.deviceRegionCode.ToLower())) {
 						regionAllLang = sme;
@@ -1317,8 +1321,8 @@ namespace Jalnevel.InstallerToolkit
 			}
 
 			// Device region outranks "world", and a specific locale outranks "all" within the
-			// device region; "world" with locale "all" is not one of the four buckets and is never
-			// chosen here.
+			// device region; "world" with locale "all" shares the last bucket with region "all"
+			// and is chosen only when nothing else fits.
 			if (null != regionWorldAllLang) {
 				return regionWorldAllLang;
 			} else if (null != regionAllLang) {
