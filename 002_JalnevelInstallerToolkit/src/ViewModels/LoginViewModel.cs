@@ -460,6 +460,8 @@ namespace Jalnevel.InstallerToolkit.ViewModels
                 if(logoutOnException) {
                     Configuration.Instance.Logout();
                 }
+                Configuration.Instance.loginCommand = false;
+                IsBusy = false;
                 DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "Login Exception message = " + e.Message);
             }
         }
