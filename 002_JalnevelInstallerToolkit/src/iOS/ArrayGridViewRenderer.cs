@@ -476,8 +476,8 @@ namespace Jalnevel.InstallerToolkit.iOS
                 model.envoyID = tempUser.EnvoyID;
                 model.arrayID = tempUser.CurrentArray.id;
 
-                // Init in ViewWillAppear sets this flag to false after ViewDidLoad has read
-                // ArrayLatitude. Once the page has appeared, the picker therefore receives false.
+                // Init in ViewWillAppear rereads this flag from ArrayLatitude, so the picker
+                // receives the stored hemisphere.
                 model.IsNorthernHemisphere = this.isNorthernHemisphere;
                 newPage.Model = model;
 
@@ -530,12 +530,12 @@ namespace Jalnevel.InstallerToolkit.iOS
         }
 
         /// <summary>
-        /// Makes the arrow fully transparent through its layer while leaving Hidden false. The
+        /// Makes the arrow fully opaque through its layer while leaving Hidden false. The
         /// azimuth label is styled as a white badge with an orange border.
         /// </summary>
         private void SetTabletUI()
         {
-            this.arrowImageView.Layer.Opacity = 0.0f;
+            this.arrowImageView.Layer.Opacity = 1.0f;
             this.sLabel.Hidden = false;
             // Places the label's center at (55, 70) in its superview.
             this.sLabel.Layer.Position = new CGPoint(55, 70);
@@ -576,8 +576,9 @@ namespace Jalnevel.InstallerToolkit.iOS
         private void Init()
         {
             Analytics.TrackEvent("Array Design Screen");
-            // Resets the hemisphere flag on every appearance.
-            isNorthernHemisphere = false;
+            // Rereads the hemisphere flag from settings on every appearance.
+            object hemisphereSetting = UserPreferences.UserSettings("ArrayLatitude");
+            isNorthernHemisphere = hemisphereSetting == null || Convert.ToInt32(hemisphereSetting) > 0;
         }
     }
 }
