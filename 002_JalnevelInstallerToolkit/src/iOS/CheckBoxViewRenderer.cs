@@ -29,6 +29,7 @@ namespace Jalnevel.InstallerToolkit.iOS
             base.OnElementChanged(e);
 
             view = Element as CheckBoxView;
+            if (view == null) return;
 
             nativeButton = new UIButton();
 
@@ -45,11 +46,11 @@ namespace Jalnevel.InstallerToolkit.iOS
         }
 
         /// <summary>
-        /// On is tracked apart from the button's Selected state; setIsChecked changes only
-        /// Selected, so the two can drift apart.
+        /// On is taken from the button's Selected state at each tap; setIsChecked changes only
+        /// Selected, so On catches up on the next tap.
         /// </summary>
         protected void eventHandler(object sender, EventArgs e){
-            On = !On;
+            On = !nativeButton.Selected;
             localToggle();
             view.boundParameter = On;
         }
