@@ -36,6 +36,8 @@ namespace Jalnevel.InstallerToolkit.iOS
 
 		public override void ViewDidLoad()
 		{
+			base.ViewDidLoad();
+
 			// Set variables
 			this.page = (CommEnvoyView)this.Element;
 
