@@ -41,13 +41,17 @@ namespace Jalnevel.InstallerToolkit.iOS
             // id with no "id" prefix.
             var storeUrlString = $"https://itunes.apple.com/app/id{appId}";
 
-            // Opening the link runs synchronously on the main queue; calling this from the main
-            // thread itself would deadlock.
-            DispatchQueue.MainQueue.DispatchSync(() =>
+            // Opening the link runs synchronously on the main queue; when already on the main
+            // thread it runs directly.
+            Action openStore = () =>
             {
                 var storeUrl = new NSUrl(storeUrlString);
                 UIApplication.SharedApplication.OpenUrl(storeUrl);
-            });
+            };
+            if (NSThread.IsMain)
+                openStore();
+            else
+                DispatchQueue.MainQueue.DispatchSync(openStore);
         }
 
         /// <summary>
