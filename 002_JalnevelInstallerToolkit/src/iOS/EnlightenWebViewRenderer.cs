@@ -152,14 +152,14 @@ namespace Jalnevel.InstallerToolkit.iOS {
             }
 
 			Console.WriteLine ( "SHOW should be HIDDEN " + Global.iOSInBuildBatteryMode );
-			Console.WriteLine ( "SHOW should be HIDDEN2 " + Global.iOSToolkitPage.Id );
-			Console.WriteLine ( "SHOW should be HIDDEN3 " + Global.iOSToolkitPage.IsVisible );
+			Console.WriteLine ( "SHOW should be HIDDEN2 " + Global.iOSToolkitPage?.Id );
+			Console.WriteLine ( "SHOW should be HIDDEN3 " + Global.iOSToolkitPage?.IsVisible );
 
-			if ( Global.iOSToolkitPage.Id == "_ToolkitRootMenu" ) { 
+			if ( Global.iOSToolkitPage?.Id == "_ToolkitRootMenu" ) { 
 				return;
 			}
 
-			if ( Global.iOSToolkitPage.Id == "_ScanView" ) { 
+			if ( Global.iOSToolkitPage?.Id == "_ScanView" ) { 
 				return;
 			}
 
@@ -170,11 +170,11 @@ namespace Jalnevel.InstallerToolkit.iOS {
 				return;
 			}
 			  
-            var list = Global.iOSToolkitPage.Navigation.NavigationStack;
+            var list = Global.iOSToolkitPage?.Navigation.NavigationStack;
 
             // A ScanView at the top of the navigation stack also blocks the switch, even when the
             // page Id does not match.
-            if ( list.Count > 0 && list[list.Count-1] is ScanView ) {
+            if ( list != null && list.Count > 0 && list[list.Count-1] is ScanView ) {
                 return;
             }
 
@@ -275,13 +275,14 @@ namespace Jalnevel.InstallerToolkit.iOS {
         void OnWeAreBack(EnlightenWebView sender) {
             builderIsShowing = false;
 
-            if (Global.iOSToolkitPage.Id == "doneRoot") {
+            if (Global.iOSToolkitPage?.Id == "doneRoot") {
                 NavigationController.SetNavigationBarHidden(false, false);
             } else {
                 NavigationController.SetNavigationBarHidden(true, false);
                 // Pads 20 points at the top, which leaves room for the status bar while the
                 // navigation bar is hidden.
-                Global.iOSToolkitPage.Padding = new Thickness(0, 20, 0, 0);
+                if (Global.iOSToolkitPage != null)
+                    Global.iOSToolkitPage.Padding = new Thickness(0, 20, 0, 0);
             }
         }
         void OnWeAreLeaving(EnlightenWebView sender) {
