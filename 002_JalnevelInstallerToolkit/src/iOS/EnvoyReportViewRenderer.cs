@@ -56,6 +56,8 @@ namespace Jalnevel.InstallerToolkit.iOS
 
         public override void ViewWillAppear(bool animated)
         {
+            base.ViewWillAppear(animated);
+
             // Set the text for the email and done buttons (localization)
 			// Set button color.
             this.homeNavBar.Items[0].RightBarButtonItems[1].CustomView = new UIButton(new CGRect(0, 0, 80, 40));
@@ -164,10 +166,10 @@ namespace Jalnevel.InstallerToolkit.iOS
 				{
 					System.Diagnostics.Debug.WriteLine("Result: " + args.Result.ToString());
 
-					// The key window's last subview is taken as the mail sheet overlay. Its next
-					// responder is the composer while that is still on screen.
+					// The key window's last subview is taken as the mail sheet overlay. The
+					// composer to dismiss is the one that raised this event.
 					UIView modalOverlay = UIApplication.SharedApplication.KeyWindow.Subviews[UIApplication.SharedApplication.KeyWindow.Subviews.Length - 1] as UIView;
-					var controller = modalOverlay.NextResponder as MFMailComposeViewController;
+					var controller = s1 as MFMailComposeViewController ?? mailController;
                     if (controller != null && !controller.IsBeingDismissed)
 					{
                         System.Diagnostics.Debug.WriteLine("Email not sent. Dismissing");
