@@ -148,13 +148,13 @@ namespace Jalnevel.InstallerToolkit.iOS
             var t3 = await taskCompletion2.Task;
             var t4 = await t3;
 
-            // Only the error count is checked for null; a null warning count would throw on
-            // ToString.
+            // Only the error count is checked for null; a null warning count is passed as an
+            // empty string.
             if (t2 != null)
             {
                 if (!EnvoyWebView.SuppressUploadsAndCrashes)
                 {
-                    AnalyticsHelper.TrackErrorCounts(t2.ToString(), t4.ToString());
+                    AnalyticsHelper.TrackErrorCounts(t2.ToString(), t4?.ToString() ?? string.Empty);
                 }
             }
         }
@@ -624,10 +624,10 @@ namespace Jalnevel.InstallerToolkit.iOS
                     // Joined with commas, the page returns the fourteen values as one
                     // comma-separated string. Any value that itself contains a comma changes the
                     // count, so the result fails the 14-field check.
-                    string javaCode = javaCode1 + "," + javaCode2 + "," + javaCode3 + "," + javaCode4
+                    string javaCode = "[" + javaCode1 + "," + javaCode2 + "," + javaCode3 + "," + javaCode4
                                           + "," + javaCode5 + "," + javaCode6 + "," + javaCode7 + "," + javaCode8 + "," + javaCode9 + "," + javaCode10
                                           + "," + javaCode11 + "," + javaCode12
-                                          + "," + javaCode13 + "," + javaCode14;
+                                          + "," + javaCode13 + "," + javaCode14 + "].join(',')";
 
                     var taskCompletion = new TaskCompletionSource<Task<NSObject>>();
                     await InvokeOnMainThreadAsync(() =>
