@@ -98,16 +98,18 @@ namespace Jalnevel.InstallerToolkit.iOS
 
 			System.Diagnostics.Debug.WriteLine("Temp file location: " + location.Path);
 
-			// Jobs are matched by Start state, not by task; with anything but exactly one running
-			// job the result is not delivered.
-			var downloadJobArray = FileDownload_iOS.Instance.downloadJobs.FindAll(x => x.dnldState == DownloadState.Start);
+			// Jobs are matched by Start state and by task; unless exactly one job matches, the
+			// result is not delivered.
+			var downloadJobArray = FileDownload_iOS.Instance.downloadJobs.FindAll(x => x.dnldState == DownloadState.Start && Equals(x.downloadTask, downloadTask));
 			if (downloadJobArray.Count > 1)
 				System.Diagnostics.Debug.WriteLine("Multiple jobs found for url " + downloadTask.CurrentRequest.Url);
 			if (downloadJobArray.Count != 1)
 				return;
 			
 			var downloadJob = downloadJobArray[0];
-			ReturnResultToCaller(downloadJob, location.Path);
+			string keptFilePath = Path.Combine(Path.GetTempPath(), Path.GetFileName(location.Path));
+			File.Copy(location.Path, keptFilePath, true);
+			ReturnResultToCaller(downloadJob, keptFilePath);
 		}
 
 		public void ReturnResultToCaller(iOSDownloadJob downloadJob, string tempFilePathLocation) {
@@ -130,7 +132,7 @@ namespace Jalnevel.InstallerToolkit.iOS
 		}
 
 		public override void DidCompleteWithError(NSUrlSession session, NSUrlSessionTask downloadTask, NSError error) {
-			var downloadJobArray = FileDownload_iOS.Instance.downloadJobs.FindAll(x => x.dnldState == DownloadState.Start);
+			var downloadJobArray = FileDownload_iOS.Instance.downloadJobs.FindAll(x => x.dnldState == DownloadState.Start && Equals(x.downloadTask, downloadTask));
 			if (downloadJobArray.Count > 1)
 				System.Diagnostics.Debug.WriteLine("Multiple jobs found for URL " + downloadTask.CurrentRequest.Url);
 
