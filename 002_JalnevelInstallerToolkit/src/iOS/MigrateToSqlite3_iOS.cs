@@ -144,9 +144,9 @@ namespace Jalnevel.InstallerToolkit.iOS
 				systemList.Add(system);
 			}
 
-			// Indexing [0] throws when no system was produced, so an empty systems section stops
-			// the import before any insert.
-			System.Diagnostics.Debug.WriteLine($"SystemList: {systemList[0].systemName}, {systemList[0].systemID}");
+			// The first system is logged only when one was produced.
+			if (systemList.Count > 0)
+				System.Diagnostics.Debug.WriteLine($"SystemList: {systemList[0].systemName}, {systemList[0].systemID}");
 
 			foreach(var system in systemList)
 			{
@@ -209,9 +209,9 @@ namespace Jalnevel.InstallerToolkit.iOS
 				}
 			}
 
-			// Like the systems step, this throws when no array was produced, before any array is
-			// inserted.
-			System.Diagnostics.Debug.WriteLine($"ArrayList: {arrayList[0].id}, {arrayList[0].locationName}, {arrayList[0].region}, {arrayList[0].latitude}, {arrayList[0].longitude}");
+			// Like the systems step, the first array is logged only when one was produced.
+			if (arrayList.Count > 0)
+				System.Diagnostics.Debug.WriteLine($"ArrayList: {arrayList[0].id}, {arrayList[0].locationName}, {arrayList[0].region}, {arrayList[0].latitude}, {arrayList[0].longitude}");
 
 			foreach(var array in arrayList)
 			{
