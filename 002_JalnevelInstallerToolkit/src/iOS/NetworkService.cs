@@ -294,9 +294,9 @@ namespace Jalnevel.InstallerToolkit.iOS
             {
                 if (address != null)
                 {
-                    // Each resolved address is built from raw bytes; this assumes the data holds
-                    // only the address bytes.
-                    var ipAddress = new IPAddress(address.ToArray());
+                    // Each resolved address is read from the socket address structure that
+                    // Bonjour reports.
+                    var ipAddress = AddressFromSockaddr(address.ToArray());
 
                     if (ipAddress != null)
                     {
@@ -323,6 +323,19 @@ namespace Jalnevel.InstallerToolkit.iOS
         }
 
 
+
+        static IPAddress AddressFromSockaddr(byte[] data)
+        {
+            if (data.Length >= 8 && data[1] == 2)
+            {
+                return new IPAddress(data.Skip(4).Take(4).ToArray());
+            }
+            if (data.Length >= 28 && data[1] == 30)
+            {
+                return new IPAddress(data.Skip(8).Take(16).ToArray(), BitConverter.ToUInt32(data, 24));
+            }
+            return null;
+        }
 
         // -------------------------------------------------------
         //  actually tell the bonjour service to look for envoys
@@ -602,7 +615,7 @@ namespace Jalnevel.InstallerToolkit.iOS
 
             if (h != null)
             {
-                if (flags == NetworkReachabilityFlags.Reachable)
+                if ((flags & NetworkReachabilityFlags.Reachable) != 0 && (flags & (NetworkReachabilityFlags.ConnectionRequired | NetworkReachabilityFlags.IsWWAN)) == 0)
                 {
                     LogService.Log("handlemsg - h not null - adhoc flags. r");
                     // The flag is updated only when a handler is subscribed; with none, it keeps
@@ -693,8 +706,9 @@ namespace Jalnevel.InstallerToolkit.iOS
 
             if (h != null)
             {
-                if (flags == NetworkReachabilityFlags.Reachable)
+                if ((flags & NetworkReachabilityFlags.Reachable) != 0 && (flags & (NetworkReachabilityFlags.ConnectionRequired | NetworkReachabilityFlags.IsWWAN)) == 0 && this.envoyIsReachable == false)
                 {
+                    this.envoyIsReachable = true;
                     LogService.Log("env - h not null - remote flags. r");
                     //doing thbis as watching - force any interesting callbacks
                     h(null, null);
@@ -724,6 +738,9 @@ namespace Jalnevel.InstallerToolkit.iOS
             LogService.Log("tAsk - envoy check");
 
             this.envoyIsReachable = false;
+
+            if (this.cancelEnvoyConnectionTrackingToken == null)
+                this.cancelEnvoyConnectionTrackingToken = new CancellationTokenSource();
 
             this.envoyConnectedTo = new JalnevelEnvoy();
             // The handler is added on every call, so a repeat call on one tracker adds another
@@ -767,8 +784,8 @@ namespace Jalnevel.InstallerToolkit.iOS
         {
             bool keepTrying = true;
 
-            // Polls once a second with no limit and no cancel token until the envoy answers.
-            while (keepTrying)
+            // Polls once a second with no limit until the envoy answers or tracking is cancelled.
+            while (keepTrying && this.cancelEnvoyConnectionTrackingToken?.IsCancellationRequested != true)
             {
                 var tempReading = await Connectivity.GetEnvoyInfoFromSpecificUrlAsync(this.envoyIpAddressToTrack);
 
@@ -781,8 +798,8 @@ namespace Jalnevel.InstallerToolkit.iOS
                 {
                     LogService.Log("track - Apmoderead - TrackB - observing remote host - found");
 
-                    // This runs the subscribed handler, which starts another getEnvoyInfoUntilGot
-                    // loop.
+                    // This runs the subscribed handler only if the envoy was not yet marked
+                    // reachable; the handler starts another getEnvoyInfoUntilGot loop.
                     OnReachabilityChange(NetworkReachabilityFlags.Reachable);
 
                     LogService.Log("track - apmode death only 1");
