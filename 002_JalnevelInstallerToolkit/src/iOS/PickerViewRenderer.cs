@@ -78,6 +78,8 @@ namespace Jalnevel.InstallerToolkit.iOS
 
 		public override void ViewDidAppear(bool animated)
 		{
+			base.ViewDidAppear(animated);
+
 			// Load up the rest of the dialog
 
 			this.pickerView.Hidden = false;
@@ -132,9 +134,9 @@ namespace Jalnevel.InstallerToolkit.iOS
 
 				if(isNorthernHemisphere == false) {
 					// The southern hemisphere subtracts 180, which ViewDidLoad sets before this
-					// runs. 200 becomes 20 and 90 becomes -90. Convert.ToUInt16 throws on a
-					// fractional string such as "12.5".
-					azimuthValue = (Convert.ToUInt16(azimuthValue) - SOUTHERNHEMISPHEREOFFSET).ToString();
+					// runs. 200 becomes 20 and 90 becomes -90. A fractional string such as "12.5"
+					// keeps its fractional part.
+					azimuthValue = (Convert.ToDouble(azimuthValue) - SOUTHERNHEMISPHEREOFFSET).ToString();
 				}
 
 				string labeledAzimuthValue = AzimuthHeading.orientationFromAzimuth(azimuthValue);
