@@ -309,6 +309,7 @@ namespace Jalnevel.InstallerToolkit.iOS
                             await Task.Delay(1000);
                             scannerRenderer.DisplayAppStoreRequestTakePhoto();
                         }
+                        break;
                     }
                 }
 
