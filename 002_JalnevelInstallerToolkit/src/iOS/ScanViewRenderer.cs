@@ -45,6 +45,9 @@ namespace Jalnevel.InstallerToolkit.iOS
         protected override void OnElementChanged(ElementChangedEventArgs<ScanView> e) {
             base.OnElementChanged(e);
 
+            if (e.NewElement == null)
+                return;
+
             scanView = e.NewElement as ScanView;
 
             CreateScanditView();
