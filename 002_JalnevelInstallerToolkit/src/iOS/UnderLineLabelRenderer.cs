@@ -6,6 +6,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.iOS;
 using Jalnevel.InstallerToolkit.iOS;
 using System.Runtime.CompilerServices;
+using System.ComponentModel;
 
 [assembly: ExportRenderer(typeof(UnderLineLabel), typeof(UnderLineLabelRenderer))]
 namespace Jalnevel.InstallerToolkit.iOS
@@ -22,12 +23,23 @@ namespace Jalnevel.InstallerToolkit.iOS
         {
             base.OnElementChanged(e);
 
-            // The underline is set from the text present when the element is attached; later text
-            // changes do not get it.
+            // The underline is set from the text present when the element is attached, and again
+            // whenever the text changes.
             if (Control != null)
             {
                 Control.AttributedText = new NSAttributedString
-                    (Control.Text, underlineStyle: NSUnderlineStyle.Single);
+                    (Control.Text ?? string.Empty, underlineStyle: NSUnderlineStyle.Single);
+            }
+        }
+
+        protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            base.OnElementPropertyChanged(sender, e);
+
+            if (Control != null && e.PropertyName == Label.TextProperty.PropertyName)
+            {
+                Control.AttributedText = new NSAttributedString
+                    (Control.Text ?? string.Empty, underlineStyle: NSUnderlineStyle.Single);
             }
         }
 
