@@ -112,8 +112,7 @@ namespace Jalnevel.InstallerToolkit.iOS
         }
 
         /// <summary>
-        /// The playing flag is never cleared here, so after the first call every later call returns
-        /// at once.
+        /// The playing flag is set while a call is in progress, so overlapping calls return at once.
         /// </summary>
         private async void playVideo()
         {
@@ -134,8 +133,9 @@ namespace Jalnevel.InstallerToolkit.iOS
             if (!attemptFetchMaterialResp.Success())
             {
                 (App.Current as App).openPopup(attemptFetchMaterialResp.errMsg);
-                // On failure the popup is shown but playing stays true, so no further playback is
+                // On failure the popup is shown and playing is cleared, so a later playback can be
                 // tried.
+                playing = false;
                 return;
             }
 
@@ -149,6 +149,7 @@ namespace Jalnevel.InstallerToolkit.iOS
             controller.View.Center = myView.Center;
 
             controller.Play();
+            playing = false;
         }
     }
 }
