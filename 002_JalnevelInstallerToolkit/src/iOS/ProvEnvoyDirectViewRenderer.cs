@@ -32,6 +32,8 @@ namespace Jalnevel.InstallerToolkit.iOS
 
         public override void ViewDidLoad()
         {
+            base.ViewDidLoad();
+
             // Set variables
             this.page = (ProvEnvoyDirectView)this.Element;
 
