@@ -219,5 +219,34 @@ namespace InstallerToolkit.Tests
                 envoy.provDelete(micros).Wait();
             }
         }
+
+        [Fact]
+        public void ProfilesAreHiddenOnlyForMainlandUsSystems()
+        {
+            // userCanViewTPMForSystem decides whether the Envoy's installer page offers profiles;
+            // a US system saved without a state has no "US-XX" code to read.
+            bool Offered(string country, string state) => new JalnevelSystem { Country = country, State = state }.userCanViewTPMForSystem();
+            Assert.False(Offered("US", "US-CA"));
+            Assert.True(Offered("US", "US-HI"));
+            Assert.True(Offered("FR", string.Empty));
+            Assert.True(Offered("US", string.Empty));
+        }
+
+        [Fact]
+        public void DevicesRecordedAgainAsUnassignedKeepTheirType()
+        {
+            // A disconnect records the Envoy's devices that are in no array; the next disconnect
+            // records them again (EnvoyWebView.HandleDisconnect).
+            var acm = new JalnevelInverter { Serial_Number = "121599990051", DeviceType = (int)JalnevelInverter.InvDeviceType.ACM };
+            int recorded = -1;
+            app.Host.Main.Invoke(() =>
+            {
+                for (int disconnect = 0; disconnect < 2; disconnect++)
+                    JalnevelDeviceUnassigned.AddUnassignedInverterSerialNumbers(new List<JalnevelInverter> { acm }, 9051, 0);
+                recorded = Configuration.Instance.JalnevelDatabase.GetUnassignedDeviceFromDbBySerialNumber(acm.Serial_Number).DeviceType;
+                Configuration.Instance.JalnevelDatabase.DeleteUnassignedDeviceWithSerialNumberFromDb(acm.Serial_Number);
+            });
+            Assert.Equal((int)JalnevelInverter.InvDeviceType.ACM, recorded);
+        }
     }
 }
