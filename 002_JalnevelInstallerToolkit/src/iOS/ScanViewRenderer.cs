@@ -19,7 +19,7 @@ namespace Jalnevel.InstallerToolkit.iOS
     /// Scandit-backed renderer for ScanView. It lays out the picker, the prompt and the
     /// manual-entry buttons, and shows each scan as a fading label.
     /// </summary>
-    public class ScanViewRenderer : ViewRenderer<ScanView, UIView>, IScannerRenderer
+    public partial class ScanViewRenderer : ViewRenderer<ScanView, UIView>, IScannerRenderer
     {
         /// <summary>
         /// Only ever incremented here.

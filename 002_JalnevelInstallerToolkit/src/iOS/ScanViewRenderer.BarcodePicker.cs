@@ -6,7 +6,7 @@ using ObtaVel.iOS;
 
 namespace Jalnevel.InstallerToolkit.iOS
 {
-    public class ScanViewRenderer : ViewRenderer<ScanView, UIKit.UIView>, IScannerRenderer
+    public partial class ScanViewRenderer : ViewRenderer<ScanView, UIKit.UIView>, IScannerRenderer
     {
         class JalnevelBarcodePicker : BarcodePicker
         {
