@@ -336,9 +336,8 @@ namespace Jalnevel.InstallerToolkit
                 }
 
                 bool betaIsAllowedNow = Configuration.Instance.GetBetaAllowed();
-                // Despite the name, this is read after the updates, so it holds the value as it is
-                // now.
-                bool replaceEnvoyIsShownBefore = Configuration.Instance.GetShowReplaceEnvoy();
+                // Read after the updates, so it holds the value as it is now.
+                bool replaceEnvoyIsShownNow = Configuration.Instance.GetShowReplaceEnvoy();
 
                 if (!unitTesting && (betaWasAllowedBefore != betaIsAllowedNow))
                 {
@@ -348,7 +347,7 @@ namespace Jalnevel.InstallerToolkit
 
                 // The help URL check is skipped under unit testing, but the replace-gateway check
                 // still runs.
-                if (((!unitTesting ) && (toolkitHelpUrlBeforeChanges != ToolkitHelpUrlForRegionLocale())) || (replaceEnvoyWasShownBefore != replaceEnvoyIsShownBefore))
+                if (((!unitTesting ) && (toolkitHelpUrlBeforeChanges != ToolkitHelpUrlForRegionLocale())) || (replaceEnvoyWasShownBefore != replaceEnvoyIsShownNow))
                 {
                     SlideoutMenuPage.RefreshSlideoutMenu();
                 }

@@ -1287,7 +1287,7 @@ namespace Jalnevel.InstallerToolkit
 			bool platformAllFound = false;
 			ServerManifestXmlFileEntry regionWorldLang = null;
 			ServerManifestXmlFileEntry regionAllLang = null;
-			ServerManifestXmlFileEntry regionWorldAllLang = null;
+			ServerManifestXmlFileEntry regionLang = null;
 			ServerManifestXmlFileEntry regionAllAllLang = null;
 
 			foreach (ServerManifestXmlFileEntry sme in manifests) {
@@ -1310,9 +1310,8 @@ namespace Jalnevel.InstallerToolkit
 					if (sme.region.Equals ("world")) {
 						regionWorldLang = sme;
 					} else if (sme.region.Equals (Configuration.Instance.deviceRegionCode.ToLower())) {
-						// Despite its name, this bucket holds the device-region plus device-locale
-						// match and is returned first.
-						regionWorldAllLang = sme;
+						// The device-region plus device-locale match is returned first.
+						regionLang = sme;
 					}
 				}
 				if (sme.platform.Equals (myPlatform)) {
@@ -1323,8 +1322,8 @@ namespace Jalnevel.InstallerToolkit
 			// Device region outranks "world", and a specific locale outranks "all" within the
 			// device region; "world" with locale "all" shares the last bucket with region "all"
 			// and is chosen only when nothing else fits.
-			if (null != regionWorldAllLang) {
-				return regionWorldAllLang;
+			if (null != regionLang) {
+				return regionLang;
 			} else if (null != regionAllLang) {
 				return regionAllLang;
 			} else if (null != regionWorldLang) {

@@ -293,7 +293,7 @@ namespace Jalnevel.InstallerToolkit.Android
             DebugWrite.WriteLine(DBG_LEVEL.DEBUGGING, "maxRows/Cols::: " + maxRows.ToString() + "/" + maxCols.ToString());
 
             var availableNodes = Configuration.Instance.JalnevelDatabase.GetAvailableNodes(Configuration.Instance.SelectedGridId);
-            var availableNodeSN = Configuration.Instance.JalnevelDatabase.GetAvailableNodesSerialNumber(Configuration.Instance.SelectedGridId);
+            var availableNodeSN = Configuration.Instance.JalnevelDatabase.GetAvailableNodesHaveSerialNumber(Configuration.Instance.SelectedGridId);
 
             
 

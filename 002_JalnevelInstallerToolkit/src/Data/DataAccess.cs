@@ -928,13 +928,12 @@ namespace Jalnevel.InstallerToolkit.Data
         /// <summary>
         /// Get serial number info for nodes
         /// </summary>
-        public List<int> GetAvailableNodesSerialNumber(int arrayId)
+        public List<int> GetAvailableNodesHaveSerialNumber(int arrayId)
         {
-            // Despite the name, this returns a 1 or 0 per node, meaning has or lacks an inverter
-            // serial, not serial numbers. It queries nodes the same way as GetAvailableNodes, with
-            // no ORDER BY in either.
+            // A 1 or 0 per node, meaning has or lacks an inverter serial. It queries nodes the same
+            // way as GetAvailableNodes, with no ORDER BY in either.
             var nodeList = db.Table<JalnevelNode>().Where(s => s.ArrayId.Equals(arrayId)).ToList();
-            DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "DataAccess.GetAvailableNodesSerialNumber(): Number of nodes in array = " + nodeList.Count);
+            DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "DataAccess.GetAvailableNodesHaveSerialNumber(): Number of nodes in array = " + nodeList.Count);
             List<int> nodes = new List<int>();
             for (int i = 0; i < nodeList.Count; i++)
             {
