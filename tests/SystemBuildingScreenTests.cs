@@ -6,16 +6,16 @@ using Xunit;
 namespace InstallerToolkit.Tests
 {
     /// <summary>
-    /// Issue 10's jobs as a user types them: Envoys, arrays, scanning, AC batteries, NSRs, sync,
-    /// RMA and the service menu, and issue 11's combined Envoy reset (job 21), each on a system of
-    /// its own made through Systems "+".
+    /// Jobs as a user types them: Envoys, arrays, scanning, AC batteries, NSRs, sync, RMA and the
+    /// service menu, and the combined Envoy reset (job 21), each on a system of its own made
+    /// through Systems "+".
     /// </summary>
     [Collection("App")]
-    public class Jobs10Tests
+    public class SystemBuildingScreenTests
     {
         readonly AppSession app;
 
-        public Jobs10Tests(AppSession app) => this.app = app;
+        public SystemBuildingScreenTests(AppSession app) => this.app = app;
 
         /// <summary>The screen on show: the last page printed, with its alert.</summary>
         static string Last(string shown) => shown.Substring(System.Math.Max(0, shown.LastIndexOf("==== ")));

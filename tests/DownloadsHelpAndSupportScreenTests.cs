@@ -14,11 +14,11 @@ namespace InstallerToolkit.Tests
 {
     /// <summary>Jobs 28, 29, 30, 32 and 34 of JOBS.md as typed on the text screen.</summary>
     [Collection("App")]
-    public class Jobs12Tests
+    public class DownloadsHelpAndSupportScreenTests
     {
         readonly AppSession app;
 
-        public Jobs12Tests(AppSession app) => this.app = app;
+        public DownloadsHelpAndSupportScreenTests(AppSession app) => this.app = app;
 
         /// <summary>The number of the first item after the label's line on the last screen shown.</summary>
         static string ItemAfter(string shown, string label)

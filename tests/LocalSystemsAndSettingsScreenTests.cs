@@ -8,16 +8,16 @@ using static InstallerToolkit.Tests.AppSession;
 namespace InstallerToolkit.Tests
 {
     /// <summary>
-    /// Issue 7's jobs as a user types them on the host's screen: the database on start, local
+    /// Jobs as a user types them on the host's screen: the database on start, local
     /// systems (create, browse, search, edit, delete), the barcode input and About.
     /// </summary>
     [Collection("App")]
-    public class Jobs7Tests
+    public class LocalSystemsAndSettingsScreenTests
     {
         readonly AppSession app;
         readonly string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
 
-        public Jobs7Tests(AppSession app) => this.app = app;
+        public LocalSystemsAndSettingsScreenTests(AppSession app) => this.app = app;
 
         /// <summary>Systems › + › the new system's page.</summary>
         string AddSystemPage()

@@ -8,15 +8,15 @@ using Xunit;
 namespace InstallerToolkit.Tests
 {
     /// <summary>
-    /// Issue 11: connecting to an Envoy (stubs/Servers: 127.0.0.2 is found by discovery, others
+    /// Connecting to an Envoy (stubs/Servers: 127.0.0.2 is found by discovery, others
     /// are typed), provisioning, the report, disconnecting, updating and swapping, as the user types them.
     /// </summary>
     [Collection("App")]
-    public class Jobs11Tests
+    public class EnvoyConnectionScreenTests
     {
         readonly AppSession app;
 
-        public Jobs11Tests(AppSession app) => this.app = app;
+        public EnvoyConnectionScreenTests(AppSession app) => this.app = app;
 
         /// <summary>The last screen printed.</summary>
         static string Last(string shown)

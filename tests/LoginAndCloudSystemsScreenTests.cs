@@ -19,16 +19,16 @@ using static InstallerToolkit.Tests.AppSession;
 namespace InstallerToolkit.Tests
 {
     /// <summary>
-    /// Issue 9's jobs as a user types them: log in and out, the systems list and its pulls, the
+    /// Jobs as a user types them: log in and out, the systems list and its pulls, the
     /// cloud search, the system's pages, and the app update prompts.
     /// </summary>
     [Collection("App")]
-    public class Jobs9Tests
+    public class LoginAndCloudSystemsScreenTests
     {
         readonly AppSession app;
         readonly string tag = Guid.NewGuid().ToString("N").Substring(0, 6);
 
-        public Jobs9Tests(AppSession app) => this.app = app;
+        public LoginAndCloudSystemsScreenTests(AppSession app) => this.app = app;
 
         /// <summary>A change made on the cloud by the installer's company, through the servers' proxy.</summary>
         static string Cloud(string method, string path, string body = null)
