@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -245,8 +247,18 @@ namespace InstallerToolkit.Tests
             Assert.Contains("[EnvoyWebView]", screen);
             Assert.Contains("2 devices provisioned", screen);
             string prov = Prov("127.0.0.2");
-            Assert.Contains("121900000001", prov);
-            Assert.Contains("121900000002", prov);
+            // The system's inverters as the phone holds them after the sync (the RMA job may have
+            // replaced one).
+            List<string> inverters = null;
+            app.Host.Main.Invoke(() =>
+            {
+                var db = Jalnevel.InstallerToolkit.Configuration.Instance.JalnevelDatabase;
+                var system = db.GetSystemByEnlightenSystemId(2001);
+                inverters = db.GetArraysBySystemId(system.SystemId).SelectMany(a => db.GetInvertersFromDbByArrayId(a.ArrayId)).Select(i => i.Serial_Number).ToList();
+            });
+            Assert.Equal(2, inverters.Count);
+            foreach (string serial in inverters)
+                Assert.Contains(serial, prov);
             Assert.DoesNotContain("121900000099", prov);
             screen = Disconnect();
             Assert.Contains("[SystemOverview]", screen);

@@ -297,11 +297,15 @@ namespace InstallerToolkit.Tests
             }
             finally
             {
-                // The switch back off (picking Production logs out), and the QA controls hidden again by the production password.
+                // The switch back off (picking Production logs out), and the QA controls hidden again by the production password,
+                // which changes nothing while the environment is already Production: the QA password goes first.
                 ToggleNewArrayView();
                 Do("menu");
                 Tap("Settings");
                 Tap("Log In");
+                Do("type 2 <qa2>");
+                if (Last(shown).Contains("ALERT"))
+                    Do("answer 1");
                 Do("type 2 <production>");
                 DeleteSystem("J12 Cocos");
             }
