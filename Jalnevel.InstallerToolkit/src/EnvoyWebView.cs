@@ -292,8 +292,8 @@ namespace Jalnevel.InstallerToolkit
            // NO_TO_POPUP_REPORT = -4
         public async Task HandleDisconnect(int answer = 2)
         {
-           // pageDone makes the disconnect flow happen only once. Each handled branch sets it
-           // before its first await, so a second call exits here.
+           // pageDone makes the disconnect flow happen only once. A handled answer sets it before
+           // the first await, so a second call exits here.
            if (!pageDone)
             { 
                // The report fetch is started before the inverter lookup below is awaited, so both
@@ -342,7 +342,6 @@ namespace Jalnevel.InstallerToolkit
 
                 if (answer == 1)
                 {
-                    pageDone = true;
                     DependencyService.Get<IAnalyticsService>().setEnvoySN(SelectedEnvoy.Serial_Number);
                     DependencyService.Get<IAnalyticsService>().setEvent(
                         "Envoy_Report", "Viewed", "Disconnect");
@@ -355,8 +354,6 @@ namespace Jalnevel.InstallerToolkit
                 }
                 else if (answer == 2)
                 {
-                    pageDone = true;
-
                     // reportTask was only assigned above when reportCanBeGenerated was true. The
                     // same check here keeps the code from awaiting a null task.
                     if (reportCanBeGenerated)
@@ -375,7 +372,6 @@ namespace Jalnevel.InstallerToolkit
                 else if (answer == -4)
                 {
                     // Here the user wants to disconnect, but doesn't want to view the report (for whatever reason)
-                    pageDone = true;
 
                     DependencyService.Get<IAnalyticsService>().setEnvoySN(SelectedEnvoy.Serial_Number);
                     DependencyService.Get<IAnalyticsService>().setEvent(
