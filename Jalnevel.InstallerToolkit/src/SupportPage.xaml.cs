@@ -309,11 +309,11 @@ namespace Jalnevel.InstallerToolkit
             // we are now trying to copy the file to there and use the new location instead.
             //
             File file;
-            // The database is copied to a fixed folder on shared storage before attaching, so the
-            // mail app reads the copy rather than the app's own database path.
+            // The database is copied to the app's own cache folder before attaching, so the mail
+            // app reads the copy rather than the app's own database path, and no other app can.
             if ( Device.RuntimePlatform == Device.Android )
             {
-                string path = "/mnt/sdcard";
+                string path = Forms.Context.CacheDir.AbsolutePath;
                 path += "/Jalnevel/Email";
                 string filename = "JalnevelDB.db3";
                 string filepathExternal = System.IO.Path.Combine ( path, filename );
@@ -328,9 +328,9 @@ namespace Jalnevel.InstallerToolkit
             {
                 file = new File ( filepath );
             }
-            // A file URI is passed, so the receiving app must be able to read the shared storage
-            // path directly.
-            var uri = Android.Net.Uri.FromFile ( file );
+            // The copy goes through the FileProvider with a read grant for the mail app alone.
+            var uri = Android.Support.V4.Content.FileProvider.GetUriForFile ( Forms.Context, Forms.Context.PackageName + ".provider", file );
+            email.AddFlags ( ActivityFlags.GrantReadUriPermission );
             email.PutExtra ( Intent.ExtraStream, uri );
 
             // Set the type to 'email'
