@@ -102,6 +102,8 @@ namespace Jalnevel.InstallerToolkit.Android
         {
             if (answer == 1 || answer == -1)
             {
+                // The system is found by the label text, as DeleteArray and DeleteEnvoy find theirs.
+                selectedSystem = Configuration.Instance.JalnevelDatabase.GetSystemByName(selectedlabeltext);
                 selectedSystem.DeleteSystem();
                 isDeleteInProgress = false;
             }
