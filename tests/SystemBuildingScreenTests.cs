@@ -1,6 +1,10 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
+using CocosSharp;
+using Jalnevel.InstallerToolkit.CocosSharp;
 using Xunit;
 
 namespace InstallerToolkit.Tests
@@ -309,6 +313,30 @@ namespace InstallerToolkit.Tests
                 Do("type 2 <production>");
                 DeleteSystem("J12 Cocos");
             }
+        }
+
+        [Fact]
+        public void Job12_NewArrayViewLetsGoOfACancelledTouchAndCentresAPoint()
+        {
+            var layer = new ZoomLayer();
+            new CCScene(new CCGameView { DesignResolution = new CCSizeI(400, 600) }).AddLayer(layer);
+            var touches = layer.TouchListeners[0];
+            void Send(Action<List<CCTouch>, CCEvent> handler, float x) => handler(new List<CCTouch> { new CCTouch(0, new CCPoint(x, 10)) }, new CCEvent());
+            // A touch the system cancels is let go of, so the next finger pans the view.
+            Send(touches.OnTouchesBegan, 10);
+            Send(touches.OnTouchesCancelled, 10);
+            Send(touches.OnTouchesBegan, 10);
+            Send(touches.OnTouchesMoved, 20);
+            Send(touches.OnTouchesMoved, 30);
+            Assert.Equal(10, layer.PositionX);
+            // The velocity of a move a second after the last is over the whole time between them.
+            Thread.Sleep(1100);
+            Send(touches.OnTouchesMoved, 40);
+            Assert.InRange(layer.velocity.X, 0.005f, 0.01f);
+            // moveTo puts the point at the centre wherever the view was.
+            layer.moveTo(new CCPoint(50, 50));
+            Assert.Equal(200, layer.convertToScreenSpace(new CCPoint(50, 50)).X);
+            Assert.Equal(300, layer.convertToScreenSpace(new CCPoint(50, 50)).Y);
         }
 
         [Fact]

@@ -68,6 +68,8 @@ namespace Jalnevel.InstallerToolkit.CocosSharp
             touchAllAtOnce.OnTouchesBegan = HandleTouchesBegan;
             touchAllAtOnce.OnTouchesMoved = HandleTouchesMoved;
             touchAllAtOnce.OnTouchesEnded = HandleTouchesEnded;
+            // A touch the system cancels is let go of as if it had ended.
+            touchAllAtOnce.OnTouchesCancelled = HandleTouchesEnded;
             Xamarin.Forms.Color fColor = Xamarin.Forms.Color.FromHex(ColorCodes.COCOS_ARRAY_VIEW_BACKGROUND);
             Color = new CCColor3B(new CCColor4B((float)fColor.R,(float)fColor.G,(float)fColor.B,(float)fColor.A));
             AddEventListener(touchAllAtOnce, this);
@@ -131,9 +133,11 @@ namespace Jalnevel.InstallerToolkit.CocosSharp
                         // the fingers fixed.
                         CCPoint localCenter = convertToNodeSpace(currentScreenMidpoint);
                         scaleBy(LocalScale + LocalScale * distanceChange * .005f, localCenter);
-                        // .Milliseconds is only the millisecond part of the TimeSpan (0 to 999),
-                        // not the total, so a zero gives an infinite or NaN velocity.
-                        velocity = new CCPoint((currentScreenMidpoint.X - previousScreenMidpoint.X) / (currentTime - previousScreenMidpointTime).Milliseconds, (currentScreenMidpoint.Y - previousScreenMidpoint.Y) / (DateTime.Now - previousScreenMidpointTime).Milliseconds);
+                        // The velocity is per millisecond of the whole time since the last move;
+                        // moves with no time between them keep the last velocity.
+                        double elapsed = (currentTime - previousScreenMidpointTime).TotalMilliseconds;
+                        if (elapsed > 0)
+                            velocity = new CCPoint((float)((currentScreenMidpoint.X - previousScreenMidpoint.X) / elapsed), (float)((currentScreenMidpoint.Y - previousScreenMidpoint.Y) / elapsed));
                         PositionX += (currentScreenMidpoint.X - previousScreenMidpoint.X);
                         PositionY += (currentScreenMidpoint.Y - previousScreenMidpoint.Y);
                     }
@@ -151,7 +155,9 @@ namespace Jalnevel.InstallerToolkit.CocosSharp
                     // Zero marks "no previous point", so the first move only records the point.
                     if (previousSingleScreenMidpoint != CCPoint.Zero)
                     {
-                        velocity = new CCPoint((currentSingleScreenMidpoint.X - previousSingleScreenMidpoint.X) / (currentTime - previousSingleScreenMidpointTime).Milliseconds, (currentSingleScreenMidpoint.Y - previousSingleScreenMidpoint.Y) / (DateTime.Now - previousSingleScreenMidpointTime).Milliseconds);
+                        double elapsed = (currentTime - previousSingleScreenMidpointTime).TotalMilliseconds;
+                        if (elapsed > 0)
+                            velocity = new CCPoint((float)((currentSingleScreenMidpoint.X - previousSingleScreenMidpoint.X) / elapsed), (float)((currentSingleScreenMidpoint.Y - previousSingleScreenMidpoint.Y) / elapsed));
                         PositionX += (currentSingleScreenMidpoint.X - previousSingleScreenMidpoint.X);
                         PositionY += (currentSingleScreenMidpoint.Y - previousSingleScreenMidpoint.Y);
                     }
@@ -210,7 +216,7 @@ namespace Jalnevel.InstallerToolkit.CocosSharp
                 while (localVelocity.X < 0 == initialVelocity.X < 0 && localVelocity.Y < 0 == initialVelocity.Y < 0)
                 {
                     DateTime newTime = DateTime.Now;
-                    int milliseconds = (newTime - prevTime).Milliseconds;
+                    int milliseconds = (int)(newTime - prevTime).TotalMilliseconds;
                     CCPoint velocityChange = acceleration * milliseconds;
                     localVelocity.X = localVelocity.X - velocityChange.X;
                     localVelocity.Y = localVelocity.Y - velocityChange.Y;
@@ -256,7 +262,7 @@ namespace Jalnevel.InstallerToolkit.CocosSharp
         /// </summary>
         public void moveTo(CCPoint nodePoint)
         {
-            CCPoint screenPoint = convertToScreenSpace(nodePoint);
+            CCPoint screenPoint = new CCPoint(nodePoint.X * LocalScale, nodePoint.Y * LocalScale);
             PositionX = screenPoint.X * -1 + this.GameView.DesignResolution.Width / 2;
             PositionY = screenPoint.Y * -1 + this.GameView.DesignResolution.Height / 2;
         }
