@@ -233,6 +233,15 @@ namespace InstallerToolkit.Tests
         }
 
         [Fact]
+        public void EnvoyWithAnEmptySerialTakesTheGatewaysSerial()
+        {
+            // The default constructor leaves the serial empty, not null.
+            var envoy = new JalnevelEnvoy { IP_Address = "127.0.0.2" };
+            Assert.Equal(EnvoyResponse.OK, envoy.GetEnvoyInformation().Result);
+            Assert.Equal("122012345601", envoy.Serial_Number);
+        }
+
+        [Fact]
         public void DevicesRecordedAgainAsUnassignedKeepTheirType()
         {
             // A disconnect records the Envoy's devices that are in no array; the next disconnect

@@ -304,12 +304,12 @@ namespace Jalnevel.InstallerToolkit.Models
 
 				DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "Envoy IP::" + IP_Address);
 
-				// A serial number is required. A different serial number from the gateway is
-				// rejected for a real envoy, so a stored record cannot be silently re-bound to
-				// another device.
+				// A serial number is required. An envoy without one (null or empty) takes the
+				// gateway's; a different one is rejected for a real envoy, so a stored record
+				// cannot be silently re-bound to another device.
 				if (serialNumXmlNode != null)
 				{
-					if (Serial_Number == null)
+					if (string.IsNullOrEmpty(Serial_Number))
 					{
 						DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "Serial Number:: " + serialNumXmlNode.InnerText);
 						Serial_Number = serialNumXmlNode.InnerText;
@@ -1097,14 +1097,15 @@ namespace Jalnevel.InstallerToolkit.Models
 			do
 			{
 				RestRequest request;
-				// This per-attempt timer fires after one request timeout. It cancels the same
-				// shared local source as the overall watchdog, so once it has fired the linked
-				// token stays cancelled for any later attempt too.
+				// This per-attempt timer fires after one request timeout. It cancels a source of
+				// this attempt's own, linked to the upload's token, so a later attempt is not
+				// cut short by it.
+				CancellationTokenSource attemptCancelTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancelUploadToken);
 				new Task(async obj => {
 					await Task.Delay(singleRequestTimeoutDurationInMs);
-					if (!cancelUploadToken.IsCancellationRequested)
+					if (!attemptCancelTokenSource.IsCancellationRequested)
 					{
-						localCancelTokenSource.Cancel();
+						attemptCancelTokenSource.Cancel();
 					}
 				}, TaskCreationOptions.None).Start();
 				try
@@ -1126,7 +1127,7 @@ namespace Jalnevel.InstallerToolkit.Models
 
 					request.AddFile("file", filePath);
 					DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "*** About to send POST to Envoy ***");
-					response = await client.ExecuteTaskAsync(request, cancelUploadToken);
+					response = await client.ExecuteTaskAsync(request, attemptCancelTokenSource.Token);
 
 					DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "Upload Response: " + response.Content);
 
