@@ -48,17 +48,16 @@ namespace Jalnevel.InstallerToolkit
 
 		protected override async void OnAppearing() 
 		{
+			// Sleep is disabled before provisioning starts, so the screen stays awake while it runs.
+			base.OnAppearing();
+			DependencyService.Get<ISleepService>().disableSleep();
 			// The flag keeps provisioning from starting again when the page reappears after a page
 			// pushed on top is popped.
 			if(firstAppearance)
 			{
 				firstAppearance = false;
-				// Awaited before base.OnAppearing, so disableSleep runs only once
-				// StartProvisioning has returned.
 				await InitializeProvisioning();
 			}
-			base.OnAppearing();
-			DependencyService.Get<ISleepService>().disableSleep();
 		}
 
 		protected override void OnDisappearing() 
