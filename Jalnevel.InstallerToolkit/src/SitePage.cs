@@ -17,14 +17,14 @@ namespace Jalnevel.InstallerToolkit
             ToolbarItems.Add(new ToolbarItem("DEL", null, () => {
                 DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "Back Button Pressed");
 
-                siteView.Add();
+                siteView.Delete();
 
             },0,0 ));
 
             ToolbarItems.Add(new ToolbarItem("ADD", null, () => {
                 DebugWrite.WriteLine(DBG_LEVEL.VERBOSE, "Forward Button Pressed");
 
-                siteView.Delete();
+                siteView.Add();
 
             },0,0));
 
