@@ -318,7 +318,8 @@ namespace Jalnevel.InstallerToolkit.iOS
 
         /// <summary>
         /// Safe to call more than once: after the first call IsScanning is false and it returns at
-        /// once.
+        /// once. The picker is kept, since ViewDidDisappear and Resume still use it, and is
+        /// disposed with the renderer.
         /// </summary>
         public void StopScanning()
         {
@@ -330,14 +331,19 @@ namespace Jalnevel.InstallerToolkit.iOS
             picker.Active = false;
             picker.IsScanning = false;
             picker.RemoveFromSuperview();
-            // The picker is disposed here, so it must not be used again after this without
-            // creating a new one.
-            picker.Dispose();
 
             //Let phone go back to sleep if its not needed
             if (Helpers.Settings.globalSleep) {UIApplication.SharedApplication.IdleTimerDisabled = false;}
 
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && picker != null)
+            {
+                picker.Dispose();
+            }
+            base.Dispose(disposing);
+        }
     }
 }
