@@ -18,7 +18,7 @@ namespace TorsaNex
 
 		// -(void)setSize:(CGSize)size;
 		[Export ("size", ArgumentSemantic.Assign)]
-		SizeF Size { set; }
+		CGSize Size { set; }
 
 		// +(void)prepareWithAppKey:(NSString *)appKey;
 		[Static]

@@ -30,11 +30,11 @@ namespace ObtaVel.iOS
 
 		// -(void)setCodeCachingDuration:(NSInteger)codeCachingDuration;
 		[Export("codeCachingDuration")]
-		int CodeCachingDuration { set; }
+		nint CodeCachingDuration { set; }
 
 		// -(void)setCodeDuplicateFilter:(NSInteger)filter;
 		[Export("codeDuplicateFilter")]
-		int CodeDuplicateFilter { set; }
+		nint CodeDuplicateFilter { set; }
 
 		// -(void)setCodeRejectionEnabled:(BOOL)enabled;
 		[Export("codeRejectionEnabled")]
@@ -54,7 +54,7 @@ namespace ObtaVel.iOS
 
 		// -(void)setMaxNumberOfCodesPerFrame:(NSInteger)amount;
 		[Export("maxNumberOfCodesPerFrame")]
-		int MaxNumberOfCodesPerFrame { set; }
+		nint MaxNumberOfCodesPerFrame { set; }
 
 		// -(void)setMotionCompensationEnabled:(BOOL)motionCompensationEnabled;
 		[Export("motionCompensationEnabled")]
@@ -62,7 +62,7 @@ namespace ObtaVel.iOS
 
 		// -(void)setProperty:(NSString * _Nonnull)property toValue:(NSInteger)value;
 		[Export("setProperty:toValue:")]
-		void SetProperty(string property, int value);
+		void SetProperty(string property, nint value);
 
 		// -(void)setRelativeZoom:(float)relativeZoom;
 		[Export("relativeZoom")]
